@@ -1,0 +1,180 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
+using HLauncher.App.ViewModels;
+using HLauncher.Core;
+using HLauncher.Core.Crash;
+using HLauncher.Core.Windows;
+
+namespace HLauncher.App;
+
+public partial class App : Application
+{
+    public override void Initialize()
+        => AvaloniaXamlLoader.Load(this);
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        // Only a classic desktop lifetime is set up; any other lifetime leaves the app
+        // unconfigured.
+        if (ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime desktop) return;
+
+        var c = _composition;
+        var paths = LauncherPaths.ForCurrentUser();
+        var registry = new RegistryWriter();
+        ILauncherLog log = new NullLauncherLog();
+
+        // Completing the install and reporting the UI language both run off the UI thread.
+        _ = Task.Run(() => FinishInstall(paths, registry, log));
+        _ = Task.Run(() => ReportLanguageAsync(c, log));
+
+        var loc = Loc.Load(c.Settings.Load().Language);
+        MainWindow? shown = null;
+        Tray? tray = null;
+        SignInViewModel? signIn = null;
+        var vm = new MainViewModel(c, () => loc);
+        // The callbacks read shown, tray, signIn and loc when invoked, so they see the objects
+        // assigned later and the latest locale.
+        signIn = new SignInViewModel(c.Auth,
+            confirmSignOut: text => shown is null
+                ? Task.FromResult(false)
+                : ConfirmDialog.AskAsync(shown, text, loc["btn.yes"], loc["btn.no"]),
+            pickFolder: () => shown?.PickFolderAsync() ?? Task.FromResult<string?>(null),
+            locale: () => loc,
+            languageChanged: () =>
+            {
+                // The locale is reloaded first so every refresh below reads the new language.
+                loc = Loc.Load(c.Settings.Load().Language);
+                vm.LanguageChanged();
+                tray?.Refresh();
+                signIn?.LanguageChanged();
+                vm.LoadAsync();
+
+                // Tell the server which language this install now displays; best effort.
+                ReportLanguageAsync(c, log);
+            });
+
+        // Crash reports go out only for people who have opted in.
+        var crash = new CrashReporter(() => c.Auth.Central,
+            async () => (await c.Auth.CurrentAsync(default).ConfigureAwait(false))?.AccessToken,
+            () => c.Settings.Load().SendCrashReports);
+
+        AppDomain.CurrentDomain.UnhandledException += (_, e) =>
+        {
+            if (e.ExceptionObject is not Exception ex) return;
+            // Off the UI thread so a slow backend cannot become a second hang on top of the crash.
+            var sent = Task.Run(() => crash.SendAsync(ex, Composition.Version));
+            // Only a non-UI thread waits, up to 10 seconds, for the report before the process goes
+            // down; waiting on the UI thread could block a continuation that needs that thread.
+            if (!Dispatcher.UIThread.CheckAccess()) sent.Wait(TimeSpan.FromSeconds(10));
+        };
+        TaskScheduler.UnobservedTaskException += (_, e) =>
+            _ = Task.Run(() => crash.SendAsync(e.Exception, Composition.Version));
+
+        var platform = new WindowsPlatform();
+        var integrity = new CancellationTokenSource();
+        var friends = new FriendsViewModel(c.Friends, () => loc);
+        shown = new MainWindow(vm, signIn, friends,
+            reload: async () => await vm.LoadAsync(),
+            locale: () => loc);
+        tray = new Tray(() => loc, restart: () =>
+        {
+            // Relaunch from the installed root, then leave.
+            platform.StartProcess(File.Exists(paths.RootExe) ? paths.RootExe : Path.Combine(paths.Root, "HLauncher.exe"),
+                Array.Empty<string>(), null);
+            desktop.Shutdown(0);
+        });
+        c.Settings.Changed += (_, _) => tray.Refresh();
+
+        desktop.Exit += (_, _) =>
+        {
+            // The watchers share this token, so cancelling it stops integrity, running-game,
+            // background and update watching together.
+            integrity.Cancel();
+            friends.StopStream();
+            // Brief hold at exit so the user's status does not keep reading online.
+            try { Task.Run(friends.SignOffAsync).Wait(TimeSpan.FromSeconds(2)); }
+            catch (AggregateException e) { log.Warn("friends.signOff.failed", e); }
+        };
+        signIn.ProvidersChanged += async (_, __) => await vm.RefreshAccountAsync();
+
+        Task<string?> CheckLauncherUpdateAsync()
+        {
+            // A catalog already flagged untrusted must stay blocked: no
+            // prepared channel from an unverified artifact.
+            if (c.Catalog.TrustProblem is not null)
+                return Task.FromResult<string?>(null);
+            return Task.Run(() => c.SelfUpdater().PrepareAsync(SelfUpdater.ChannelRoot(c.ReleaseRoot, "stable"), CancellationToken.None));
+        }
+
+        shown.Opened += async (_, _) =>
+        {
+            Health.ReportHealthy(AppContext.BaseDirectory, _healthNonce);
+            // Arguments from later launches of the launcher arrive here and are marshalled onto
+            // the UI thread before touching the tray or view model.
+            _instance?.Listen(args => Dispatcher.UIThread.Post(async () =>
+            {
+                tray.Show();
+                // A second launch's link command waits until the first library load has finished,
+                // so catalog ids are known when the arguments are parsed.
+                await vm.Loaded;
+                var duplicate = LauncherUri.FromArgs(args, vm.CatalogIds);
+                if (duplicate is not null) await vm.RunCommandAsync(duplicate with { FromProtocol = true });
+            }));
+            // A session the user did not ask to remember is forgotten at start.
+            if (!c.Settings.Load().RememberSession && c.Auth.HasStoredSession)
+                await Task.Run(() => c.Auth.SignOutAsync(CancellationToken.None));
+            vm.BeginUpdateCheck();
+            try
+            {
+                // Pending revokes are retried before the library loads so any that finish are
+                // settled before the session is used.
+                await Task.Run(() => c.Auth.RetryPendingRevokesAsync(CancellationToken.None));
+                await vm.LoadAsync();
+                // A URL that launched the app is acted on once the library exists.
+                var command = LauncherUri.FromArgs(_args, vm.CatalogIds);
+                if (command is not null) await vm.RunCommandAsync(command);
+
+                vm.WatchIntegrityAsync(integrity.Token);
+                vm.WatchRunningAsync(integrity.Token);
+                vm.WatchBackgroundAsync(integrity.Token);
+                // Null means no prepared update, including when the catalog has a trust problem;
+                // any other value is offered as the restart target.
+                var ready = await CheckLauncherUpdateAsync();
+                if (ready is not null) vm.RestartReady = ready;
+            }
+            finally { vm.EndUpdateCheckAsync(); }
+            vm.WatchUpdatesAsync(CheckLauncherUpdateAsync, integrity.Token);
+        };
+
+        // The app ends only through an explicit Shutdown, as in the tray restart, not when the
+        // main window closes.
+        desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+        desktop.MainWindow = shown;
+    }
+
+  public static void FinishInstall(LauncherPaths paths, RegistryWriter registry, ILauncherLog log)
+  {
+    // Registration is skipped until the installed root executable exists.
+    if(!File.Exists(paths.RootExe))return;
+    var size=0L;
+    // Each step is isolated, so a failure in one is logged and the remaining steps still run;
+    // other exception types still propagate.
+    void Finish(string what,Action act){try{act();}
+      catch(Exception e)when(e is IOException or UnauthorizedAccessException
+        or ArgumentException or System.Security.SecurityException or
+           System.Runtime.InteropServices.COMException)
+      {log.Warn("finish."+what+".failed", e);}}
+    Finish("registry",()=>registry.RegisterUninstall(paths.Root,Composition.Version,size));
+    // The scheme and Start-menu entries point at the launcher's executable.
+    var rootExe=paths.RootExe;
+    Finish("protocol",()=>registry.RegisterProtocol(rootExe));
+    Finish("shortcuts",()=>LauncherShortcuts.ForCurrentUser().ForLauncher(rootExe));
+  }
+}

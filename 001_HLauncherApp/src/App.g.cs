@@ -1,0 +1,357 @@
+namespace HLauncher.App;
+
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Shapes;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Avalonia.Media.Transformation;
+using Avalonia.Styling;
+using Avalonia.Themes.Fluent;
+
+public partial class App : Application
+{
+    private static void Populate(App target)
+    {
+        target.RequestedThemeVariant = ThemeVariant.Dark;
+
+        var resources = target.Resources;
+        resources["text-font"] = new FontFamily("avares://LormeRex.App/Assets/Fonts/#Manrope");
+        resources["display-font"] = new FontFamily("avares://LormeRex.App/Assets/Fonts/#Sora");
+        resources["ContentControlThemeFontFamily"] = new DynamicResourceExtension("text-font");
+        resources["bg"] = new ImmutableSolidColorBrush(594733u);
+        resources["surface"] = new ImmutableSolidColorBrush(1447464u);
+        resources["surface-2"] = new ImmutableSolidColorBrush(2434347u);
+        resources["hover"] = new ImmutableSolidColorBrush(2962747u);
+        resources["line"] = new ImmutableSolidColorBrush(4607349u);
+        resources["line-2"] = new ImmutableSolidColorBrush(6055800u);
+        resources["line-3"] = new ImmutableSolidColorBrush(14060279u);
+        resources["accent"] = new ImmutableSolidColorBrush(8041727u);
+        resources["accent-hover"] = new ImmutableSolidColorBrush(9224447u);
+        resources["accent-2"] = new ImmutableSolidColorBrush(8062700u);
+        resources["accent-2-hover"] = new ImmutableSolidColorBrush(9754607u);
+        resources["accent-3"] = new ImmutableSolidColorBrush(16758313u);
+        resources["accent-fill"] = new ImmutableSolidColorBrush(15214240u);
+        resources["accent-fill-hover"] = new ImmutableSolidColorBrush(16097099u);
+        resources["on-accent"] = new ImmutableSolidColorBrush(2172476u);
+        resources["text"] = new ImmutableSolidColorBrush(15986421u);
+        resources["text-2"] = new ImmutableSolidColorBrush(11063215u);
+        resources["text-3"] = new ImmutableSolidColorBrush(7457445u);
+        resources["muted"] = new ImmutableSolidColorBrush(10073251u);
+        resources["success"] = new ImmutableSolidColorBrush(10481671u);
+        resources["warn"] = new ImmutableSolidColorBrush(13740979u);
+        resources["danger"] = new ImmutableSolidColorBrush(16291081u);
+        resources["error-text"] = new ImmutableSolidColorBrush(16754008u);
+        resources["strip-info"] = new DynamicResourceExtension("accent");
+        resources["strip-warn"] = new DynamicResourceExtension("warn");
+        resources["warn-text"] = new DynamicResourceExtension("error-text");
+        resources["strip-problem"] = new ImmutableSolidColorBrush(1193013504u);
+        resources["card"] = new ImmutableSolidColorBrush(180424464u);
+        resources["glass"] = new ImmutableSolidColorBrush(191343896u);
+        resources["glass-soon"] = new ImmutableSolidColorBrush(1191957312u);
+        resources["glass-hover"] = new ImmutableSolidColorBrush(202899952u);
+        resources["danger-glass"] = new ImmutableSolidColorBrush(137573664u);
+        resources["bg-veil"] = new ImmutableSolidColorBrush(2435923938u);
+        resources["close-hover"] = new ImmutableSolidColorBrush(1426063360u);
+        resources["OverlayCornerRadius"] = new CornerRadius(12, 12, 12, 12);
+        resources["MenuFlyoutPresenterBackground"] = new ImmutableSolidColorBrush(3355727u);
+        resources["MenuFlyoutPresenterBorderBrush"] = new ImmutableSolidColorBrush(1447464u);
+        resources["MenuFlyoutItemForeground"] = new DynamicResourceExtension("text");
+        resources["MenuFlyoutItemForegroundPointerOver"] = new DynamicResourceExtension("accent");
+        resources["MenuFlyoutItemForegroundPressed"] = new DynamicResourceExtension("accent");
+        resources["MenuFlyoutItemForegroundDisabled"] = new DynamicResourceExtension("muted");
+        resources["MenuFlyoutItemBackgroundPointerOver"] = new DynamicResourceExtension("danger-glass");
+        resources["MenuFlyoutItemBackgroundPressed"] = new DynamicResourceExtension("danger-glass");
+        resources["ComboBoxDropDownBackground"] = new DynamicResourceExtension("surface-2");
+        resources["ComboBoxDropDownBorderBrush"] = new DynamicResourceExtension("line-3");
+        resources["ToolTipBackground"] = new DynamicResourceExtension("surface-2");
+        resources["ToolTipBorderBrush"] = new DynamicResourceExtension("line-3");
+        resources["ToolTipForeground"] = new DynamicResourceExtension("text");
+        resources["TextControlBorderBrushFocused"] = new DynamicResourceExtension("accent");
+        resources["TextControlBorderBrushPointerOver"] = new DynamicResourceExtension("accent-hover");
+        resources["TextControlBorderBrush"] = new DynamicResourceExtension("line-3");
+        resources["TextControlBackground"] = new DynamicResourceExtension("surface-2");
+        resources["TextControlBackgroundPointerOver"] = new DynamicResourceExtension("hover");
+        resources["TextControlBackgroundFocused"] = new DynamicResourceExtension("hover");
+        resources["TextControlPlaceholderForeground"] = new DynamicResourceExtension("muted");
+        resources["TextControlPlaceholderForegroundPointerOver"] = new DynamicResourceExtension("muted");
+        resources["TextControlPlaceholderForegroundFocused"] = new DynamicResourceExtension("muted");
+
+        object? Res(string key) => resources[key];
+
+        var styles = target.Styles;
+        styles.Add(new FluentTheme());
+
+        styles.Add(Rule(Type<Window>(),
+            new Setter(TemplatedControl.FontFamilyProperty, Res("text-font"))));
+        styles.Add(Rule(Type<TextBlock>().Class("display"),
+            new Setter(TextBlock.FontFamilyProperty, Res("display-font")),
+            new Setter(TextBlock.FontWeightProperty, FontWeight.Bold)));
+
+        styles.Add(Rule(Type<MenuFlyoutPresenter>().Template().OfType(typeof(Border)).Name("LayoutRoot"),
+            new Setter(Decorator.PaddingProperty, new Thickness(4, 4, 4, 4))));
+        styles.Add(Rule(Type<MenuFlyoutPresenter>().Template().OfType(typeof(ItemsPresenter)).Name("PART_ItemsPresenter"),
+            new Setter(Layoutable.MarginProperty, new Thickness(0, 0, 0, 0))));
+        styles.Add(Rule(Type<MenuItem>(),
+            new Setter(Layoutable.MinHeightProperty, 40d),
+            new Setter(Layoutable.MinWidthProperty, 200d),
+            new Setter(TemplatedControl.PaddingProperty, new Thickness(12, 0, 12, 0)),
+            new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(8, 8, 8, 8)),
+            new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1, 1, 1, 1)),
+            new Setter(TemplatedControl.BorderBrushProperty, Clear())));
+        styles.Add(Rule(Type<MenuItem>().Class(":focus-visible"),
+            new Setter(TemplatedControl.BorderBrushProperty, Res("accent"))));
+        styles.Add(Rule(Type<MenuFlyoutPresenter>().Descendant().OfType(typeof(Separator)),
+            new Setter(TemplatedControl.BackgroundProperty, Res("line-2")),
+            new Setter(Layoutable.MarginProperty, new Thickness(8, 4, 8, 4))));
+        styles.Add(Rule(Type<MenuItem>().Class("danger").Template().OfType(typeof(ContentPresenter)).Name("PART_HeaderPresenter"),
+            new Setter(ContentPresenter.ForegroundProperty, Res("error-text"))));
+        styles.Add(Rule(Type<MenuItem>().Class("danger").Class(":selected").Template().OfType(typeof(Border)).Name("PART_LayoutRoot"),
+            new Setter(Border.BackgroundProperty, Res("danger-glass"))));
+        styles.Add(Rule(Type<MenuItem>().Class("danger").Class(":disabled").Template().OfType(typeof(ContentPresenter)).Name("PART_HeaderPresenter"),
+            new Setter(ContentPresenter.ForegroundProperty, Res("muted"))));
+        styles.Add(Rule(Type<MenuItem>().Class("danger").Class(":pressed").Template().OfType(typeof(Border)).Name("PART_LayoutRoot"),
+            new Setter(Border.BackgroundProperty, Res("danger-glass"))));
+
+        styles.Add(Rule(Type<Button>().Class("primary"),
+            new Setter(TemplatedControl.BackgroundProperty, Res("accent-fill")),
+            new Setter(TemplatedControl.ForegroundProperty, Res("on-accent")),
+            new Setter(TemplatedControl.FontSizeProperty, 18d),
+            new Setter(TemplatedControl.FontWeightProperty, FontWeight.SemiBold),
+            new Setter(Layoutable.MinWidthProperty, 260d),
+            new Setter(Layoutable.MinHeightProperty, 52d),
+            new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
+            new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center),
+            new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(999, 999, 999, 999))));
+        styles.Add(Rule(Presenter(Type<Button>().Class("primary").Class(":pointerover")),
+            new Setter(ContentPresenter.BackgroundProperty, Res("accent-fill-hover")),
+            new Setter(ContentPresenter.ForegroundProperty, Res("on-accent"))));
+        styles.Add(Rule(Type<Button>().Class("primary").Class(":pressed"),
+            new Setter(Visual.RenderTransformProperty, TransformOperations.Parse("scale(0.97)"))));
+        styles.Add(Rule(Presenter(Type<Button>().Class("primary").Class(":disabled")),
+            new Setter(ContentPresenter.BackgroundProperty, Res("line")),
+            new Setter(ContentPresenter.ForegroundProperty, Res("muted"))));
+
+        styles.Add(Rule(Type<Button>().Class("secondary"),
+            new Setter(TemplatedControl.BackgroundProperty, Res("glass")),
+            new Setter(TemplatedControl.ForegroundProperty, Res("text")),
+            new Setter(TemplatedControl.BorderBrushProperty, Res("line-3")),
+            new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1, 1, 1, 1)),
+            new Setter(Layoutable.MinWidthProperty, 132d),
+            new Setter(Layoutable.MinHeightProperty, 40d),
+            new Setter(TemplatedControl.PaddingProperty, new Thickness(18, 8, 18, 8)),
+            new Setter(TemplatedControl.FontWeightProperty, FontWeight.SemiBold),
+            new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
+            new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center),
+            new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(999, 999, 999, 999)),
+            new Setter(Layoutable.MarginProperty, new Thickness(5, 5, 5, 5))));
+        styles.Add(Rule(Presenter(Type<Button>().Class("secondary").Class(":pointerover")),
+            new Setter(ContentPresenter.BackgroundProperty, Res("glass-hover")),
+            new Setter(ContentPresenter.BorderBrushProperty, Res("accent")),
+            new Setter(ContentPresenter.ForegroundProperty, Res("text"))));
+        styles.Add(Rule(Type<Button>().Class("secondary").Class(":pressed"),
+            new Setter(Visual.RenderTransformProperty, TransformOperations.Parse("scale(0.97)"))));
+        styles.Add(Rule(Presenter(Type<Button>().Class("secondary").Class("danger").Class(":pointerover")),
+            new Setter(ContentPresenter.BackgroundProperty, Res("danger-glass")),
+            new Setter(ContentPresenter.BorderBrushProperty, Res("danger")),
+            new Setter(ContentPresenter.ForegroundProperty, Res("error-text"))));
+
+        styles.Add(Rule(Type<Border>().Class("soon"),
+            new Setter(Layoutable.MarginProperty, new Thickness(5, 5, 5, 5)),
+            new Setter(Decorator.PaddingProperty, new Thickness(16, 8, 16, 8)),
+            new Setter(Layoutable.MinHeightProperty, 40d),
+            new Setter(Border.CornerRadiusProperty, new CornerRadius(999, 999, 999, 999)),
+            new Setter(Border.BorderBrushProperty, Res("line")),
+            new Setter(Border.BorderThicknessProperty, new Thickness(1, 1, 1, 1)),
+            new Setter(Border.BackgroundProperty, Res("glass-soon"))));
+
+        styles.Add(Rule(Type<Button>().Class("nav"),
+            new Setter(TemplatedControl.BackgroundProperty, Res("surface-2")),
+            new Setter(TemplatedControl.ForegroundProperty, Res("text")),
+            new Setter(TemplatedControl.BorderBrushProperty, Res("line-2")),
+            new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1, 1, 1, 1)),
+            new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(999, 999, 999, 999)),
+            new Setter(TemplatedControl.PaddingProperty, new Thickness(16, 7, 16, 7)),
+            new Setter(Layoutable.MinHeightProperty, 40d),
+            new Setter(TemplatedControl.FontWeightProperty, FontWeight.Medium),
+            new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center)));
+        styles.Add(Rule(Presenter(Type<Button>().Class("nav").Class(":pointerover")),
+            new Setter(ContentPresenter.BackgroundProperty, Res("hover")),
+            new Setter(ContentPresenter.BorderBrushProperty, Res("accent")),
+            new Setter(ContentPresenter.ForegroundProperty, Res("text"))));
+        styles.Add(Rule(Type<Button>().Class("nav").Class(":pressed"),
+            new Setter(Visual.RenderTransformProperty, TransformOperations.Parse("scale(0.97)"))));
+        styles.Add(Rule(Presenter(Type<Button>().Class("nav").Class(":disabled")),
+            new Setter(ContentPresenter.BackgroundProperty, Res("surface")),
+            new Setter(ContentPresenter.BorderBrushProperty, Res("line")),
+            new Setter(ContentPresenter.ForegroundProperty, Res("muted"))));
+        styles.Add(Rule(Type<Button>().Class("nav").Class("hlaccent"),
+            new Setter(TemplatedControl.BackgroundProperty, Res("accent-fill")),
+            new Setter(TemplatedControl.ForegroundProperty, Res("on-accent")),
+            new Setter(TemplatedControl.BorderBrushProperty, Clear()),
+            new Setter(TemplatedControl.FontWeightProperty, FontWeight.SemiBold)));
+        styles.Add(Rule(Presenter(Type<Button>().Class("nav").Class("hlaccent").Class(":pointerover")),
+            new Setter(ContentPresenter.BackgroundProperty, Res("accent-fill-hover")),
+            new Setter(ContentPresenter.BorderBrushProperty, Clear()),
+            new Setter(ContentPresenter.ForegroundProperty, Res("on-accent"))));
+        styles.Add(Rule(Presenter(Type<Button>().Class("nav").Class("hlaccent").Class(":disabled")),
+            new Setter(ContentPresenter.BackgroundProperty, Res("line")),
+            new Setter(ContentPresenter.BorderBrushProperty, Clear()),
+            new Setter(ContentPresenter.ForegroundProperty, Res("muted"))));
+
+        styles.Add(Rule(Type<Button>().Class("link"),
+            new Setter(TemplatedControl.BackgroundProperty, Clear()),
+            new Setter(TemplatedControl.ForegroundProperty, Res("accent")),
+            new Setter(TemplatedControl.PaddingProperty, new Thickness(10, 6, 10, 6)),
+            new Setter(Layoutable.MinHeightProperty, 32d),
+            new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(999, 999, 999, 999)),
+            new Setter(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center)));
+        styles.Add(Rule(Presenter(Type<Button>().Class("link").Class(":pointerover")),
+            new Setter(ContentPresenter.BackgroundProperty, Res("hover")),
+            new Setter(ContentPresenter.ForegroundProperty, Res("accent-hover"))));
+
+        styles.Add(Rule(Type<TextBox>(),
+            new Setter(Layoutable.MinHeightProperty, 40d),
+            new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(10, 10, 10, 10)),
+            new Setter(TextBox.VerticalContentAlignmentProperty, VerticalAlignment.Center)));
+
+        styles.Add(Rule(Type<Border>().Class("tabs"),
+            new Setter(Border.BackgroundProperty, Res("bg")),
+            new Setter(Border.CornerRadiusProperty, new CornerRadius(999, 999, 999, 999)),
+            new Setter(Decorator.PaddingProperty, new Thickness(4, 4, 4, 4)),
+            new Setter(Border.BorderBrushProperty, Res("line-2")),
+            new Setter(Border.BorderThicknessProperty, new Thickness(1, 1, 1, 1))));
+        styles.Add(Rule(Type<Button>().Class("tab"),
+            new Setter(Layoutable.MinHeightProperty, 40d),
+            new Setter(TemplatedControl.BackgroundProperty, Clear()),
+            new Setter(TemplatedControl.ForegroundProperty, Res("text-3")),
+            new Setter(TemplatedControl.FontWeightProperty, FontWeight.SemiBold),
+            new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(999, 999, 999, 999)),
+            new Setter(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Stretch),
+            new Setter(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
+            new Setter(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center)));
+        styles.Add(Rule(Presenter(Type<Button>().Class("tab").Class(":pointerover")),
+            new Setter(ContentPresenter.BackgroundProperty, Res("hover")),
+            new Setter(ContentPresenter.ForegroundProperty, Res("text"))));
+        styles.Add(Rule(Type<Button>().Class("tab").Class("on"),
+            new Setter(TemplatedControl.BackgroundProperty, Res("accent-fill")),
+            new Setter(TemplatedControl.ForegroundProperty, Res("on-accent"))));
+        styles.Add(Rule(Presenter(Type<Button>().Class("tab").Class("on").Class(":pointerover")),
+            new Setter(ContentPresenter.BackgroundProperty, Res("accent-fill-hover")),
+            new Setter(ContentPresenter.ForegroundProperty, Res("on-accent"))));
+        styles.Add(Rule(Type<Button>().Class("tab").Class(":pressed"),
+            new Setter(Visual.RenderTransformProperty, TransformOperations.Parse("scale(0.98)"))));
+        styles.Add(Rule(Type<Button>().Class("tab").Class("top"),
+            new Setter(Layoutable.MinWidthProperty, 128d),
+            new Setter(Layoutable.MinHeightProperty, 40d),
+            new Setter(TemplatedControl.BorderBrushProperty, Clear()),
+            new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1, 1, 1, 1))));
+        styles.Add(Rule(Type<Button>().Class("tab").Class("top").Class("on"),
+            new Setter(TemplatedControl.BackgroundProperty, Res("hover")),
+            new Setter(TemplatedControl.ForegroundProperty, Res("text")),
+            new Setter(TemplatedControl.BorderBrushProperty, Res("accent"))));
+        styles.Add(Rule(Presenter(Type<Button>().Class("tab").Class("top").Class("on").Class(":pointerover")),
+            new Setter(ContentPresenter.BackgroundProperty, Res("hover")),
+            new Setter(ContentPresenter.ForegroundProperty, Res("text")),
+            new Setter(ContentPresenter.BorderBrushProperty, Res("accent"))));
+
+        styles.Add(Rule(Type<ToggleSwitch>().Class(":checked").Template().OfType(typeof(Border)).Name("SwitchKnobBounds"),
+            new Setter(Border.BackgroundProperty, Res("accent")),
+            new Setter(Border.BorderBrushProperty, Res("accent"))));
+        styles.Add(Rule(Type<ToggleSwitch>().Class(":checked").Class(":pointerover").Template().OfType(typeof(Border)).Name("SwitchKnobBounds"),
+            new Setter(Border.BackgroundProperty, Res("accent-hover"))));
+        styles.Add(Rule(Type<ToggleSwitch>().Class(":checked").Template().OfType(typeof(Ellipse)).Name("SwitchKnobOn"),
+            new Setter(Shape.FillProperty, Res("on-accent"))));
+        styles.Add(Rule(Type<CheckBox>().Class(":checked").Template().OfType(typeof(Border)).Name("NormalRectangle"),
+            new Setter(Border.BackgroundProperty, Res("accent")),
+            new Setter(Border.BorderBrushProperty, Res("accent"))));
+        styles.Add(Rule(Type<CheckBox>().Class(":checked").Class(":pointerover").Template().OfType(typeof(Border)).Name("NormalRectangle"),
+            new Setter(Border.BackgroundProperty, Res("accent-hover")),
+            new Setter(Border.BorderBrushProperty, Res("accent-hover"))));
+        styles.Add(Rule(Type<CheckBox>().Class(":checked").Template().OfType(typeof(Avalonia.Controls.Shapes.Path)).Name("CheckGlyph"),
+            new Setter(Shape.FillProperty, Res("on-accent"))));
+
+        styles.Add(Rule(Type<ProgressBar>(),
+            new Setter(TemplatedControl.ForegroundProperty, Res("accent")),
+            new Setter(TemplatedControl.BackgroundProperty, Res("line")),
+            new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(999, 999, 999, 999))));
+
+        styles.Add(Rule(Type<Border>().Class("setcard"),
+            new Setter(Border.BackgroundProperty, Res("surface-2")),
+            new Setter(Border.CornerRadiusProperty, new CornerRadius(16, 16, 16, 16)),
+            new Setter(Decorator.PaddingProperty, new Thickness(16, 14, 16, 14)),
+            new Setter(Border.BorderBrushProperty, Res("line")),
+            new Setter(Border.BorderThicknessProperty, new Thickness(1, 1, 1, 1))));
+        styles.Add(Rule(Type<TextBlock>().Class("sethead"),
+            new Setter(TextBlock.FontSizeProperty, 11d),
+            new Setter(TextBlock.FontWeightProperty, FontWeight.SemiBold),
+            new Setter(TextBlock.ForegroundProperty, Res("accent")),
+            new Setter(TextBlock.LetterSpacingProperty, 1.6)));
+        styles.Add(Rule(Type<TextBlock>().Class("field"),
+            new Setter(TextBlock.FontSizeProperty, 12d),
+            new Setter(TextBlock.FontWeightProperty, FontWeight.Medium),
+            new Setter(TextBlock.ForegroundProperty, Res("muted"))));
+        styles.Add(Rule(Type<TextBlock>().Class("setlabel"),
+            new Setter(TextBlock.FontSizeProperty, 14d),
+            new Setter(TextBlock.ForegroundProperty, Res("text")),
+            new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap)));
+        styles.Add(Rule(Type<TextBlock>().Class("sethint"),
+            new Setter(TextBlock.FontSizeProperty, 12d),
+            new Setter(TextBlock.ForegroundProperty, Res("muted")),
+            new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap)));
+
+        styles.Add(Rule(Type<Border>().Class("avatar"),
+            new Setter(Border.BackgroundProperty, Res("hover")),
+            new Setter(Border.BorderBrushProperty, Res("line-3")),
+            new Setter(Border.BorderThicknessProperty, new Thickness(1, 1, 1, 1))));
+        styles.Add(Rule(Type<Border>().Class("avatar").Descendant().OfType(typeof(TextBlock)),
+            new Setter(TextBlock.FontFamilyProperty, Res("display-font")),
+            new Setter(TextBlock.FontWeightProperty, FontWeight.Bold),
+            new Setter(TextBlock.ForegroundProperty, Res("accent")),
+            new Setter(Layoutable.HorizontalAlignmentProperty, HorizontalAlignment.Center),
+            new Setter(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center)));
+
+        styles.Add(Rule(Type<Border>().Class("badge"),
+            new Setter(Border.BackgroundProperty, Res("accent-fill")),
+            new Setter(Border.CornerRadiusProperty, new CornerRadius(999, 999, 999, 999)),
+            new Setter(Decorator.PaddingProperty, new Thickness(5, 1, 5, 1))));
+        styles.Add(Rule(Type<Border>().Class("badge").Descendant().OfType(typeof(TextBlock)),
+            new Setter(TextBlock.ForegroundProperty, Res("on-accent")),
+            new Setter(TextBlock.FontWeightProperty, FontWeight.Bold)));
+
+        styles.Add(Rule(Type<Border>().Class("tag"),
+            new Setter(Border.BackgroundProperty, Res("surface-2")),
+            new Setter(Border.BorderBrushProperty, Res("line-3")),
+            new Setter(Border.BorderThicknessProperty, new Thickness(1, 1, 1, 1)),
+            new Setter(Border.CornerRadiusProperty, new CornerRadius(999, 999, 999, 999)),
+            new Setter(Decorator.PaddingProperty, new Thickness(10, 2, 10, 2))));
+        styles.Add(Rule(Type<Border>().Class("tag").Descendant().OfType(typeof(TextBlock)),
+            new Setter(TextBlock.FontSizeProperty, 12d),
+            new Setter(TextBlock.FontWeightProperty, FontWeight.SemiBold),
+            new Setter(TextBlock.ForegroundProperty, Res("text-2"))));
+        styles.Add(Rule(Type<Border>().Class("tag").Class("hero"),
+            new Setter(Border.BorderBrushProperty, Res("accent"))));
+        styles.Add(Rule(Type<Border>().Class("tag").Class("hero").Descendant().OfType(typeof(TextBlock)),
+            new Setter(TextBlock.ForegroundProperty, Res("accent"))));
+    }
+
+    private static Selector Type<T>() => Selectors.OfType(null, typeof(T));
+
+    private static Selector Presenter(Selector owner) => owner.Template().OfType(typeof(ContentPresenter));
+
+    private static ImmutableSolidColorBrush Clear() => new ImmutableSolidColorBrush(Colors.Transparent);
+
+    private static Style Rule(Selector selector, params Setter[] setters)
+    {
+        var style = new Style { Selector = selector };
+        foreach (var setter in setters)
+        {
+            style.Setters.Add(setter);
+        }
+        return style;
+    }
+}
