@@ -1,0 +1,7 @@
+namespace HLauncher.Core.Auth;
+
+/// <summary>The tokens of a signed-in session.</summary>
+public sealed class AuthTokens
+{
+    public string AccessToken { get; init; } = "";
+}

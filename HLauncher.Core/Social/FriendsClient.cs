@@ -1,0 +1,31 @@
+using System.Text.Json.Nodes;
+using HLauncher.Core.Auth;
+
+namespace HLauncher.Core;
+
+public enum FriendAction { Accept, Decline, Cancel, Block, Unblock, Remove }
+
+/// <summary>The friend lists and friend requests of the signed-in account.</summary>
+public sealed class FriendsClient
+{
+    public FriendsClient(CentralAuth auth) { }
+
+    /// <summary>Null when the request failed.</summary>
+    public Task<FriendsList?> ListAsync() => throw new NotImplementedException("issue D");
+
+    /// <summary>Sends a friend request by user name; 200 means sent.</summary>
+    public Task<(int Status, JsonObject? Body)> RequestAsync(string name) => throw new NotImplementedException("issue D");
+
+    /// <summary>200 means done.</summary>
+    public Task<(int Status, JsonObject? Body)> ActAsync(FriendAction action, string accountId)
+        => throw new NotImplementedException("issue D");
+}
+
+public static class FriendsAnswer
+{
+    /// <summary>
+    /// The Loc key for a friends answer: "friends.answer.sent" on 200 (takes {0} = the name), else one of
+    /// "friends.answer.notFound", ".self", ".already", ".blocked", ".limited", ".signIn", ".failed".
+    /// </summary>
+    public static string Key(int status, JsonObject? body) => throw new NotImplementedException("issue D");
+}
