@@ -27,5 +27,19 @@ public static class FriendsAnswer
     /// The Loc key for a friends answer: "friends.answer.sent" on 200 (takes {0} = the name), else one of
     /// "friends.answer.notFound", ".self", ".already", ".blocked", ".limited", ".signIn", ".failed".
     /// </summary>
-    public static string Key(int status, JsonObject? body) => throw new NotImplementedException("issue D");
+    /// <remarks>The body's "error" names the refusal; without one the status decides.</remarks>
+    public static string Key(int status, JsonObject? body)
+    {
+        if (status == 200) return "friends.answer.sent";
+        var error = body is null ? null : FriendsList.Str(body, "error");
+        return "friends.answer." + (error is "notFound" or "self" or "already" or "blocked" or "limited" or "signIn" ? error : status switch
+        {
+            401 => "signIn",
+            403 => "blocked",
+            404 => "notFound",
+            409 => "already",
+            429 => "limited",
+            _ => "failed",
+        });
+    }
 }
