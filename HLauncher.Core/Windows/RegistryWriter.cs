@@ -1,25 +1,55 @@
 namespace HLauncher.Core.Windows;
 
-/// <summary>A registry view the writer works on; its members come with issue J.</summary>
-public interface IRegistry;
+/// <summary>A registry view the writer works on; key paths are relative to the current user's hive.</summary>
+public interface IRegistry
+{
+    /// <summary>Creates the key when missing and sets the values: a string or an int (DWORD); "" names the key's default value.</summary>
+    void Write(string key, IReadOnlyDictionary<string, object> values);
 
-/// <summary>The registry of the current user (HKCU).</summary>
-public sealed class CurrentUserRegistry : IRegistry;
+    /// <summary>Removes the key and everything below it; a missing key is no error.</summary>
+    void DeleteTree(string key);
+}
 
 /// <summary>Writes the per-user uninstall entries (launcher and games) and the protocol handler.</summary>
 public sealed class RegistryWriter
 {
+    const string Uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\";
+    const string Publisher = "VelveVik";
+    // LauncherUri's scheme, "hlauncher".
+    static readonly string Scheme = LauncherUri.Scheme[..LauncherUri.Scheme.IndexOf(':')];
+    readonly IRegistry registry;
+
     public RegistryWriter() : this(new CurrentUserRegistry()) { }
 
-    public RegistryWriter(IRegistry registry) { }
+    public RegistryWriter(IRegistry registry) => this.registry = registry;
 
-    public void RegisterUninstall(string root, string version, long sizeBytes) => throw new NotImplementedException("issue J");
+    /// <summary>The launcher's own entry; its uninstall command starts the root launcher with "--uninstall".</summary>
+    public void RegisterUninstall(string root, string version, long sizeBytes)
+    {
+        var exe = new LauncherPaths(root).RootExe;
+        Entry("HLauncher", "LormeRex", version, root, $"\"{exe}\" --uninstall", sizeBytes, exe);
+    }
 
     /// <summary>Registers the link scheme that starts the launcher with "--uri &lt;link&gt;".</summary>
-    public void RegisterProtocol(string launcherExe) => throw new NotImplementedException("issue J");
+    public void RegisterProtocol(string launcherExe)
+    {
+        registry.Write(@"Software\Classes\" + Scheme, new Dictionary<string, object> { [""] = "URL:" + Scheme, ["URL Protocol"] = "" });
+        registry.Write($@"Software\Classes\{Scheme}\shell\open\command",
+            new Dictionary<string, object> { [""] = $"\"{launcherExe}\" --uri \"%1\"" });
+    }
 
+    /// <summary>A game's entry; uninstalling it opens the launcher on that game, where it is uninstalled.</summary>
     public void RegisterGame(string gameId, string displayName, string installDir, string version, long sizeBytes, string? iconPath, string launcherExe)
-        => throw new NotImplementedException("issue J");
+        => Entry("HLauncher." + gameId, displayName, version, installDir,
+            $"\"{launcherExe}\" --uri {LauncherUri.Scheme}open/{gameId}", sizeBytes, iconPath ?? launcherExe);
 
-    public void UnregisterGame(string gameId) => throw new NotImplementedException("issue J");
+    public void UnregisterGame(string gameId) => registry.DeleteTree(Uninstall + "HLauncher." + gameId);
+
+    void Entry(string id, string name, string version, string location, string uninstall, long sizeBytes, string icon)
+        => registry.Write(Uninstall + id, new Dictionary<string, object>
+        {
+            ["DisplayName"] = name, ["DisplayVersion"] = version, ["InstallLocation"] = location,
+            ["UninstallString"] = uninstall, ["DisplayIcon"] = icon, ["Publisher"] = Publisher,
+            ["EstimatedSize"] = (int)Math.Min(sizeBytes / 1024, int.MaxValue),
+        });
 }
