@@ -1,31 +1,93 @@
-namespace HLauncher.Core.Windows;
+using System.IO.Compression;
+using System.Text;
+using System.Text.RegularExpressions;
 
-/// <summary>Closes or redirects Explorer windows that hold an old install folder open.</summary>
-public sealed class ExplorerWindows
-{
-    public ExplorerWindows(ILauncherLog log) { }
-}
+namespace HLauncher.Core.Windows;
 
 public static class LegacyInstall
 {
-    /// <summary>Moves an older install aside before the new files are unpacked.</summary>
+    /// <summary>
+    /// Moves an older install aside before the new files are unpacked: everything at the root but the app-* version
+    /// folders, the root launcher, the user's data and earlier legacy-* folders goes into a new dated folder
+    /// "legacy-yyyyMMdd-HHmmss" there, after closing the Explorer windows open inside the root.
+    /// </summary>
     public static void MoveForSetup(IPlatform platform, string root, ILauncherLog log, ExplorerWindows explorer)
-        => throw new NotImplementedException("issue J");
+    {
+        if (!Directory.Exists(root)) return;
+        var paths = new LauncherPaths(root);
+        var kept = new[] { paths.RootExe, paths.Games, paths.Settings, paths.Installs, paths.Cache, paths.Trust, paths.Plans, paths.Logs, paths.Secrets }
+            .Select(Path.GetFileName).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var appPrefix = Path.GetFileName(paths.AppDir(""));
+        var old = Directory.EnumerateFileSystemEntries(root).Select(Path.GetFileName).OfType<string>()
+            .Where(n => !kept.Contains(n) && !n.StartsWith(appPrefix, StringComparison.OrdinalIgnoreCase) && !n.StartsWith("legacy-", StringComparison.OrdinalIgnoreCase))
+            .ToList();
+        if (old.Count == 0) return;
+        explorer.CloseUnder(root);
+        var aside = Directory.CreateDirectory(Path.Combine(root, "legacy-" + DateTime.Now.ToString("yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture))).FullName;
+        foreach (var name in old)
+        {
+            var (from, to) = (Path.Combine(root, name), Path.Combine(aside, name));
+            if (Directory.Exists(from)) Directory.Move(from, to);
+            else File.Move(from, to);
+        }
+        log.Warn($"setup.legacy.moved {old.Count} {aside}");
+    }
 }
 
-public static class SetupRunner
+public static partial class SetupRunner
 {
-    /// <summary>Unpacks the launcher package into <paramref name="root"/> and returns the launcher's path.</summary>
-    public static string Install(Stream package, string root, string version, long build) => throw new NotImplementedException("issue J");
+    const string App = "LormeRex.App";
 
-    /// <summary>Whether "--uri &lt;value&gt;" may be passed on to the launcher.</summary>
-    public static bool IsForwardableUri(string uri) => throw new NotImplementedException("issue J");
+    /// <summary>
+    /// Unpacks the launcher package into the version's folder under <paramref name="root"/> (refusing entries that
+    /// would land outside it), puts the root launcher in place and returns its path.
+    /// </summary>
+    public static string Install(Stream package, string root, string version, long build)
+    {
+        var paths = new LauncherPaths(root);
+        var dir = paths.AppDir(version);
+        // ExtractToDirectory throws IOException for an entry outside the folder.
+        ZipFile.ExtractToDirectory(package, dir, overwriteFiles: true);
+        PutRootLauncher(paths, dir);
+        return paths.RootExe;
+    }
+
+    // The root launcher is a copy of the version's apphost bound to "app-<version>/LormeRex.App.dll" instead of
+    // "LormeRex.App.dll": the host resolves that path from its own folder, so the root starts that version.
+    static void PutRootLauncher(LauncherPaths paths, string dir)
+    {
+        var host = File.ReadAllBytes(Path.Combine(dir, OperatingSystem.IsWindows() ? App + ".exe" : App));
+        var bound = Encoding.UTF8.GetBytes(App + ".dll\0");
+        var relative = Encoding.UTF8.GetBytes(Path.Combine(Path.GetFileName(dir), App + ".dll"));
+        var at = host.AsSpan().IndexOf(bound);
+        // The host keeps the name in a zero-filled slot of 1024 bytes; the longer name must fit into its zeros.
+        if (at < 0 || relative.Length > 1000 || host.AsSpan(at + bound.Length, relative.Length).ContainsAnyExcept((byte)0))
+            throw new InvalidDataException("the launcher executable is not bound to " + App + ".dll");
+        relative.CopyTo(host, at);
+        File.WriteAllBytes(paths.RootExe, host);
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(paths.RootExe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+    }
+
+    /// <summary>
+    /// Whether "--uri &lt;value&gt;" may be passed on to the launcher: only a link of LauncherUri's form (its scheme,
+    /// a verb it knows and a game id of letters, digits, '.', '_' or '-'), at most 200 characters.
+    /// </summary>
+    public static bool IsForwardableUri(string uri)
+    {
+        var game = uri.TrimEnd('/').Split('/')[^1];
+        return uri.Length <= 200 && GameId().IsMatch(game) && LauncherUri.FromArgs(["--uri", uri], new HashSet<string> { game }) is not null;
+    }
+
+    [GeneratedRegex("^[A-Za-z0-9._-]+\\z")]
+    private static partial Regex GameId();
 }
 
-/// <summary>The Setup program's texts, in the user's language.</summary>
+/// <summary>The Setup program's texts, in the language of the user's settings.</summary>
 public sealed class SetupText
 {
-    public static SetupText For(LauncherPaths paths, IPlatform platform) => throw new NotImplementedException("issue J");
+    public static SetupText For(LauncherPaths paths, IPlatform platform)
+        => new() { InstallFailed = Loc.Load(new SettingsStore(paths, platform).Load().Language)["setup.installFailed"] };
 
     public string InstallFailed { get; init; } = "";
 }
