@@ -20,7 +20,7 @@ public sealed class LauncherPaths
     public string Secrets => Path.Combine(Root, "secrets");
 
     public static LauncherPaths ForCurrentUser()
-        => new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "HLauncher"));
+        => new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "HLauncher"));
 
     public static LauncherPaths Default(IPlatform platform) => ForCurrentUser();
 

@@ -1,5 +1,6 @@
 // Stands in for the Windows registry of the current user (HKCU) off Windows: its keys and values are kept in the
 // JSON file HLauncher-registry.json under the user's local data folder (~/.local/share).
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -7,7 +8,7 @@ namespace HLauncher.Core.Windows;
 
 public sealed class CurrentUserRegistry : IRegistry
 {
-    static string Store => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "HLauncher-registry.json");
+    static string Store => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "HLauncher-registry.json");
 
     public void Write(string key, IReadOnlyDictionary<string, object> values)
     {
@@ -38,6 +39,6 @@ public sealed class CurrentUserRegistry : IRegistry
     static void Save(JsonObject all)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Store)!);
-        File.WriteAllText(Store, all.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(Store, all.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
     }
 }

@@ -9,7 +9,7 @@ public sealed partial class LauncherShortcuts
 
     public static LauncherShortcuts ForCurrentUser()
     {
-        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "HLauncher-shortcuts");
+        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "HLauncher-shortcuts");
         return new(Path.Combine(root, "Desktop"), Path.Combine(root, "Start Menu"));
     }
 
