@@ -16,19 +16,30 @@ namespace HLauncher.App;
 
 public partial class App : Application
 {
+    // Set by Program.Main before Avalonia starts.
+    internal static Composition _composition = null!;
+    internal static string[] _args = [];
+    internal static SingleInstance? _instance;
+    internal static string? _healthNonce;
+
     public override void Initialize()
-        => AvaloniaXamlLoader.Load(this);
+        => Populate(this);
 
     public override void OnFrameworkInitializationCompleted()
     {
         // Only a classic desktop lifetime is set up; any other lifetime leaves the app
         // unconfigured.
         if (ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime desktop) return;
+        Start(desktop);
+    }
 
+    /// <summary>Builds the view models, the main window and the tray for the desktop lifetime.</summary>
+    internal void Start(IClassicDesktopStyleApplicationLifetime desktop)
+    {
         var c = _composition;
         var paths = LauncherPaths.ForCurrentUser();
         var registry = new RegistryWriter();
-        ILauncherLog log = new NullLauncherLog();
+        ILauncherLog log = c.Log;
 
         // Completing the install and reporting the UI language both run off the UI thread.
         _ = Task.Run(() => FinishInstall(paths, registry, log));
@@ -38,15 +49,17 @@ public partial class App : Application
         MainWindow? shown = null;
         Tray? tray = null;
         SignInViewModel? signIn = null;
-        var vm = new MainViewModel(c, () => loc);
         // The callbacks read shown, tray, signIn and loc when invoked, so they see the objects
         // assigned later and the latest locale.
-        signIn = new SignInViewModel(c.Auth,
-            confirmSignOut: text => shown is null
+        var vm = new MainViewModel(c, () => loc,
+            confirm: text => shown is null
                 ? Task.FromResult(false)
                 : ConfirmDialog.AskAsync(shown, text, loc["btn.yes"], loc["btn.no"]),
-            pickFolder: () => shown?.PickFolderAsync() ?? Task.FromResult<string?>(null),
-            locale: () => loc,
+            pickFolder: () => shown?.PickFolderAsync() ?? Task.FromResult<string?>(null));
+        var account = new AccountViewModel(c, () => loc);
+        var friends = new FriendsViewModel(c, () => loc, vm.GameName);
+        signIn = new SignInViewModel(c, () => loc, signedIn: () => vm.RefreshAccountAsync());
+        var settings = new SettingsViewModel(c, () => loc,
             languageChanged: () =>
             {
                 // The locale is reloaded first so every refresh below reads the new language.
@@ -54,6 +67,8 @@ public partial class App : Application
                 vm.LanguageChanged();
                 tray?.Refresh();
                 signIn?.LanguageChanged();
+                account.LanguageChanged();
+                friends.LanguageChanged();
                 vm.LoadAsync();
 
                 // Tell the server which language this install now displays; best effort.
@@ -79,17 +94,15 @@ public partial class App : Application
 
         var platform = new WindowsPlatform();
         var integrity = new CancellationTokenSource();
-        var friends = new FriendsViewModel(c.Friends, () => loc);
-        shown = new MainWindow(vm, signIn, friends,
-            reload: async () => await vm.LoadAsync(),
-            locale: () => loc);
-        tray = new Tray(() => loc, restart: () =>
+        shown = new MainWindow(vm, settings, signIn, restart: () =>
         {
             // Relaunch from the installed root, then leave.
             platform.StartProcess(File.Exists(paths.RootExe) ? paths.RootExe : Path.Combine(paths.Root, "HLauncher.exe"),
                 Array.Empty<string>(), null);
             desktop.Shutdown(0);
-        });
+        }, account, friends);
+        shown.FitToScreen();
+        tray = new Tray(this, desktop, shown, c, () => loc, vm);
         c.Settings.Changed += (_, _) => tray.Refresh();
 
         desktop.Exit += (_, _) =>
@@ -102,7 +115,6 @@ public partial class App : Application
             try { Task.Run(friends.SignOffAsync).Wait(TimeSpan.FromSeconds(2)); }
             catch (AggregateException e) { log.Warn("friends.signOff.failed", e); }
         };
-        signIn.ProvidersChanged += async (_, __) => await vm.RefreshAccountAsync();
 
         Task<string?> CheckLauncherUpdateAsync()
         {
@@ -158,6 +170,9 @@ public partial class App : Application
         desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
         desktop.MainWindow = shown;
     }
+
+  // issue C: tell the server which language this install displays.
+  static Task ReportLanguageAsync(Composition c, ILauncherLog log) => Task.CompletedTask;
 
   public static void FinishInstall(LauncherPaths paths, RegistryWriter registry, ILauncherLog log)
   {

@@ -11,8 +11,6 @@ using HLauncher.App.ViewModels;
 
 public partial class FriendsView : UserControl
 {
-    private void LoadXaml(System.Object o){AvaloniaXamlLoader.Load(o);}
-
     /// <summary>
     /// Builds one request card; its bindings without a Source resolve against the card's inherited
     /// DataContext, the request item.
@@ -20,7 +18,7 @@ public partial class FriendsView : UserControl
     private Control BuildRequestItem()
     {
         var initials = new TextBlock { FontSize = 14 };
-        initials.Bind(TextBlock.TextProperty, new Binding("Initials"));
+        initials.Bind(TextBlock.TextProperty, new Binding("Initial"));
 
         var avatarBorder = new Border
         {
@@ -35,12 +33,12 @@ public partial class FriendsView : UserControl
             Height = 32,
             Clip = new EllipseGeometry { Rect = new Rect(0, 0, 32, 32) }
         };
-        avatarImage.Bind(Image.SourceProperty, new Binding("AvatarImage"));
+        avatarImage.Bind(Image.SourceProperty, new Binding("Picture"));
         // Hidden when there is no picture, letting the initials underneath show.
-        avatarImage.Bind(Visual.IsVisibleProperty, new Binding("HasAvatar"));
+        avatarImage.Bind(Visual.IsVisibleProperty, new Binding("HasPicture"));
 
         var frameImage = new Image { Width = 32, Height = 32 };
-        frameImage.Bind(Image.SourceProperty, new Binding("FrameImage"));
+        frameImage.Bind(Image.SourceProperty, new Binding("FramePicture"));
 
         // Panel draws children in add order, so the initials sit at the bottom, the picture over
         // them and the frame on top.
@@ -55,7 +53,7 @@ public partial class FriendsView : UserControl
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        nameLabel.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        nameLabel.Bind(TextBlock.TextProperty, new Binding("Name"));
 
         var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         header.Children.Add(avatarPanel);
@@ -69,7 +67,7 @@ public partial class FriendsView : UserControl
         };
         // Source is this view, so the label comes from the screen's view model rather than the
         // request item.
-        acceptButton.Bind(ContentControl.ContentProperty, new Binding("DataContext.AcceptLabel") { Source = this });
+        acceptButton.Bind(ContentControl.ContentProperty, new Binding("DataContext.AcceptText") { Source = this });
         acceptButton.Click += OnAccept;
 
         var declineButton = new Button
@@ -81,7 +79,7 @@ public partial class FriendsView : UserControl
         // Accept stays in the default column 0, and the "*,*" columns keep both buttons equal
         // width.
         Grid.SetColumn(declineButton, 1);
-        declineButton.Bind(ContentControl.ContentProperty, new Binding("DataContext.DeclineLabel") { Source = this });
+        declineButton.Bind(ContentControl.ContentProperty, new Binding("DataContext.DeclineText") { Source = this });
         declineButton.Click += OnDecline;
 
         var buttons = new Grid

@@ -25,7 +25,7 @@ public partial class FriendsView : UserControl
         };
 
         var glyph = new TextBlock { FontSize = 14 };
-        glyph.Bind(TextBlock.TextProperty, new Binding("DefaultGlyph"));
+        glyph.Bind(TextBlock.TextProperty, new Binding("Initial"));
 
         // A radius of 16 is half the 32-pixel avatar size, which gives a circle matching the
         // picture's clip.
@@ -42,18 +42,18 @@ public partial class FriendsView : UserControl
             Height = 32,
             Clip = new EllipseGeometry { Rect = new Rect(0, 0, 32, 32) },
         };
-        avatar.Bind(Image.SourceProperty, new Binding("AvatarBitmap"));
-        avatar.Bind(Visual.IsVisibleProperty, new Binding("ShowAvatar"));
+        avatar.Bind(Image.SourceProperty, new Binding("Picture"));
+        avatar.Bind(Visual.IsVisibleProperty, new Binding("HasPicture"));
 
         var overlay = new Image
         {
             Width = 32,
             Height = 32,
         };
-        overlay.Bind(Image.SourceProperty, new Binding("AvatarOverlay"));
+        overlay.Bind(Image.SourceProperty, new Binding("FramePicture"));
 
         // Children are drawn in order, later ones on top: the letter background first, then the
-        // picture over it when ShowAvatar is true, then the overlay.
+        // picture over it when HasPicture is true, then the overlay.
         var avatarPanel = new Panel
         {
             Width = 32,
@@ -70,7 +70,7 @@ public partial class FriendsView : UserControl
         };
         name.Classes.Add("setlabel");
         Grid.SetColumn(name, 1);
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
         row.Children.Add(name);
 
         var cancel = new Button();
@@ -78,7 +78,7 @@ public partial class FriendsView : UserControl
         Grid.SetColumn(cancel, 2);
         // Other bindings here resolve against the row's own DataContext. The cancel text instead
         // comes from the DataContext of the element named Root.
-        cancel.Bind(ContentControl.ContentProperty, new Binding("DataContext.LocalizedCancel") { ElementName = "Root" });
+        cancel.Bind(ContentControl.ContentProperty, CreateRootBinding("CancelText"));
         cancel.Click += OnCancel;
         row.Children.Add(cancel);
 

@@ -6,8 +6,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia;
-using HLauncher.App.Models;
-using HLauncher.App.Services;
 using HLauncher.App.ViewModels;
 using System.ComponentModel;
 
@@ -34,7 +32,7 @@ public partial class FriendsView : UserControl
         var initialsBorder = new Border { CornerRadius = new CornerRadius(16) };
         initialsBorder.Classes.Add("avatar");
         var initials = new TextBlock { FontSize = 14 };
-        initials.Bind(TextBlock.TextProperty, new Binding("Initials"));
+        initials.Bind(TextBlock.TextProperty, new Binding("Initial"));
         initialsBorder.Child = initials;
         avatar.Children.Add(initialsBorder);
 
@@ -46,14 +44,14 @@ public partial class FriendsView : UserControl
             Height = 32,
             Clip = new EllipseGeometry { Rect = new Rect(0, 0, 32, 32) }
         };
-        photo.Bind(Image.SourceProperty, new Binding("Avatar"));
-        photo.Bind(Visual.IsVisibleProperty, new Binding("HasAvatar"));
+        photo.Bind(Image.SourceProperty, new Binding("Picture"));
+        photo.Bind(Visual.IsVisibleProperty, new Binding("HasPicture"));
         // Panel children draw in the order added: the photo covers the initials only while
-        // HasAvatar is true, and the frame always sits on top.
+        // HasPicture is true, and the frame always sits on top.
         avatar.Children.Add(photo);
 
         var frame = new Image { Width = 32, Height = 32 };
-        frame.Bind(Image.SourceProperty, new Binding("AvatarFrame"));
+        frame.Bind(Image.SourceProperty, new Binding("FramePicture"));
         avatar.Children.Add(frame);
 
         grid.Children.Add(avatar);
@@ -68,7 +66,7 @@ public partial class FriendsView : UserControl
         };
         Grid.SetColumn(name, 1);
         name.Classes.Add("setlabel");
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
         grid.Children.Add(name);
 
         var unblock = new Button();
@@ -76,7 +74,7 @@ public partial class FriendsView : UserControl
         unblock.Classes.Add("nav");
         // The row's DataContext is the blocked user, so the label is read from the data context of
         // the element named Root.
-        unblock.Bind(ContentControl.ContentProperty, new Binding("DataContext.UnblockLabel") { ElementName = "Root" });
+        unblock.Bind(ContentControl.ContentProperty, CreateRootBinding("UnblockText"));
         unblock.Click += OnUnblock;
         grid.Children.Add(unblock);
 

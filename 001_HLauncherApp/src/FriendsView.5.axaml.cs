@@ -14,11 +14,6 @@ namespace HLauncher.App;
 /// </summary>
 public partial class FriendsView : UserControl
 {
-    public FriendsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Template for a single notice row.
     /// </summary>
@@ -56,18 +51,18 @@ public partial class FriendsView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Fill = this.FindResource("warn") as IBrush,
         };
-        marker.Bind(Visual.IsVisibleProperty, new Binding("IsUnread"));
+        marker.Bind(Visual.IsVisibleProperty, new Binding("Unread"));
         header.Children.Add(marker);
 
         var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
         Grid.SetColumn(title, 1);
         title.Classes.Add("setlabel");
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Text"));
         header.Children.Add(title);
 
         var hint = new TextBlock();
         hint.Classes.Add("sethint");
-        hint.Bind(TextBlock.TextProperty, new Binding("Hint"));
+        hint.Bind(TextBlock.TextProperty, new Binding("When"));
         content.Children.Add(hint);
 
         var actions = new Grid
@@ -75,9 +70,9 @@ public partial class FriendsView : UserControl
             ColumnDefinitions = new ColumnDefinitions("*,*"),
             ColumnSpacing = 8,
         };
-        // The pair is hidden for notices whose HasActions is false. The two star columns split the
+        // The pair is hidden for notices whose CanAnswer is false. The two star columns split the
         // width evenly.
-        actions.Bind(Visual.IsVisibleProperty, new Binding("HasActions"));
+        actions.Bind(Visual.IsVisibleProperty, new Binding("CanAnswer"));
         content.Children.Add(actions);
 
         var accept = new Button
@@ -89,7 +84,7 @@ public partial class FriendsView : UserControl
         accept.Classes.Add("hlaccent");
         // The label comes from the view's data context, so every row shows the same text rather
         // than one taken from the notice.
-        accept.Bind(ContentControl.ContentProperty, CreateRootBinding("AcceptLabel"));
+        accept.Bind(ContentControl.ContentProperty, CreateRootBinding("AcceptText"));
         accept.Click += OnNoticeAccept;
         actions.Children.Add(accept);
 
@@ -100,7 +95,7 @@ public partial class FriendsView : UserControl
         };
         Grid.SetColumn(decline, 1);
         decline.Classes.Add("nav");
-        decline.Bind(ContentControl.ContentProperty, CreateRootBinding("DeclineLabel"));
+        decline.Bind(ContentControl.ContentProperty, CreateRootBinding("DeclineText"));
         decline.Click += OnNoticeDecline;
         actions.Children.Add(decline);
 
@@ -119,9 +114,9 @@ public partial class FriendsView : UserControl
             CornerRadius = new CornerRadius(10),
         };
         bubble.Classes.Add("bubble");
-        // Adds the "mine" class while IsMine is true, so styles can tell the user's own messages
+        // Adds the "mine" class while Mine is true, so styles can tell the user's own messages
         // apart.
-        bubble.BindClass("mine", new Binding("IsMine"), null);
+        bubble.BindClass("mine", new Binding("Mine"), null);
         container.Children.Add(bubble);
 
         var stack = new StackPanel();

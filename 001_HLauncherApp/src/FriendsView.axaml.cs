@@ -17,6 +17,11 @@ public partial class FriendsView : UserControl
     public FriendsView()
     {
         InitializeComponent();
+        IncomingList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildRequestItem());
+        OutgoingList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildRequestRow());
+        BlockedList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildBlockedUserItem());
+        NoticeList.ItemTemplate = NoticeTemplate;
+        ChatLines.ItemTemplate = MessageTemplate;
 
         // Any change to the chat line list jumps the view to the newest message. ChatLines is read
         // here right after InitializeComponent, so it has to be non-null at this point.

@@ -13,13 +13,6 @@ namespace HLauncher.App;
 
 public partial class MainWindow : Window
 {
-    private SettingsViewModel? _settings;
-    private SignInViewModel? _signIn;
-    private Action? _restart;
-    private AccountViewModel? _account;
-    private FriendsViewModel? _friends;
-
-    public const double WideFrom = 1440;
     /// <summary>
     /// The window counts as wide from 1440 units, so 1439 is narrow and 1440 is wide.
     /// </summary>
@@ -86,13 +79,13 @@ public partial class MainWindow : Window
         }
         if (account != null)
             this.FindControl<DockPanel>("AccountSheet")!.DataContext = account;
-        // Set after the friends and account views are bound, so those controls keep their own
-        // contexts rather than taking the main view model.
+        this.FindControl<DockPanel>("SettingsSheet")!.DataContext = settings;
+        this.FindControl<Border>("SignInCard")!.DataContext = signIn;
+        // Set after the friends, account, settings and sign-in views are bound, so those controls
+        // keep their own contexts rather than taking the main view model.
         DataContext = vm;
         _settings = settings;
         _signIn = signIn;
-        this.FindControl<DockPanel>("SettingsSheet")!.DataContext = settings;
-        this.FindControl<Border>("SignInCard")!.DataContext = signIn;
         if (restart != null)
         {
             var quiet = 0;
@@ -207,12 +200,12 @@ public partial class MainWindow : Window
         // Normal actions come first and danger actions last; the separator appears only when both
         // groups have at least one item.
         foreach (var action in card.Secondary.Where(a => !a.Danger))
-            flyout.Items.Add(Item(action));
+            flyout.Items.Add(BuildActionItem(action, cluster!));
         var danger = card.Secondary.Where(a => a.Danger).ToList();
         if (danger.Count > 0 && flyout.Items.Count > 0)
             flyout.Items.Add(new Separator());
         foreach (var action in danger)
-            flyout.Items.Add(Item(action));
+            flyout.Items.Add(BuildActionItem(action, cluster!));
         flyout.ShowAt(cluster!);
     }
     private void OnPasswordKey(object? sender, KeyEventArgs e)

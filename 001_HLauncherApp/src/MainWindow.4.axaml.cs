@@ -8,28 +8,6 @@ namespace HLauncher.App;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
-    protected override void OnOpened(EventArgs e)
-    {
-        base.OnOpened(e);
-        // Not awaited so opening isn't blocked; refresh failures are swallowed inside.
-        _ = BackgroundRefreshAsync();
-    }
-
-    private async Task BackgroundRefreshAsync()
-    {
-        try
-        {
-            if (DataContext is MainWindowViewModel vm)
-                await vm.RefreshAsync();
-        }
-        catch { }
-    }
-
     /// <summary>
     /// async void because it is an event handler.
     /// </summary>

@@ -22,10 +22,10 @@ public partial class MainWindow : Window
                 Height = 56,
                 ColumnDefinitions = new ColumnDefinitions("56,*,Auto"),
             };
-            // Tooltip and accessible name use DisplayName while the visible text uses Name, so the
+            // Tooltip and accessible name use SpokenName while the visible text uses Title, so the
             // full label stays reachable when the name column is narrow or hidden.
-            row.Bind(ToolTip.TipProperty, new Binding("DisplayName"));
-            row.Bind(AutomationProperties.NameProperty, new Binding("DisplayName"));
+            row.Bind(ToolTip.TipProperty, new Binding("SpokenName"));
+            row.Bind(AutomationProperties.NameProperty, new Binding("SpokenName"));
 
             var bar = new Border
             {
@@ -85,17 +85,17 @@ public partial class MainWindow : Window
                 VerticalAlignment = VerticalAlignment.Top,
             };
             // The "narrow" class is left for styles to show or hide this copy of the badge; the
-            // wide layout has its own copy bound to the same HasBadge and Badge.
+            // wide layout has its own copy bound to the same HasUnseenNews and BadgeText.
             narrowBadgeHost.Classes.Add("narrow");
             iconCell.Children.Add(narrowBadgeHost);
 
             var narrowBadge = new Border();
             narrowBadge.Classes.Add("badge");
-            narrowBadge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
+            narrowBadge.Bind(Visual.IsVisibleProperty, new Binding("HasUnseenNews"));
             narrowBadgeHost.Child = narrowBadge;
 
             var narrowBadgeText = new TextBlock { FontSize = 9 };
-            narrowBadgeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
+            narrowBadgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
             narrowBadge.Child = narrowBadgeText;
 
             var narrowDot = new Ellipse
@@ -122,7 +122,7 @@ public partial class MainWindow : Window
             };
             name.Classes.Add("gname");
             Grid.SetColumn(name, 1);
-            name.Bind(TextBlock.TextProperty, new Binding("Name"));
+            name.Bind(TextBlock.TextProperty, new Binding("Title"));
             row.Children.Add(name);
 
             var wide = new StackPanel
@@ -138,11 +138,11 @@ public partial class MainWindow : Window
 
             var wideBadge = new Border { VerticalAlignment = VerticalAlignment.Center };
             wideBadge.Classes.Add("badge");
-            wideBadge.Bind(Visual.IsVisibleProperty, new Binding("HasBadge"));
+            wideBadge.Bind(Visual.IsVisibleProperty, new Binding("HasUnseenNews"));
             wide.Children.Add(wideBadge);
 
             var wideBadgeText = new TextBlock { FontSize = MenuChrome };
-            wideBadgeText.Bind(TextBlock.TextProperty, new Binding("Badge"));
+            wideBadgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
             wideBadge.Child = wideBadgeText;
 
             var wideDot = new Ellipse
@@ -160,11 +160,11 @@ public partial class MainWindow : Window
 
         private static void BindStatusClasses(StyledElement dot)
         {
-            // Both classes are bound from the same Status value, so styles choose the dot colour
+            // Both classes are bound from the same Dot value, so styles choose the dot colour
             // per status; a status matching neither converter leaves the dot with only its base
             // "dot" class.
-            dot.BindClass("installed", new Binding("Status") { Converter = ViewModels.Converters.IsInstalled }, null);
-            dot.BindClass("update", new Binding("Status") { Converter = ViewModels.Converters.IsUpdate }, null);
+            dot.BindClass("installed", new Binding("Dot") { Converter = ViewModels.Converters.IsInstalled }, null);
+            dot.BindClass("update", new Binding("Dot") { Converter = ViewModels.Converters.IsUpdate }, null);
         }
 
         /// <summary>

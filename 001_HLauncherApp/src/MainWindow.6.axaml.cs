@@ -42,8 +42,8 @@ public partial class MainWindow : Window
             card.Bind(Control.TagProperty, new Binding());
             card.Click += OnNewsCard;
             // The button's content is a grid rather than text, so its accessible name comes from
-            // the item's Label.
-            card.Bind(AutomationProperties.NameProperty, new Binding("Label"));
+            // the item's SpokenName.
+            card.Bind(AutomationProperties.NameProperty, new Binding("SpokenName"));
 
             // The star row takes the leftover height, which keeps the date at the bottom of the
             // card whatever the title's length.
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
             var tag = new Border { HorizontalAlignment = HorizontalAlignment.Left };
             tag.Classes.Add("tag");
             var tagText = new TextBlock();
-            tagText.Bind(TextBlock.TextProperty, new Binding("Category"));
+            tagText.Bind(TextBlock.TextProperty, new Binding("Tag"));
             tag.Child = tagText;
             grid.Children.Add(tag);
 
@@ -83,7 +83,7 @@ public partial class MainWindow : Window
                 Foreground = this.FindResource("muted") as IBrush
             };
             Grid.SetRow(date, 2);
-            date.Bind(TextBlock.TextProperty, new Binding("Date"));
+            date.Bind(TextBlock.TextProperty, new Binding("Foot"));
             grid.Children.Add(date);
 
             return card;
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
             var tag = new Border();
             tag.Classes.Add("tag");
             var tagText = new TextBlock();
-            tagText.Bind(TextBlock.TextProperty, new Binding("Category"));
+            tagText.Bind(TextBlock.TextProperty, new Binding("Tag"));
             tag.Child = tagText;
             header.Children.Add(tag);
 

@@ -22,15 +22,15 @@ public partial class MainWindow : Window
         };
         // One-way, so clicking does not write IsChecked back; OnLookCell decides the selection,
         // including for locked looks.
-        cell.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected", BindingMode.OneWay));
-        cell.Bind(Visual.OpacityProperty, new Binding("IsLocked") { Converter = Converters.LockedOpacity });
+        cell.Bind(ToggleButton.IsCheckedProperty, new Binding("Worn", BindingMode.OneWay));
+        cell.Bind(Visual.OpacityProperty, new Binding("Open") { Converter = Converters.LockedOpacity });
         cell.Bind(ToolTip.TipProperty, new Binding("Tip"));
         // Every cell built by this template shares the one handler, which finds the look from the
         // sender's DataContext.
         cell.Click += OnLookCell;
 
         var image = new Image();
-        image.Bind(Image.SourceProperty, new Binding("Preview"));
+        image.Bind(Image.SourceProperty, new Binding("Picture"));
         cell.Content = image;
         // The margin on the right and bottom sides only gives the wrapping grid its spacing and
         // adds nothing on the left or top.

@@ -23,6 +23,15 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        NewsCardList.ItemsPanel = CreateSingleRowPanelTemplate();
+        NewsCardList.ItemTemplate = CreateNewsCardTemplate();
+        NewsList.ItemTemplate = CreateSetCardTemplate();
+        CardList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, scope) => GameRowTemplate.Build(scope));
+        foreach (var cells in new[] { AvatarCellList, FrameCellList })
+        {
+            cells.ItemsPanel = LookCellPanel();
+            cells.ItemTemplate = LookCellTemplate();
+        }
         SizeChanged += (_, _) => ApplyLayout();
         // The hero shows only if the overview leaves at least HeroRoom above the bottom row. At a
         // height of 450, 450 - 120 = 330, so it shows; at 400, 280 is too little and it hides.
@@ -32,9 +41,9 @@ public partial class MainWindow : Window
             if (DataContext is MainViewModel vm)
                 vm.PropertyChanged += (_, e) =>
                 {
-                    // A collapse toggle changes Wide without a size change, so the layout is
-                    // reapplied here.
-                    if (e.PropertyName == nameof(MainViewModel.SidesCollapsed)) { ApplyLayout(); return; }
+                    // A collapse toggle changes Wide without a size change, and a new language the
+                    // side toggle's caption, so the layout is reapplied here.
+                    if (e.PropertyName is nameof(MainViewModel.SidesCollapsed) or nameof(MainViewModel.T)) { ApplyLayout(); return; }
                     if (e.PropertyName != nameof(MainViewModel.SignedIn)) return;
                     if (!vm.SignedIn) _friends?.StopStream(); else _friends?.StartStream();
                     // In the narrow layout the friends list stays unloaded until the rails widen.

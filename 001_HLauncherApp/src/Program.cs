@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using HLauncher.App.ViewModels;
-using HLauncher.App.Views;
 using HLauncher.Core;
 using HLauncher.Core.Auth;
 using HLauncher.Core.Crash;
@@ -19,7 +18,6 @@ using Steam = HLauncher.Core.Steam;
 using HLauncher.Core.Windows;
 using HLauncher.Manifest;
 using HLauncher.Patch;
-using HLauncher.App.Models;
 using static HLauncher.Core.ReleaseRoots;
 using static HLauncher.Core.Crash.CrashReporter;
 using Win32 = Microsoft.Win32;
@@ -92,4 +90,40 @@ public sealed class Composition
     /// </summary>
     public UpdatePlanner Planner() => new(Http, Catalog.Trust, Clock);
     public SelfUpdater SelfUpdater() => new(Http, Paths, Catalog.Trust, Clock, Log, IsAllowedRoot);
+}
+
+public static class Program
+{
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        // A second launch hands its arguments to the first and leaves.
+        using var instance = SingleInstance.TryClaim(args);
+        if (instance is null) return;
+        var platform = new WindowsPlatform();
+        // Addresses of stand-ins come from the environment; unset means production.
+        var releaseRoot = Address("HLAUNCHER_RELEASE_ROOT");
+        var paths = LauncherPaths.ForApp(AppContext.BaseDirectory, platform);
+        // The registry reader is issue J's; until then nothing is read.
+        App._composition = Composition.Create(platform, new DpapiSecretStore(paths.Secrets), _ => null, Log(paths, platform),
+            LauncherShortcuts.ForCurrentUser(), new RegistryWriter(), releaseRoot, Address("HLAUNCHER_CENTRAL"),
+            isAllowedRoot: releaseRoot is null ? null : root => root.StartsWith(releaseRoot.AbsoluteUri, StringComparison.Ordinal) || IsAllowed(root));
+        App._args = args;
+        App._instance = instance;
+        // The self-update restart passes "--health <nonce>".
+        var health = Array.IndexOf(args, "--health");
+        App._healthNonce = health >= 0 && health + 1 < args.Length ? args[health + 1] : null;
+        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+    }
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UsePlatformDetect().LogToTrace();
+
+    static Uri? Address(string variable) =>
+        Environment.GetEnvironmentVariable(variable) is { Length: > 0 } value ? new Uri(value) : null;
+
+    /// <summary>The file log while Settings' Logging is on, read once at start.</summary>
+    static ILauncherLog Log(LauncherPaths paths, IPlatform platform) =>
+        new SettingsStore(paths, platform).Load().Logging
+            ? new AppLog(Path.Combine(paths.Logs, "launcher.log"))
+            : new NullLauncherLog();
 }

@@ -26,7 +26,7 @@ public static class WindowSizing
     /// <summary>The size in device-independent pixels that fits the area minus the taskbar: at most three quarters each side, 16:9, over the floor, and never over the area.</summary>
     public static AvaloniaSize For(double workWidth, double workHeight)
     {
-        // Three quarters of the width, then a 16:9 height from it; on a 1920 by 1040 area that is
+        // Three quarters of the width, then a 16:9 height from it; on a 1920 by 1080 area that is
         // 1440 by 810.
         double width = workWidth * Share;
         double height = width * 9 / 16;

@@ -13,4 +13,8 @@ public static class Converters
 
     /// <summary>A cell that cannot be worn is drawn faded.</summary>
     public static readonly IValueConverter LockedOpacity = new FuncValueConverter<bool, double>(open => open ? 1.0 : 0.4);
+
+    /// <summary>A speed choice's label: the labels (first value) at the choice's (second value) place.</summary>
+    public static readonly IMultiValueConverter SpeedLabel = new FuncMultiValueConverter<object?, string>(values =>
+        values.ToList() is [IReadOnlyList<string> labels, int mb] ? labels[SettingsViewModel.SpeedChoicesMbps.ToList().IndexOf(mb)] : "");
 }

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
-using HLauncher.Compositions.Public;
 
 namespace HLauncher.App.ViewModels;
 /// <summary>Downloads a skin's picture and hands it to the screen once it is there. Until the

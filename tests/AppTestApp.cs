@@ -1,0 +1,48 @@
+using Avalonia;
+using Avalonia.Headless;
+using HLauncher.App;
+using HLauncher.Core;
+using HLauncher.Core.Auth;
+using HLauncher.Core.Steam;
+using HLauncher.Core.Windows;
+using LauncherApp = HLauncher.App.App;
+
+[assembly: AvaloniaTestApplication(typeof(HLauncher.Tests.AppTestApp))]
+
+namespace HLauncher.Tests;
+
+/// <summary>The real App, headless; its per-user folder is a throwaway one.</summary>
+public static class AppTestApp
+{
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        var home = Directory.CreateTempSubdirectory("hl-home-").FullName;
+        Environment.SetEnvironmentVariable("HOME", home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        return AppBuilder.Configure<LauncherApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    /// <summary>A composition over a temp root that reaches no network. Composition.Create is not used
+    /// because its catalogue, HTTP client and Steam lookup belong to issues E and G.</summary>
+    public static Composition Compose(string root)
+    {
+        var paths = new LauncherPaths(root);
+        var platform = new WindowsPlatform();
+        var http = new HttpClient();
+        var log = new NullLauncherLog();
+        var nowhere = new Uri("http://127.0.0.1:9/");
+        var installs = new InstallStore(paths, platform);
+        return new Composition
+        {
+            Paths = paths, Platform = platform, Http = http, Log = log, ReleaseRoot = nowhere, Central = nowhere,
+            Settings = new SettingsStore(paths, platform), Installs = installs,
+            Catalog = new CatalogClient(http, paths, nowhere, () => DateTimeOffset.UtcNow, null, log),
+            Icons = new GameIcons(http, paths, new CatalogPolicy(), log),
+            Launcher = new GameLauncher(paths, installs, platform, log),
+            Auth = new CentralAuth(http, nowhere, platform, new DpapiSecretStore(paths.Secrets), () => DateTimeOffset.UtcNow, paths, log),
+            Background = new BackgroundRuns(paths, platform, log),
+            Shortcuts = LauncherShortcuts.ForCurrentUser(), Registry = new RegistryWriter(),
+            Steam = new SteamLibrary(null, log),
+        };
+    }
+}
