@@ -104,8 +104,7 @@ public static class Program
         // Addresses of stand-ins come from the environment; unset means production.
         var releaseRoot = Address("HLAUNCHER_RELEASE_ROOT");
         var paths = LauncherPaths.ForApp(AppContext.BaseDirectory, platform);
-        // The registry reader is issue J's; until then nothing is read.
-        App._composition = Composition.Create(platform, new DpapiSecretStore(paths.Secrets), _ => null, Log(paths, platform),
+        App._composition = Composition.Create(platform, new DpapiSecretStore(paths.Secrets), CurrentUserRegistry.Read, Log(paths, platform),
             LauncherShortcuts.ForCurrentUser(), new RegistryWriter(), releaseRoot, Address("HLAUNCHER_CENTRAL"),
             isAllowedRoot: releaseRoot is null ? null : root => root.StartsWith(releaseRoot.AbsoluteUri, StringComparison.Ordinal) || IsAllowed(root));
         App._args = args;
