@@ -171,8 +171,19 @@ public partial class App : Application
         desktop.MainWindow = shown;
     }
 
-  // issue C: tell the server which language this install displays.
-  static Task ReportLanguageAsync(Composition c, ILauncherLog log) => Task.CompletedTask;
+  /// <summary>Tells the central service (POST language) the language shown, with the account when signed in; best effort.</summary>
+  static async Task ReportLanguageAsync(Composition c, ILauncherLog log)
+  {
+    try
+    {
+      using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(c.Auth.Central, "language"))
+        { Content = System.Net.Http.Json.JsonContent.Create(new { language = c.Settings.Load().Language }) };
+      if (c.Auth.HasStoredSession && await c.Auth.CurrentAsync() is { } tokens)
+        request.Headers.Authorization = new("Bearer", tokens.AccessToken);
+      (await c.Http.SendAsync(request)).Dispose();
+    }
+    catch (Exception e) when (e is HttpRequestException or TaskCanceledException) { log.Warn("language.report.failed", e); }
+  }
 
   public static void FinishInstall(LauncherPaths paths, RegistryWriter registry, ILauncherLog log)
   {

@@ -4,4 +4,6 @@ namespace HLauncher.Core.Auth;
 public sealed class AuthTokens
 {
     public string AccessToken { get; init; } = "";
+    /// <summary>When the access token runs out, by CentralAuth's clock.</summary>
+    public DateTimeOffset ExpiresAt { get; init; }
 }
