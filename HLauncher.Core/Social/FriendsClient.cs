@@ -6,19 +6,24 @@ namespace HLauncher.Core;
 public enum FriendAction { Accept, Decline, Cancel, Block, Unblock, Remove }
 
 /// <summary>The friend lists and friend requests of the signed-in account.</summary>
-public sealed class FriendsClient
+public sealed class FriendsClient(CentralAuth auth)
 {
-    public FriendsClient(CentralAuth auth) { }
-
     /// <summary>Null when the request failed.</summary>
-    public Task<FriendsList?> ListAsync() => throw new NotImplementedException("issue D");
+    public Task<FriendsList?> ListAsync() => auth.GetAsync<FriendsList>("friends");
 
     /// <summary>Sends a friend request by user name; 200 means sent.</summary>
-    public Task<(int Status, JsonObject? Body)> RequestAsync(string name) => throw new NotImplementedException("issue D");
+    public async Task<(int Status, JsonObject? Body)> RequestAsync(string name)
+    {
+        var (status, body) = await auth.CallAsync(HttpMethod.Post, "friends/requests", new JsonObject { ["username"] = name });
+        return (status, body as JsonObject);
+    }
 
-    /// <summary>200 means done.</summary>
-    public Task<(int Status, JsonObject? Body)> ActAsync(FriendAction action, string accountId)
-        => throw new NotImplementedException("issue D");
+    /// <summary>200 means done. Cancel also ends a friendship, as Remove does.</summary>
+    public async Task<(int Status, JsonObject? Body)> ActAsync(FriendAction action, string accountId)
+    {
+        var (status, body) = await auth.CallAsync(HttpMethod.Post, $"friends/{SocialCalls.Id(accountId)}/{action.ToString().ToLowerInvariant()}");
+        return (status, body as JsonObject);
+    }
 }
 
 public static class FriendsAnswer
