@@ -65,6 +65,12 @@ public sealed class Accounts(DataFolder data, TimeSpan accessLife, TimeSpan lock
             return access.TryGetValue(auth[7..], out var a) && a.Until > DateTimeOffset.UtcNow ? a.Who : null;
     }
 
+    /// <summary>The first account that matches; the social part finds friends through it.</summary>
+    public Account? Lookup(Func<Account, bool> match)
+    {
+        lock (gate) return list.FirstOrDefault(match);
+    }
+
     public void Map(WebApplication app, bool testHooks)
     {
         app.MapPost("/auth/register", Register);

@@ -14,6 +14,7 @@ var accounts = new Accounts(data, TimeSpan.FromSeconds(config.GetValue("access-s
 var app = builder.Build();
 accounts.Map(app, testHooks);
 Crashes.Map(app, data, accounts);
+Social.Map(app, data, accounts);
 // Later issues map their own files here, resolving bearer tokens through accounts.Bearer:
 // Social (issue D), Releases (issues E/F, which also set accounts.DownloadRoot and accounts.LaunchCode), Night (issue H).
 app.Run();
