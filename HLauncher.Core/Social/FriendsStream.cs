@@ -7,7 +7,7 @@ namespace HLauncher.Core;
 public sealed record SseEvent(string Name, string Data);
 
 /// <summary>The friends feed of server-sent events; reconnects by itself until cancelled.</summary>
-/// <remarks>GET {central}/friends/stream; the events are those of FriendsViewModel.OnEvent.</remarks>
+/// <remarks>GET {central}/friends/stream; its events are listed at the top of stubs/central/Social.cs.</remarks>
 public sealed class FriendsStream
 {
     readonly Func<CancellationToken, Task<Stream?>> open;
