@@ -7,6 +7,8 @@ public sealed class SteamInstall
 {
     public uint AppId { get; init; }
     public string InstallDir { get; init; } = "";
+    /// <summary>Steam is updating or installing it.</summary>
+    public bool Updating { get; init; }
 }
 
 /// <summary>The Steam libraries on this machine.</summary>
