@@ -13,12 +13,12 @@ sealed class CatalogServer : HttpMessageHandler
     public const string Root = "http://releases.test/r/";
     public readonly Dictionary<string, byte[]> Files = [];
     public bool Down;
-    public Func<string, Task>? Before;
+    public Func<HttpRequestMessage, Task>? Before;
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         var path = request.RequestUri!.AbsolutePath[3..];
-        if (Before is not null) await Before(path);
+        if (Before is not null) await Before(request);
         if (Down) throw new HttpRequestException("down");
         if (!Files.TryGetValue(path, out var bytes)) return new HttpResponseMessage(HttpStatusCode.NotFound);
         if (request.Headers.Range?.Ranges.First() is not { } r) return new HttpResponseMessage { Content = new ByteArrayContent(bytes) };

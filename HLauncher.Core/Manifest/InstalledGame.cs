@@ -1,7 +1,7 @@
 namespace HLauncher.Manifest;
 
 /// <summary>The record of one installed game.</summary>
-public sealed class InstalledGame
+public sealed record InstalledGame
 {
     /// <summary>The game id.</summary>
     public string Game { get; init; } = "";
@@ -9,8 +9,16 @@ public sealed class InstalledGame
     public string Version { get; init; } = "";
     public long Build { get; init; }
     public string Channel { get; init; } = "";
+    /// <summary>The executable's path relative to InstallDir, as the release names it.</summary>
+    public string Executable { get; init; } = "";
     public IReadOnlyList<InstalledFile> Files { get; init; } = [];
     public DateTimeOffset? LastFullCheck { get; init; }
+
+    internal static InstalledGame Of(ReleaseManifest m, string dir, DateTimeOffset? checkedAt) => new()
+    {
+        Game = m.Game, InstallDir = dir, Version = m.Version, Build = m.Build, Channel = m.Channel, Executable = m.Executable,
+        Files = m.Files.Select(f => new InstalledFile { Path = f.Path, Size = f.Size, Hash = f.Hash }).ToList(), LastFullCheck = checkedAt,
+    };
 }
 
 public sealed class InstalledFile
