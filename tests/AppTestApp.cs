@@ -37,7 +37,7 @@ public static class AppTestApp
             Paths = paths, Platform = platform, Http = http, Log = log, ReleaseRoot = nowhere, Central = nowhere,
             Settings = new SettingsStore(paths, platform), Installs = installs,
             Catalog = new CatalogClient(http, paths, nowhere, () => DateTimeOffset.UtcNow, null, log),
-            Icons = new GameIcons(http, paths, new CatalogPolicy(), log),
+            Icons = new GameIcons(http, paths, new CatalogPolicy(nowhere), log),
             Launcher = new GameLauncher(paths, installs, platform, log),
             Auth = new CentralAuth(http, nowhere, platform, new DpapiSecretStore(paths.Secrets), () => DateTimeOffset.UtcNow, paths, log),
             Background = new BackgroundRuns(paths, platform, log),

@@ -2,7 +2,14 @@
 // Start: dotnet run --project stubs/central -- --urls http://127.0.0.1:5080 --data <folder> [--test-hooks]
 // Settings: --access-seconds (access token life, 900), --lock-seconds (lock-out, 900),
 // --register-limit (registrations per address and hour, 5). --test-hooks maps /test/* (memberships for tests).
+// Publish the sample releases: dotnet run --project stubs/central -- publish --data <folder> (see Releases.cs).
 using Central;
+
+if (args is ["publish", ..])
+{
+    Releases.Publish(args);
+    return;
+}
 
 bool testHooks = args.Contains("--test-hooks");
 // The flag takes no value, so it is taken out before the configuration reads "--key value" pairs.
@@ -14,6 +21,7 @@ var accounts = new Accounts(data, TimeSpan.FromSeconds(config.GetValue("access-s
 var app = builder.Build();
 accounts.Map(app, testHooks);
 Crashes.Map(app, data, accounts);
+Releases.Map(app, config["data"] ?? "central-data", accounts);
 // Later issues map their own files here, resolving bearer tokens through accounts.Bearer:
 // Social (issue D), Releases (issues E/F, which also set accounts.DownloadRoot and accounts.LaunchCode), Night (issue H).
 app.Run();
