@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.Text.Json;
+
 namespace HLauncher.Core;
 
 /// <summary>Fetches and prepares a newer launcher version next to the running one.</summary>
@@ -11,8 +14,94 @@ public sealed class SelfUpdater
     public Task<string?> PrepareAsync(Uri channelRoot, CancellationToken ct) => throw new NotImplementedException("issue I");
 }
 
+/// <summary>
+/// Which launcher version starts, kept in versions.json under the root: the last healthy one, or a prepared trial
+/// that starts with <see cref="Nonce"/> and must report healthy. <see cref="Failed"/> is a trial that did not.
+/// </summary>
+public sealed record VersionRecord(string? Healthy, string? Trial = null, string? Nonce = null, string? Failed = null)
+{
+    static string File(LauncherPaths paths) => Path.Combine(paths.Root, "versions.json");
+
+    /// <summary>The record, or an empty one when it is missing or unreadable.</summary>
+    public static VersionRecord Load(LauncherPaths paths)
+    {
+        try { return JsonSerializer.Deserialize<VersionRecord>(System.IO.File.ReadAllText(File(paths)), LauncherJson.Options) ?? new(Healthy: null); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return new(Healthy: null); }
+    }
+
+    /// <summary>Written whole and then moved in place, so a reader never sees half of it.</summary>
+    public void Save(LauncherPaths paths)
+    {
+        Directory.CreateDirectory(paths.Root);
+        var temp = File(paths) + ".tmp";
+        System.IO.File.WriteAllText(temp, JsonSerializer.Serialize(this, LauncherJson.Options));
+        System.IO.File.Move(temp, File(paths), true);
+    }
+}
+
 public static class Health
 {
-    /// <summary>A new launcher version confirms it started properly after a self-update.</summary>
-    public static void ReportHealthy(string appDirectory, string? nonce) => throw new NotImplementedException("issue I");
+    /// <summary>How long a trial version has to report healthy, and how long a quitting old version is waited for.</summary>
+    static readonly TimeSpan ReportWithin = TimeSpan.FromMinutes(1), QuitWithin = TimeSpan.FromSeconds(15);
+
+    /// <summary>The launcher's executable inside a version folder.</summary>
+    public static string Exe(string appDir) => Path.Combine(appDir, OperatingSystem.IsWindows() ? "LormeRex.App.exe" : "LormeRex.App");
+
+    /// <summary>The version whose folder (LauncherPaths.AppDir) <paramref name="appDir"/> is, or null.</summary>
+    internal static string? VersionOf(LauncherPaths paths, string appDir)
+    {
+        var dir = Path.TrimEndingDirectorySeparator(Path.GetFullPath(appDir));
+        var name = Path.GetFileName(dir);
+        var version = name[(name.IndexOf('-') + 1)..];
+        return Path.GetFullPath(paths.AppDir(version)) == dir ? version : null;
+    }
+
+    /// <summary>
+    /// A new launcher version confirms it started properly after a self-update: when it runs from the trial's folder
+    /// with the trial's nonce, it becomes the healthy version that starts next.
+    /// </summary>
+    public static void ReportHealthy(string appDirectory, string? nonce)
+    {
+        if (nonce is null || Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(appDirectory))) is not { } root) return;
+        var paths = new LauncherPaths(root);
+        var record = VersionRecord.Load(paths);
+        if (record.Trial is null || record.Nonce != nonce || VersionOf(paths, appDirectory) != record.Trial) return;
+        // Unwritten, the trial stays unreported and the root launcher falls back.
+        try { new VersionRecord(record.Trial).Save(paths); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+    }
+
+    /// <summary>
+    /// The root launcher's start. A prepared trial starts with "--health &lt;nonce&gt;" and must report healthy within a
+    /// minute; otherwise it is stopped, marked failed, and the last healthy version starts instead. Answers the version
+    /// started, or null when there is none.
+    /// </summary>
+    public static string? Start(LauncherPaths paths, IReadOnlyList<string> args, IPlatform platform,
+        Func<string, IReadOnlyList<string>, Process?>? start = null)
+    {
+        start ??= (exe, a) => Process.Start(exe, a);
+        var record = VersionRecord.Load(paths);
+        var clock = Stopwatch.StartNew();
+        // A restart: the old version is still quitting, and the trial could not claim the single instance yet.
+        bool OldRunning() => record.Healthy is { } old && platform.IsProcessRunningFrom(paths.AppDir(old));
+        while (record.Trial is not null && OldRunning() && clock.Elapsed < QuitWithin) Thread.Sleep(200);
+        // A trial marked failed was started before and never reported (the root launcher ended first).
+        if (record is { Trial: { } trial, Nonce: { } nonce } && trial != record.Failed && !OldRunning())
+        {
+            (record with { Failed = trial }).Save(paths);
+            using var process = start(Exe(paths.AppDir(trial)), [.. args, "--health", nonce]);
+            clock.Restart();
+            while (VersionRecord.Load(paths).Trial == trial && process is { HasExited: false } && clock.Elapsed < ReportWithin)
+                Thread.Sleep(200);
+            record = VersionRecord.Load(paths);
+            if (record.Healthy == trial) return trial;
+            if (process is { HasExited: false }) process.Kill(true);
+        }
+        // Still running, the old version takes this start's arguments and the trial waits for the next start.
+        if (record.Trial is not null && record.Trial == record.Failed)
+            (record = record with { Trial = null, Nonce = null }).Save(paths);
+        if (record.Healthy is not { } healthy) return null;
+        using var _ = start(Exe(paths.AppDir(healthy)), args);
+        return healthy;
+    }
 }
