@@ -1,22 +1,69 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
 using HLauncher.Core;
 using HLauncher.Core.Windows;
 using Xunit;
 
 namespace HLauncher.Tests;
 
-public sealed class SelfUpdateTests : IDisposable
+public sealed class SelfUpdateTests : TempRoot
 {
-    readonly LauncherPaths paths = new(Path.Combine(Path.GetTempPath(), "hl-self-" + Guid.NewGuid().ToString("N")));
+    readonly ECDsa releaseKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+    readonly CatalogServer server = new();
     readonly List<(string Exe, string[] Args)> started = [];
+    static readonly Uri Channel = SelfUpdater.ChannelRoot(new Uri(CatalogServer.Root), "stable");
 
-    public void Dispose()
+    // Publishes launcher/stable/ with an executable and a file in a subfolder, signed by the release key.
+    void Publish(string version)
     {
-        if (Directory.Exists(paths.Root)) Directory.Delete(paths.Root, true);
+        var files = new[] { (Path.GetFileName(Health.Exe("")), "exe"), ("lib/a.dll", "dll " + version) }.Select(f =>
+        {
+            var bytes = CatalogServer.Utf8(f.Item2);
+            server.Files["launcher/blobs/" + CatalogServer.Hex(bytes)] = bytes;
+            return new { path = f.Item1, size = bytes.Length, sha256 = CatalogServer.Hex(bytes) };
+        });
+        server.Publish("launcher/stable/manifest", new { game = "launcher", channel = "stable", version, build = 2, files }, releaseKey);
+    }
+
+    Task<string?> Prepare(string running, bool allowed = true)
+    {
+        var trust = new TrustStore();
+        trust.Vouch([CatalogServer.Vouched(releaseKey)]);
+        return new SelfUpdater(server.Client(), Paths, trust, () => DateTimeOffset.UtcNow, new NullLauncherLog(), _ => allowed)
+            { Running = running }.PrepareAsync(Channel, default);
+    }
+
+    [Fact]
+    public async Task ANewerVersionIsDownloadedVerifiedAndBecomesTheTrial()
+    {
+        Publish("2.0.0");
+        Assert.Equal("http://releases.test/r/launcher/stable/", Channel.AbsoluteUri);
+        Assert.Equal("2.0.0", await Prepare("1.0.0.0"));
+        Assert.Equal("dll 2.0.0", File.ReadAllText(Path.Combine(Paths.AppDir("2.0.0"), "lib", "a.dll")));
+        Assert.True(File.Exists(Health.Exe(Paths.AppDir("2.0.0"))));
+        Assert.Equal("2.0.0", VersionRecord.Load(Paths).Trial);
+        Assert.NotNull(VersionRecord.Load(Paths).Nonce);
+    }
+
+    [Fact]
+    public async Task SameRefusedTamperedOrUnreachableAnswersNull()
+    {
+        Publish("2.0.0");
+        Assert.Null(await Prepare("2.0.0"));
+        Assert.Null(await Prepare("1.0.0", allowed: false));
+        server.Files["launcher/stable/manifest.json"] = CatalogServer.Utf8("{\"version\":\"3.0.0\",\"files\":[]}");
+        Assert.Null(await Prepare("1.0.0"));
+        Publish("2.0.0");
+        server.Files[server.Files.Keys.First(k => k.StartsWith("launcher/blobs/"))] = CatalogServer.Utf8("evil");
+        Assert.Null(await Prepare("1.0.0"));
+        server.Down = true;
+        Assert.Null(await Prepare("1.0.0"));
+        Assert.False(Directory.Exists(Paths.AppDir("2.0.0")));
+        Assert.Null(VersionRecord.Load(Paths).Trial);
     }
 
     // Starts nothing; a started trial reports with the nonce it was given, or with a wrong one.
-    string? Start(bool reports) => Health.Start(paths, ["--uri", "x"], new WindowsPlatform(), (exe, args) =>
+    string? Start(bool reports) => Health.Start(Paths, ["--uri", "x"], new WindowsPlatform(), (exe, args) =>
     {
         started.Add((exe, args.ToArray()));
         if (args is [.., "--health", var nonce]) Health.ReportHealthy(Path.GetDirectoryName(exe)!, reports ? nonce : "wrong");
@@ -26,26 +73,28 @@ public sealed class SelfUpdateTests : IDisposable
     [Fact]
     public void TrialThatReportsBecomesTheHealthyVersion()
     {
-        new VersionRecord("1.0.0", "2.0.0", "n1").Save(paths);
+        new VersionRecord("1.0.0", "2.0.0", "n1").Save(Paths);
         Assert.Equal("2.0.0", Start(reports: true));
         var (exe, args) = Assert.Single(started);
-        Assert.Equal(Health.Exe(paths.AppDir("2.0.0")), exe);
+        Assert.Equal(Health.Exe(Paths.AppDir("2.0.0")), exe);
         Assert.Equal(["--uri", "x", "--health", "n1"], args);
-        Assert.Equal(new VersionRecord("2.0.0"), VersionRecord.Load(paths));
+        Assert.Equal(new VersionRecord("2.0.0"), VersionRecord.Load(Paths));
     }
 
     [Fact]
-    public void TrialThatDoesNotReportFallsBackToTheLastHealthy()
+    public async Task TrialThatDoesNotReportFallsBackToTheLastHealthyAndIsNotOfferedAgain()
     {
-        new VersionRecord("1.0.0", "2.0.0", "n1").Save(paths);
+        new VersionRecord("1.0.0", "2.0.0", "n1").Save(Paths);
         Assert.Equal("1.0.0", Start(reports: false));
-        Assert.Equal([Health.Exe(paths.AppDir("2.0.0")), Health.Exe(paths.AppDir("1.0.0"))], started.Select(s => s.Exe));
+        Assert.Equal([Health.Exe(Paths.AppDir("2.0.0")), Health.Exe(Paths.AppDir("1.0.0"))], started.Select(s => s.Exe));
         Assert.Equal(["--uri", "x"], started[1].Args);
-        Assert.Equal(new VersionRecord("1.0.0", Failed: "2.0.0"), VersionRecord.Load(paths));
+        Assert.Equal(new VersionRecord("1.0.0", Failed: "2.0.0"), VersionRecord.Load(Paths));
+        Publish("2.0.0");
+        Assert.Null(await Prepare("1.0.0"));
         // A trial left marked failed (its root launcher ended early) is not started again.
-        new VersionRecord("1.0.0", "2.0.0", "n1", Failed: "2.0.0").Save(paths);
+        new VersionRecord("1.0.0", "2.0.0", "n1", Failed: "2.0.0").Save(Paths);
         started.Clear();
         Assert.Equal("1.0.0", Start(reports: true));
-        Assert.Equal([Health.Exe(paths.AppDir("1.0.0"))], started.Select(s => s.Exe));
+        Assert.Equal([Health.Exe(Paths.AppDir("1.0.0"))], started.Select(s => s.Exe));
     }
 }

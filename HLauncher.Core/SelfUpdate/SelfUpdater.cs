@@ -1,17 +1,101 @@
 using System.Diagnostics;
+using System.Reflection;
+using System.Security.Cryptography;
 using System.Text.Json;
+using HLauncher.Manifest;
 
 namespace HLauncher.Core;
 
 /// <summary>Fetches and prepares a newer launcher version next to the running one.</summary>
 public sealed class SelfUpdater
 {
-    public SelfUpdater(HttpClient http, LauncherPaths paths, TrustStore trust, Func<DateTimeOffset> clock, ILauncherLog log, Func<string, bool> isAllowedRoot) { }
+    readonly HttpClient http;
+    readonly LauncherPaths paths;
+    readonly TrustStore trust;
+    readonly ILauncherLog log;
+    readonly Func<string, bool> isAllowedRoot;
 
-    public static Uri ChannelRoot(Uri releaseRoot, string channel) => throw new NotImplementedException("issue I");
+    public SelfUpdater(HttpClient http, LauncherPaths paths, TrustStore trust, Func<DateTimeOffset> clock, ILauncherLog log, Func<string, bool> isAllowedRoot)
+    {
+        (this.http, this.paths, this.trust, this.log, this.isAllowedRoot) = (http, paths, trust, log, isAllowedRoot);
+        Running = Health.VersionOf(paths, AppContext.BaseDirectory) ?? Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "0.0.0.0";
+    }
 
-    /// <summary>The version of a prepared newer launcher, or null.</summary>
-    public Task<string?> PrepareAsync(Uri channelRoot, CancellationToken ct) => throw new NotImplementedException("issue I");
+    /// <summary>The running version: the version folder it runs from (the root launcher starts those), else the entry assembly's.</summary>
+    internal string Running { get; init; }
+
+    /// <summary>&lt;releaseRoot&gt;/launcher/&lt;channel&gt;/</summary>
+    public static Uri ChannelRoot(Uri releaseRoot, string channel)
+        => new(new Uri(releaseRoot.AbsoluteUri.TrimEnd('/') + "/"), "launcher/" + channel + "/");
+
+    /// <summary>
+    /// The version of a prepared newer launcher, or null: up to date, refused root, untrusted manifest, a version whose
+    /// trial failed, or unreachable. The new version is unpacked into its AppDir and becomes the trial the root
+    /// launcher starts next.
+    /// </summary>
+    public async Task<string?> PrepareAsync(Uri channelRoot, CancellationToken ct)
+    {
+        if (!isAllowedRoot(channelRoot.AbsoluteUri))
+        {
+            log.Warn("selfUpdate.refused " + channelRoot);
+            return null;
+        }
+        try
+        {
+            var json = await http.GetByteArrayAsync(new Uri(channelRoot, "manifest.json"), ct);
+            var sig = await http.GetByteArrayAsync(new Uri(channelRoot, "manifest.sig"), ct);
+            if (!trust.VerifyRelease(json, sig))
+            {
+                log.Warn("selfUpdate.untrusted " + channelRoot);
+                return null;
+            }
+            var manifest = JsonSerializer.Deserialize<ReleaseManifest>(json, LauncherJson.Options)!;
+            var record = VersionRecord.Load(paths);
+            if (!Newer(manifest.Version, Running) || manifest.Version == record.Failed) return null;
+            var dir = paths.AppDir(manifest.Version);
+            if (!Directory.Exists(dir)) await DownloadAsync(manifest, new Uri(channelRoot, "../blobs/"), dir, ct);
+            if (record.Trial != manifest.Version)
+                (record with { Healthy = record.Healthy ?? Health.VersionOf(paths, AppContext.BaseDirectory), Trial = manifest.Version,
+                    Nonce = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16)) }).Save(paths);
+            return manifest.Version;
+        }
+        catch (Exception e) when (e is HttpRequestException or IOException or UnauthorizedAccessException or JsonException
+            or InvalidDataException || e is TaskCanceledException && !ct.IsCancellationRequested)
+        {
+            log.Warn("selfUpdate.failed " + channelRoot, e);
+            return null;
+        }
+    }
+
+    /// <summary>Whether <paramref name="candidate"/> is a higher version than <paramref name="running"/>.</summary>
+    internal static bool Newer(string candidate, string running)
+        => Version.TryParse(candidate, out var c) && Version.TryParse(running, out var r) && c > r;
+
+    /// <summary>Every file into a staging folder, each one's hash checked, then the folder renamed into place.</summary>
+    async Task DownloadAsync(ReleaseManifest manifest, Uri blobs, string dir, CancellationToken ct)
+    {
+        var staging = dir + ".partial";
+        if (Directory.Exists(staging)) Directory.Delete(staging, true);
+        var full = Path.GetFullPath(staging) + Path.DirectorySeparatorChar;
+        foreach (var file in manifest.Files)
+        {
+            var target = Path.GetFullPath(Path.Combine(staging, file.Path));
+            if (!target.StartsWith(full, StringComparison.Ordinal)) throw new InvalidDataException("file outside the version: " + file.Path);
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            using (var sha = SHA256.Create())
+            {
+                await using (var body = await http.GetStreamAsync(new Uri(blobs, file.Hash), ct))
+                await using (var hashed = new CryptoStream(File.Create(target), sha, CryptoStreamMode.Write))
+                    await body.CopyToAsync(hashed, ct);
+                if (!Convert.ToHexStringLower(sha.Hash!).Equals(file.Hash, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException("hash mismatch: " + file.Path);
+            }
+        }
+        // Downloaded files carry no execute bit.
+        if (!OperatingSystem.IsWindows() && File.Exists(Health.Exe(staging)))
+            File.SetUnixFileMode(Health.Exe(staging), File.GetUnixFileMode(Health.Exe(staging)) | UnixFileMode.UserExecute);
+        Directory.Move(staging, dir);
+    }
 }
 
 /// <summary>
