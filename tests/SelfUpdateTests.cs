@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Security.Cryptography;
 using HLauncher.Core;
-using HLauncher.Core.Windows;
 using Xunit;
 
 namespace HLauncher.Tests;
@@ -63,7 +62,7 @@ public sealed class SelfUpdateTests : TempRoot
     }
 
     // Starts nothing; a started trial reports with the nonce it was given, or with a wrong one.
-    string? Start(bool reports) => Health.Start(Paths, ["--uri", "x"], new WindowsPlatform(), (exe, args) =>
+    string? Start(bool reports, string? here = null) => Health.Start(Paths, ["--uri", "x"], here, () => false, (exe, args) =>
     {
         started.Add((exe, args.ToArray()));
         if (args is [.., "--health", var nonce]) Health.ReportHealthy(Path.GetDirectoryName(exe)!, reports ? nonce : "wrong");
@@ -74,7 +73,7 @@ public sealed class SelfUpdateTests : TempRoot
     public void TrialThatReportsBecomesTheHealthyVersion()
     {
         new VersionRecord("1.0.0", "2.0.0", "n1").Save(Paths);
-        Assert.Equal("2.0.0", Start(reports: true));
+        Assert.Equal("2.0.0", Start(reports: true, here: "1.0.0"));
         var (exe, args) = Assert.Single(started);
         Assert.Equal(Health.Exe(Paths.AppDir("2.0.0")), exe);
         Assert.Equal(["--uri", "x", "--health", "n1"], args);
@@ -91,10 +90,11 @@ public sealed class SelfUpdateTests : TempRoot
         Assert.Equal(new VersionRecord("1.0.0", Failed: "2.0.0"), VersionRecord.Load(Paths));
         Publish("2.0.0");
         Assert.Null(await Prepare("1.0.0"));
-        // A trial left marked failed (its root launcher ended early) is not started again.
+        // A trial left marked failed (its root launcher ended early) is not started again; the healthy one runs here.
         new VersionRecord("1.0.0", "2.0.0", "n1", Failed: "2.0.0").Save(Paths);
         started.Clear();
-        Assert.Equal("1.0.0", Start(reports: true));
-        Assert.Equal([Health.Exe(Paths.AppDir("1.0.0"))], started.Select(s => s.Exe));
+        Assert.Null(Start(reports: true, here: "1.0.0"));
+        Assert.Empty(started);
+        Assert.Null(VersionRecord.Load(Paths).Trial);
     }
 }

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -104,12 +105,12 @@ public sealed class SelfUpdater
 /// </summary>
 public sealed record VersionRecord(string? Healthy, string? Trial = null, string? Nonce = null, string? Failed = null)
 {
-    static string File(LauncherPaths paths) => Path.Combine(paths.Root, "versions.json");
+    static string FileOf(LauncherPaths paths) => Path.Combine(paths.Root, "versions.json");
 
     /// <summary>The record, or an empty one when it is missing or unreadable.</summary>
     public static VersionRecord Load(LauncherPaths paths)
     {
-        try { return JsonSerializer.Deserialize<VersionRecord>(System.IO.File.ReadAllText(File(paths)), LauncherJson.Options) ?? new(Healthy: null); }
+        try { return JsonSerializer.Deserialize<VersionRecord>(File.ReadAllText(FileOf(paths)), LauncherJson.Options) ?? new(Healthy: null); }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { return new(Healthy: null); }
     }
 
@@ -117,16 +118,16 @@ public sealed record VersionRecord(string? Healthy, string? Trial = null, string
     public void Save(LauncherPaths paths)
     {
         Directory.CreateDirectory(paths.Root);
-        var temp = File(paths) + ".tmp";
-        System.IO.File.WriteAllText(temp, JsonSerializer.Serialize(this, LauncherJson.Options));
-        System.IO.File.Move(temp, File(paths), true);
+        var temp = FileOf(paths) + ".tmp";
+        File.WriteAllText(temp, JsonSerializer.Serialize(this, LauncherJson.Options));
+        File.Move(temp, FileOf(paths), true);
     }
 }
 
 public static class Health
 {
-    /// <summary>How long a trial version has to report healthy, and how long a quitting old version is waited for.</summary>
-    static readonly TimeSpan ReportWithin = TimeSpan.FromMinutes(1), QuitWithin = TimeSpan.FromSeconds(15);
+    /// <summary>How long a trial version has to report healthy, and how long the launcher that restarts is waited for.</summary>
+    static readonly TimeSpan ReportWithin = TimeSpan.FromMinutes(1), QuitWithin = TimeSpan.FromSeconds(10);
 
     /// <summary>The launcher's executable inside a version folder.</summary>
     public static string Exe(string appDir) => Path.Combine(appDir, OperatingSystem.IsWindows() ? "LormeRex.App.exe" : "LormeRex.App");
@@ -156,21 +157,32 @@ public static class Health
     }
 
     /// <summary>
-    /// The root launcher's start. A prepared trial starts with "--health &lt;nonce&gt;" and must report healthy within a
-    /// minute; otherwise it is stopped, marked failed, and the last healthy version starts instead. Answers the version
-    /// started, or null when there is none.
+    /// Program.Main's first step. Run as the root launcher (LauncherPaths.RootExe), this process starts the version that
+    /// is due, unless that is the one running here, and answers true: the caller then leaves. False: run here.
     /// </summary>
-    public static string? Start(LauncherPaths paths, IReadOnlyList<string> args, IPlatform platform,
-        Func<string, IReadOnlyList<string>, Process?>? start = null)
+    public static bool HandOff(string[] args)
     {
-        start ??= (exe, a) => Process.Start(exe, a);
+        var paths = LauncherPaths.ForCurrentUser();
+        return string.Equals(Environment.ProcessPath, paths.RootExe, OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)
+            && Start(paths, args, VersionOf(paths, AppContext.BaseDirectory), () => OtherLauncherRunning(paths), (exe, a) => Process.Start(exe, a)) is not null;
+    }
+
+    /// <summary>
+    /// The root launcher's start. A prepared trial starts with "--health &lt;nonce&gt;" once the launcher that asked for the
+    /// restart has quit, and must report healthy within a minute; otherwise it is stopped and marked failed, and the last
+    /// healthy version starts instead. Answers the version started; null when that is <paramref name="here"/> or none.
+    /// </summary>
+    internal static string? Start(LauncherPaths paths, IReadOnlyList<string> args, string? here, Func<bool> otherRunning,
+        Func<string, IReadOnlyList<string>, Process?> start)
+    {
         var record = VersionRecord.Load(paths);
         var clock = Stopwatch.StartNew();
-        // A restart: the old version is still quitting, and the trial could not claim the single instance yet.
-        bool OldRunning() => record.Healthy is { } old && platform.IsProcessRunningFrom(paths.AppDir(old));
-        while (record.Trial is not null && OldRunning() && clock.Elapsed < QuitWithin) Thread.Sleep(200);
-        // A trial marked failed was started before and never reported (the root launcher ended first).
-        if (record is { Trial: { } trial, Nonce: { } nonce } && trial != record.Failed && !OldRunning())
+        // A launcher still running after the wait is a second start's target: the healthy version hands it the
+        // arguments, and the trial waits for the next start.
+        var running = record.Trial is not null && otherRunning();
+        while (running && clock.Elapsed < QuitWithin && (running = otherRunning())) Thread.Sleep(200);
+        // A trial marked failed was started before and never reported (its root launcher ended first).
+        if (record is { Trial: { } trial, Nonce: { } nonce } && trial != record.Failed && !running)
         {
             (record with { Failed = trial }).Save(paths);
             using var process = start(Exe(paths.AppDir(trial)), [.. args, "--health", nonce]);
@@ -181,11 +193,26 @@ public static class Health
             if (record.Healthy == trial) return trial;
             if (process is { HasExited: false }) process.Kill(true);
         }
-        // Still running, the old version takes this start's arguments and the trial waits for the next start.
         if (record.Trial is not null && record.Trial == record.Failed)
             (record = record with { Trial = null, Nonce = null }).Save(paths);
-        if (record.Healthy is not { } healthy) return null;
+        if (record.Healthy is not { } healthy || healthy == here) return null;
         using var _ = start(Exe(paths.AppDir(healthy)), args);
         return healthy;
+    }
+
+    /// <summary>Whether another process runs the root launcher or a version folder's launcher.</summary>
+    static bool OtherLauncherRunning(LauncherPaths paths)
+    {
+        var all = Process.GetProcesses();
+        try { return all.Any(p => p.Id != Environment.ProcessId && IsLauncher(paths, p)); }
+        finally { foreach (var p in all) p.Dispose(); }
+    }
+
+    // Other users' and exited processes deny their module; they do not count.
+    static bool IsLauncher(LauncherPaths paths, Process p)
+    {
+        try { return p.MainModule?.FileName is { } file && (file == paths.RootExe || VersionOf(paths, Path.GetDirectoryName(file)!) is not null); }
+        catch (Exception e) when (e is Win32Exception or InvalidOperationException or NotSupportedException or UnauthorizedAccessException)
+        { return false; }
     }
 }
