@@ -2,12 +2,14 @@
 // Start: dotnet run --project stubs/central -- --urls http://127.0.0.1:5080 --data <folder> [--test-hooks]
 // Settings: --access-seconds (access token life, 900), --lock-seconds (lock-out, 900),
 // --register-limit (registrations per address and hour, 5). --test-hooks maps /test/* (memberships for tests).
-// Publish the sample releases: dotnet run --project stubs/central -- publish --data <folder> (see Releases.cs).
+// Publish the sample releases: dotnet run --project stubs/central -- publish --data <folder> (see Releases.cs),
+// with --launcher <built launcher folder> [--launcher-version 9.9.9] also the launcher's channel (LauncherChannel.cs).
 using Central;
 
 if (args is ["publish", ..])
 {
     Releases.Publish(args);
+    LauncherChannel.Publish(args);
     return;
 }
 

@@ -107,7 +107,7 @@ public static class Releases
         Console.WriteLine($"published the catalogue into {releases}, signed by {Kid(catalogKey)}");
     }
 
-    static ECDsa Key(string data, string name)
+    internal static ECDsa Key(string data, string name)
     {
         var file = Path.Combine(data, "keys", name + ".key");
         var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
@@ -119,7 +119,7 @@ public static class Releases
     static string Kid(ECDsa key) => Convert.ToHexStringLower(SHA256.HashData(key.ExportSubjectPublicKeyInfo())[..8]);
 
     /// <summary>X.json and its detached signature X.sig: {"kid", "sig"} (ECDSA P-256, SHA-256, IEEE P1363, base64).</summary>
-    static void Write(string path, JsonNode doc, ECDsa key)
+    internal static void Write(string path, JsonNode doc, ECDsa key)
     {
         var json = Encoding.UTF8.GetBytes(doc.ToJsonString(new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
         var sig = key.SignData(json, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
@@ -127,7 +127,7 @@ public static class Releases
         Copy(JsonSerializer.SerializeToUtf8Bytes(new { kid = Kid(key), sig = Convert.ToBase64String(sig) }), path + ".sig");
     }
 
-    static void Copy(byte[] bytes, string file)
+    internal static void Copy(byte[] bytes, string file)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         File.WriteAllBytes(file, bytes);
