@@ -97,6 +97,8 @@ public static class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        // Run as the root launcher, the version that is due (a self-update's trial, or the last healthy one) starts instead.
+        if (Health.HandOff(args)) return;
         // A second launch hands its arguments to the first and leaves.
         using var instance = SingleInstance.TryClaim(args);
         if (instance is null) return;
