@@ -77,6 +77,7 @@ public sealed class SetupTests : IDisposable
         Assert.Equal(paths.RootExe, exe);
         Assert.Equal([1, 2], File.ReadAllBytes(Path.Combine(paths.AppDir("1.0.0.0"), "lib", "a.dll")));
         Assert.Contains(Path.Combine("app-1.0.0.0", "LormeRex.App.dll") + "\0", Encoding.UTF8.GetString(File.ReadAllBytes(exe)));
+        Assert.Equal(new VersionRecord("1.0.0.0"), VersionRecord.Load(paths));
     }
 
     [Fact]

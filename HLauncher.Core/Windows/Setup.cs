@@ -49,6 +49,8 @@ public static partial class SetupRunner
         // ExtractToDirectory throws IOException for an entry outside the folder.
         ZipFile.ExtractToDirectory(package, dir, overwriteFiles: true);
         PutRootLauncher(paths, dir);
+        // The installed version is the one that starts, whatever self-updates came before.
+        new VersionRecord(version).Save(paths);
         return paths.RootExe;
     }
 
