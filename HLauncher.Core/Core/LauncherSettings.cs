@@ -17,8 +17,17 @@ public sealed record LauncherSettings
     public string? LastPlayed { get; init; }
     public IReadOnlyList<string>? SeenNews { get; init; }
 
-    public bool BackgroundOn(string gameId) => throw new NotImplementedException("issue H");
+    /// <summary>The games whose night background runs are switched on.</summary>
+    public IReadOnlyList<string>? BackgroundGames { get; init; }
 
+    public bool BackgroundOn(string gameId) => BackgroundGames?.Contains(gameId) == true;
+
+    /// <summary>The switch set for the game; the stored set keeps only supported games.</summary>
     public LauncherSettings WithBackground(string gameId, bool on, IEnumerable<string> supportedGameIds)
-        => throw new NotImplementedException("issue H");
+    {
+        var supported = supportedGameIds.ToHashSet();
+        var games = (BackgroundGames ?? []).Where(id => id != gameId);
+        if (on) games = games.Append(gameId);
+        return this with { BackgroundGames = games.Where(supported.Contains).Distinct().ToList() };
+    }
 }
