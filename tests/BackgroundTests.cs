@@ -1,6 +1,8 @@
+using System.Globalization;
 using System.Net;
+using HLauncher.App;
+using HLauncher.App.ViewModels;
 using HLauncher.Core;
-using HLauncher.Core.Windows;
 using HLauncher.Manifest;
 using Xunit;
 
@@ -9,6 +11,7 @@ namespace HLauncher.Tests;
 public sealed class BackgroundTests : IDisposable
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "hl-background-" + Guid.NewGuid().ToString("N"));
+    readonly Composition c;
     readonly LauncherPaths paths;
     readonly BackgroundRuns runs;
     readonly InstalledGame game;
@@ -16,8 +19,8 @@ public sealed class BackgroundTests : IDisposable
 
     public BackgroundTests()
     {
-        paths = new LauncherPaths(root);
-        runs = new BackgroundRuns(paths, new WindowsPlatform(), new NullLauncherLog());
+        c = AppTestApp.Compose(root);
+        (paths, runs) = (c.Paths, c.Background);
         game = new InstalledGame { Game = "cogito", InstallDir = Path.Combine(root, "Games", "cogito"), Build = 2 };
         Directory.CreateDirectory(game.InstallDir);
         Directory.CreateDirectory(paths.Plans);
@@ -42,6 +45,11 @@ public sealed class BackgroundTests : IDisposable
 
     void WritePlan(string id, long build, string command)
         => File.WriteAllText(BackgroundRuns.PlanPath(paths, "cogito"), $$"""{"game": "{{id}}", "build": {{build}}, "command": "{{command}}"}""");
+
+    /// <summary>The card's summary line, as the launcher shows it in English.</summary>
+    string Summary() => new MainViewModel(c, () => Loc.Load("en")).BackgroundSummary("cogito");
+
+    string When() => runs.Last("cogito")!.Started.ToLocalTime().ToString("dd.MM HH:mm", CultureInfo.InvariantCulture);
 
     async Task Ended()
     {
@@ -84,13 +92,12 @@ public sealed class BackgroundTests : IDisposable
     public async Task SessionSpendsItsWindowAndReportsMinutes()
     {
         var plan = Plan("echo advanced 135\n", "echo advanced 135\r\n");
-        Assert.Null(runs.Last("cogito"));
+        Assert.Equal("No background session yet.", Summary());
         runs.Start("cogito", plan, Night1);
         await Ended();
         Assert.True(runs.Spent("cogito", Night1));
         Assert.False(runs.Spent("cogito", Night1.AddDays(1)));
-        var last = runs.Last("cogito")!;
-        Assert.Equal((0, false, 135), (last.ExitCode, last.Asked, last.GameMinutes));
+        Assert.Equal($"Last session ({When()}): 2 h 15 min further in game.", Summary());
     }
 
     [Fact]
@@ -99,7 +106,7 @@ public sealed class BackgroundTests : IDisposable
         var plan = Plan("exit 2\n", "exit /b 2\r\n");
         runs.Start("cogito", plan, Night1);
         await Ended();
-        Assert.Equal((2, false, (int?)null), (runs.Last("cogito")!.ExitCode, runs.Last("cogito")!.Asked, runs.Last("cogito")!.GameMinutes));
+        Assert.Equal($"Last session ({When()}) failed.", Summary());
 
         // The session ends with code 3 once its input closes.
         plan = Plan("read line\nexit 3\n", "set /p line=\r\nexit /b 3\r\n");
@@ -108,6 +115,7 @@ public sealed class BackgroundTests : IDisposable
         Assert.True(await runs.StopAndWaitAsync("cogito", TimeSpan.FromSeconds(10), CancellationToken.None));
         await Ended();
         Assert.Equal((3, true), (runs.Last("cogito")!.ExitCode, runs.Last("cogito")!.Asked));
+        Assert.Equal($"Last session: {When()}", Summary());
     }
 
     [Fact]
