@@ -560,6 +560,8 @@ public sealed partial class MainViewModel(
             // seconds later.
             _ = ConfirmLater(game.Id);
             RememberLastPlayed(game.Id);
+            // The card is rebuilt as running, so the running watch sees it and brings Play back when it ends.
+            await LoadAsync();
         }
     }
 
