@@ -109,11 +109,11 @@ public static class Program
         App._composition = Composition.Create(platform, new DpapiSecretStore(paths.Secrets), CurrentUserRegistry.Read, Log(paths, platform),
             LauncherShortcuts.ForCurrentUser(), new RegistryWriter(), releaseRoot, Address("HLAUNCHER_CENTRAL"),
             isAllowedRoot: releaseRoot is null ? null : root => root.StartsWith(releaseRoot.AbsoluteUri, StringComparison.Ordinal) || IsAllowed(root));
-        App._args = args;
         App._instance = instance;
-        // The self-update restart passes "--health <nonce>".
+        // The self-update restart passes "--health <nonce>" after the arguments it was started with (a link's).
         var health = Array.IndexOf(args, "--health");
         App._healthNonce = health >= 0 && health + 1 < args.Length ? args[health + 1] : null;
+        App._args = health >= 0 ? args[..health] : args;
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }
 
