@@ -25,6 +25,7 @@ accounts.Map(app, testHooks);
 Crashes.Map(app, data, accounts);
 Social.Map(app, data, accounts);
 Releases.Map(app, config["data"] ?? "central-data", accounts);
+LaunchCodes.Map(accounts);
 // Later issues map their own files here, resolving bearer tokens through accounts.Bearer:
-// Social (issue D), Releases (issues E/F, which also set accounts.DownloadRoot and accounts.LaunchCode), Night (issue H).
+// Social (issue D), Releases (issues E/F, which also set accounts.DownloadRoot), LaunchCodes (issue G), Night (issue H).
 app.Run();
