@@ -110,12 +110,14 @@ public sealed class SetupTests : IDisposable
         Directory.CreateDirectory(Path.Combine(root, "runtimes"));
         File.WriteAllText(Path.Combine(root, "Old.dll"), "old");
         File.WriteAllText(paths.Settings, "{}");
+        new VersionRecord("1.0.0.0").Save(paths);
 
         LegacyInstall.MoveForSetup(new WindowsPlatform(), root, new NullLauncherLog(), new ExplorerWindows(new NullLauncherLog()));
 
         var aside = Assert.Single(Directory.GetDirectories(root, "legacy-*"));
         Assert.True(File.Exists(Path.Combine(aside, "Old.dll")) && Directory.Exists(Path.Combine(aside, "runtimes")));
         Assert.True(File.Exists(paths.Settings) && Directory.Exists(paths.AppDir("1.0.0.0")));
-        Assert.Equal(3, Directory.GetFileSystemEntries(root).Length);
+        Assert.Equal(new VersionRecord("1.0.0.0"), VersionRecord.Load(paths));
+        Assert.Equal(4, Directory.GetFileSystemEntries(root).Length);
     }
 }

@@ -105,7 +105,7 @@ public sealed class SelfUpdater
 /// </summary>
 public sealed record VersionRecord(string? Healthy, string? Trial = null, string? Nonce = null, string? Failed = null)
 {
-    static string FileOf(LauncherPaths paths) => Path.Combine(paths.Root, "versions.json");
+    internal static string FileOf(LauncherPaths paths) => Path.Combine(paths.Root, "versions.json");
 
     /// <summary>The record, or an empty one when it is missing or unreadable.</summary>
     public static VersionRecord Load(LauncherPaths paths)

@@ -8,14 +8,15 @@ public static class LegacyInstall
 {
     /// <summary>
     /// Moves an older install aside before the new files are unpacked: everything at the root but the app-* version
-    /// folders, the root launcher, the user's data and earlier legacy-* folders goes into a new dated folder
-    /// "legacy-yyyyMMdd-HHmmss" there, after closing the Explorer windows open inside the root.
+    /// folders, the root launcher, the launcher's and the user's data (version record, games' health records too) and
+    /// earlier legacy-* folders goes into a new dated folder "legacy-yyyyMMdd-HHmmss" there, after closing the Explorer
+    /// windows open inside the root.
     /// </summary>
     public static void MoveForSetup(IPlatform platform, string root, ILauncherLog log, ExplorerWindows explorer)
     {
         if (!Directory.Exists(root)) return;
         var paths = new LauncherPaths(root);
-        var kept = new[] { paths.RootExe, paths.Games, paths.Settings, paths.Installs, paths.Cache, paths.Trust, paths.Plans, paths.Logs, paths.Secrets }
+        var kept = new[] { paths.RootExe, paths.Games, paths.Settings, paths.Installs, paths.Cache, paths.Trust, paths.Plans, paths.Logs, paths.Secrets, VersionRecord.FileOf(paths), "healthy" }
             .Select(Path.GetFileName).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var appPrefix = Path.GetFileName(paths.AppDir(""));
         var old = Directory.EnumerateFileSystemEntries(root).Select(Path.GetFileName).OfType<string>()
