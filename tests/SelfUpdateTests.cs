@@ -24,8 +24,11 @@ public sealed class SelfUpdateTests : TempRoot
         server.Publish("launcher/stable/manifest", new { game = "launcher", channel = "stable", version, build = 2, files }, releaseKey);
     }
 
-    Task<string?> Prepare(string running, bool allowed = true)
+    Task<string?> Prepare(string running, bool allowed = true, bool installed = true)
     {
+        // Setup's root launcher, unless the launcher runs without an install.
+        Directory.CreateDirectory(Dir);
+        if (installed) File.WriteAllText(Paths.RootExe, ""); else File.Delete(Paths.RootExe);
         var trust = new TrustStore();
         trust.Vouch([CatalogServer.Vouched(releaseKey)]);
         return new SelfUpdater(server.Client(), Paths, trust, () => DateTimeOffset.UtcNow, new NullLauncherLog(), _ => allowed)
@@ -49,6 +52,7 @@ public sealed class SelfUpdateTests : TempRoot
     {
         Publish("2.0.0");
         Assert.Null(await Prepare("2.0.0"));
+        Assert.Null(await Prepare("1.0.0", installed: false));
         Assert.Null(await Prepare("1.0.0", allowed: false));
         server.Files["launcher/stable/manifest.json"] = CatalogServer.Utf8("{\"version\":\"3.0.0\",\"files\":[]}");
         Assert.Null(await Prepare("1.0.0"));

@@ -30,12 +30,13 @@ public sealed class SelfUpdater
         => new(new Uri(releaseRoot.AbsoluteUri.TrimEnd('/') + "/"), "launcher/" + channel + "/");
 
     /// <summary>
-    /// The version of a prepared newer launcher, or null: up to date, refused root, untrusted manifest, a version whose
-    /// trial failed, or unreachable. The new version is unpacked into its AppDir and becomes the trial the root
-    /// launcher starts next.
+    /// The version of a prepared newer launcher, or null: no root launcher installed to start it, up to date, refused
+    /// root, untrusted manifest, a version whose trial failed, or unreachable. The new version is unpacked into its
+    /// AppDir and becomes the trial the root launcher starts next.
     /// </summary>
     public async Task<string?> PrepareAsync(Uri channelRoot, CancellationToken ct)
     {
+        if (!File.Exists(paths.RootExe)) return null;
         if (!isAllowedRoot(channelRoot.AbsoluteUri))
         {
             log.Warn("selfUpdate.refused " + channelRoot);
