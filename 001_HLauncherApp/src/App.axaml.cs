@@ -189,7 +189,8 @@ public partial class App : Application
   {
     // Registration is skipped until the installed root executable exists.
     if(!File.Exists(paths.RootExe))return;
-    var size=0L;
+    // The running version's folder, counted as Setup counts it, so a start does not reset the entry's size to 0.
+    long Size()=>Directory.EnumerateFiles(AppContext.BaseDirectory,"*",PathGuard.NoReparse).Sum(f=>new FileInfo(f).Length);
     // Each step is isolated, so a failure in one is logged and the remaining steps still run;
     // other exception types still propagate.
     void Finish(string what,Action act){try{act();}
@@ -197,7 +198,7 @@ public partial class App : Application
         or ArgumentException or System.Security.SecurityException or
            System.Runtime.InteropServices.COMException)
       {log.Warn("finish."+what+".failed", e);}}
-    Finish("registry",()=>registry.RegisterUninstall(paths.Root,Composition.Version,size));
+    Finish("registry",()=>registry.RegisterUninstall(paths.Root,Composition.Version,Size()));
     // The scheme and Start-menu entries point at the launcher's executable.
     var rootExe=paths.RootExe;
     Finish("protocol",()=>registry.RegisterProtocol(rootExe));
