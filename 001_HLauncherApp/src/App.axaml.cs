@@ -85,9 +85,10 @@ public partial class App : Application
             if (e.ExceptionObject is not Exception ex) return;
             // Off the UI thread so a slow backend cannot become a second hang on top of the crash.
             var sent = Task.Run(() => crash.SendAsync(ex, Composition.Version));
-            // Only a non-UI thread waits, up to 10 seconds, for the report before the process goes
-            // down; waiting on the UI thread could block a continuation that needs that thread.
-            if (!Dispatcher.UIThread.CheckAccess()) sent.Wait(TimeSpan.FromSeconds(10));
+            // Every thread, the UI thread too (where most crashes land), waits up to 10 seconds for
+            // the report before the process goes down; the report runs on the pool, so the wait is
+            // bounded even if it needs something the UI thread holds.
+            sent.Wait(TimeSpan.FromSeconds(10));
         };
         TaskScheduler.UnobservedTaskException += (_, e) =>
             _ = Task.Run(() => crash.SendAsync(e.Exception, Composition.Version));
