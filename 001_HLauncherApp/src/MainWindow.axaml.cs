@@ -45,6 +45,7 @@ public partial class MainWindow : Window
                     // side toggle's caption, so the layout is reapplied here.
                     if (e.PropertyName is nameof(MainViewModel.SidesCollapsed) or nameof(MainViewModel.T)) { ApplyLayout(); return; }
                     if (e.PropertyName != nameof(MainViewModel.SignedIn)) return;
+                    _settings?.AccountChanged();
                     if (!vm.SignedIn) _friends?.StopStream(); else _friends?.StartStream();
                     // In the narrow layout the friends list stays unloaded until the rails widen.
                     if (Wide) LoadFriends();

@@ -153,6 +153,9 @@ public sealed class SettingsViewModel : ViewModelBase
 
     public string AccountText => SignedIn ? L["account.signedIn"] : L["account.signedOut"];
 
+    /// <summary>The session changed elsewhere (the sign-in card, the main window).</summary>
+    public void AccountChanged() { Raise(nameof(SignedIn)); Raise(nameof(AccountText)); }
+
     public bool HasTrustProblem => composition.Catalog.TrustProblem != null;
 
     public async Task SignInAsync()
