@@ -58,7 +58,7 @@ public partial class App : Application
             pickFolder: () => shown?.PickFolderAsync() ?? Task.FromResult<string?>(null));
         var account = new AccountViewModel(c, () => loc);
         var friends = new FriendsViewModel(c, () => loc, vm.GameName);
-        signIn = new SignInViewModel(c, () => loc, signedIn: () => vm.RefreshAccountAsync());
+        signIn = new SignInViewModel(c, () => loc, signedIn: vm.LoadAsync);
         var settings = new SettingsViewModel(c, () => loc,
             languageChanged: () =>
             {
