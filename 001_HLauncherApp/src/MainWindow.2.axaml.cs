@@ -84,6 +84,8 @@ public partial class MainWindow : Window
         // Set after the friends, account, settings and sign-in views are bound, so those controls
         // keep their own contexts rather than taking the main view model.
         DataContext = vm;
+        // Coming back to the window re-reads the account, e.g. after the e-mail was verified in the browser.
+        Activated += async (_, _) => await vm.RefreshAccountAsync();
         _settings = settings;
         _signIn = signIn;
         if (restart != null)
