@@ -74,7 +74,7 @@ public sealed class SocialRoundTripTests(CentralServer server) : IClassFixture<C
         Assert.Equal(0, (await aSocial.ChatsAsync())!.Single().Unread);
         Assert.Equal(201, (await aSocial.SendAsync(bId, "hello")).Status);
         Assert.Equal(aId, FriendsList.Message(await bFeed.Next("message"))!.From);
-        Assert.Equal(2, (await bSocial.MessagesAsync(aId))!.Count);
+        Assert.Equal(new[] { true, false }, (await bSocial.MessagesAsync(aId))!.Select(m => m.Read));
 
         await aSocial.SetAppearOfflineAsync(true);
         Assert.False((bool)(await bFeed.Next("presence"))["online"]!);

@@ -49,6 +49,7 @@ public sealed class FriendsList
         {
             Id = n, From = from, Body = Str(data, "body") ?? "",
             Sent = DateTimeOffset.TryParse(Str(data, "sent"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var at) ? at : default,
+            Read = data["read"] is JsonValue r && r.TryGetValue<bool>(out var read) && read,
         };
     }
 

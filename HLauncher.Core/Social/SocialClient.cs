@@ -10,6 +10,8 @@ public sealed class ChatMessage
     public string From { get; init; } = "";
     public string Body { get; init; } = "";
     public DateTimeOffset Sent { get; init; }
+    /// <summary>One's own message the other has read (as the history tells it).</summary>
+    public bool Read { get; init; }
 }
 
 public sealed record ChatSummary(string AccountId, int Unread, long LastId);

@@ -117,7 +117,13 @@ public sealed class Social
         app.MapPost("/presence/off", (HttpRequest r) => s.As(r, me => { s.beats.Remove(me.Id); s.Presence(); return Ok; }));
         app.MapGet("/chats", (HttpRequest r) => s.As(r, me => Results.Json(s.Chats(me))));
         app.MapGet("/chats/{id}/messages", (HttpRequest r, string id, long? after) => s.As(r, me => Results.Json(
-            s.state.Messages.Where(m => m.Id > (after ?? 0) && Between(m, me.Id, id)).Select(Json).ToList())));
+            s.state.Messages.Where(m => m.Id > (after ?? 0) && Between(m, me.Id, id)).Select(m =>
+            {
+                // Own messages carry whether the other has read them, so a reopened chat keeps its ticks.
+                var j = Json(m);
+                j["read"] = m.From == me.Id && m.Id <= s.state.ReadUpTo.GetValueOrDefault(id + ">" + me.Id);
+                return j;
+            }).ToList())));
         app.MapPost("/chats/{id}/messages", async (HttpRequest r, string id) =>
         {
             string body = Accounts.Str(await Accounts.Body(r), "body").Trim();

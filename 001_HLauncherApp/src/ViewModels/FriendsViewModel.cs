@@ -750,7 +750,7 @@ public sealed class FriendsViewModel : ViewModelBase
         // Duplicates are skipped by id, because the same message can arrive from a stream event, a
         // send reply and a pull.
         foreach (var m in messages.Where(m => Lines.All(l => l.Id != m.Id)))
-            Lines.Add(new ChatLine(m.Id, m.Body, m.From == _me, m.Sent.ToLocalTime().ToString("HH:mm", CultureInfo.InvariantCulture), false));
+            Lines.Add(new ChatLine(m.Id, m.Body, m.From == _me, m.Sent.ToLocalTime().ToString("HH:mm", CultureInfo.InvariantCulture), m.Read));
         Raise(nameof(ChatIsEmpty));
     }
 
