@@ -794,6 +794,8 @@ public sealed class FriendsViewModel : ViewModelBase
         if (ChatWith is { } open &&
             Shown.FirstOrDefault(r => r.AccountId == open.AccountId) is { } row)
             ChatWith = row with { Unread = 0 };
+        // A chat with someone no longer a friend (removed or blocked, by either side) closes.
+        else if (ChatWith is { } gone && _list.Friends.All(f => f.AccountId != gone.AccountId)) CloseChat();
 
         FillNotices();
         RaiseState();
