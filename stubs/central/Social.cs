@@ -13,7 +13,7 @@
 //   GET  presence                      200 {appearOffline};  PUT presence {appearOffline} 200
 //   POST presence/beat, presence/off   200; online = a beat in the last 90 s and not appearing offline
 //   GET  chats                         200 [{accountId, unread, lastId}]
-//   GET  chats/{id}/messages?after=N   200 [message], oldest first
+//   GET  chats/{id}/messages?after=N   200 [message + read (one's own, read by the other)], oldest first
 //   POST chats/{id}/messages {body}    201 message | 403 blocked (not friends) | 400 failed (empty or too long)
 //   POST chats/{id}/read {upTo}        200
 //   GET  notices?after=ID              200 [{id, type, from, fromUsername, read, seen, at, data}]; types friend.request,
