@@ -94,6 +94,24 @@ public sealed class InstallTests : TempRoot
     }
 
     [Fact]
+    public async Task TheReleasesBackgroundSectionBecomesThePlanFile()
+    {
+        var (plan, x) = (BackgroundRuns.PlanPath(Paths, "cogito"), CatalogServer.Utf8("x"));
+        server.Files[$"games/cogito/blobs/{CatalogServer.Hex(x)}"] = x;
+        server.Publish("games/cogito/stable/manifest", new
+        {
+            game = "cogito", channel = "stable", version = "1.1", build = 1, executable = "run.sh",
+            files = new[] { new { path = "run.sh", size = 1, sha256 = CatalogServer.Hex(x) } },
+            background = new { command = "run.sh", args = new[] { "--background" } },
+        }, releaseKey);
+        Assert.Equal(InstallOutcome.Done, await Apply());
+        Assert.Equal(["--background"], BackgroundRuns.Read(plan, Store.Get("cogito")!)!.Args);
+        Publish(2, ("run.sh", "y"));
+        Assert.Equal(InstallOutcome.Done, await Apply(release: (await Plan(Store.Get("cogito"))).Release));
+        Assert.False(File.Exists(plan));
+    }
+
+    [Fact]
     public async Task ASecondApplyResumesWhereTheFirstStopped()
     {
         Publish(1, ("run.sh", "0123456789abcdef"));

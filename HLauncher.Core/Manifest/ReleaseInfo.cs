@@ -20,6 +20,8 @@ public sealed class ReleaseManifest
     /// <summary>The relative path of the game's executable.</summary>
     public string Executable { get; init; } = "";
     public IReadOnlyList<ManifestFile> Files { get; init; } = [];
+    /// <summary>The optional "background" section ({"command", "args"}): the game's plan for night runs.</summary>
+    public HLauncher.Core.BackgroundPlan? Background { get; init; }
 }
 
 public sealed class ManifestFile

@@ -4,6 +4,7 @@ using System.Net.Http.Headers;
 using System.Runtime.Versioning;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using System.Text.Json;
 using HLauncher.Core;
 using HLauncher.Manifest;
 
@@ -26,8 +27,9 @@ public sealed class PatchOptions(int streams, int blockSize, long? maxBytesPerSe
 /// </summary>
 public sealed class Installer(HttpClient http, LauncherPaths paths, InstallStore installs, IPlatform platform, PatchOptions options, ILauncherLog log)
 {
-    /// <summary>A swap's journal: the record saved once the staged files are in place, and the old files to drop.</summary>
-    sealed record Swap(InstalledGame Record, string Staging, IReadOnlyList<string> Drop);
+    /// <summary>A swap's journal: the record saved once the staged files are in place, the old files to drop, and the
+    /// release's background plan.</summary>
+    sealed record Swap(InstalledGame Record, string Staging, IReadOnlyList<string> Drop, BackgroundPlan? Plan = null);
 
     readonly Stopwatch clock = new();
     long sent;
@@ -94,7 +96,7 @@ public sealed class Installer(HttpClient http, LauncherPaths paths, InstallStore
         if (results.Contains(InstallOutcome.DownloadPartial)) return InstallOutcome.DownloadPartial;
 
         var swap = new Swap(InstalledGame.Of(m, dir, DateTimeOffset.UtcNow), staging,
-            (installed?.Files ?? []).Select(f => f.Path).Except(m.Files.Select(f => f.Path)).ToList());
+            (installed?.Files ?? []).Select(f => f.Path).Except(m.Files.Select(f => f.Path)).ToList(), m.Background);
         installs.Write(installs.SwapFile(game.Id), swap);
         progress.Report(new(InstallPhase.Applying, total, total));
         if (platform.IsProcessRunningFrom(dir)) return InstallOutcome.SwapPending;
@@ -117,6 +119,7 @@ public sealed class Installer(HttpClient http, LauncherPaths paths, InstallStore
         // Not one file of the release is there as published: some other game's folder.
         if (report.Missing.Count + report.Damaged.Count == record.Files.Count) throw new AdoptionRefusedException("foreign");
         MarkExecutable(record);
+        WritePlan(record, release.Manifest.Background);
         installs.Save(report.Clean ? record with { LastFullCheck = DateTimeOffset.UtcNow } : record);
         return report;
     }
@@ -220,6 +223,7 @@ public sealed class Installer(HttpClient http, LauncherPaths paths, InstallStore
             }
             foreach (var p in s.Drop) Move(Path.Combine(dir, p), Path.Combine(old, p));
             MarkExecutable(s.Record);
+            WritePlan(s.Record, s.Plan);
             installs.Save(s.Record);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
@@ -263,6 +267,16 @@ public sealed class Installer(HttpClient http, LauncherPaths paths, InstallStore
             try { Directory.Delete(dir, true); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { log.Warn("install.tidy.failed", e); }
         }
+    }
+
+    /// <summary>The release's background section becomes the game's plan file (BackgroundRuns); a release without one
+    /// removes a stale plan.</summary>
+    void WritePlan(InstalledGame game, BackgroundPlan? plan)
+    {
+        var file = BackgroundRuns.PlanPath(paths, game.Game);
+        Directory.CreateDirectory(paths.Plans);
+        if (plan is null) File.Delete(file);
+        else File.WriteAllText(file, JsonSerializer.Serialize(plan with { Game = game.Game, Build = game.Build }, LauncherJson.Options));
     }
 
     static void MarkExecutable(InstalledGame game)
