@@ -6,6 +6,9 @@
 // The catalogue key (<data>/keys/<name>.key, "catalog" unless --key) and the release key (release.key) are made on
 // first publish. Each game's newest version folder is published (or --version where the game has it), as build
 // <its place among the game's version folders>. Games that need a right go to <data>/entitled/, never public.
+// Each game's executable (the catalogue's site.executable) is game.c built with cc; site.background becomes the
+// manifest's background plan.
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Encodings.Web;
@@ -75,6 +78,7 @@ public static class Releases
             foreach (var file in Directory.EnumerateFiles(Path.Combine(source, dir)))
                 Copy(File.ReadAllBytes(file), Path.Combine(releases, dir, Path.GetFileName(file)));
         var catalog = JsonNode.Parse(Fill("catalog.json"))!.AsObject();
+        var program = Compile(Path.Combine(source, "game.c"));
         foreach (var game in catalog["games"]!.AsArray().Select(g => g!.AsObject()))
         {
             var id = (string)game["id"]!;
@@ -85,18 +89,21 @@ public static class Releases
             var versions = Directory.GetDirectories(folder).Select(Path.GetFileName).OrderBy(v => Version.Parse(v!)).ToList();
             var version = versions.Contains(Arg("version", "")) ? Arg("version", "") : versions[^1]!;
             var into = Path.Combine(data, site["requiresEntitlement"]?.GetValue<bool>() == true ? "entitled" : "releases", "games", id);
+            var background = site["background"];
+            site.Remove("background");
             var files = new JsonArray();
-            foreach (var file in Directory.EnumerateFiles(Path.Combine(folder, version), "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
+            var payload = Path.Combine(folder, version);
+            foreach (var (path, bytes) in Directory.EnumerateFiles(payload, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal)
+                .Select(f => (Path.GetRelativePath(payload, f).Replace('\\', '/'), File.ReadAllBytes(f))).Append((executable, program)))
             {
-                var bytes = File.ReadAllBytes(file);
                 var hash = Convert.ToHexStringLower(SHA256.HashData(bytes));
                 Copy(bytes, Path.Combine(into, "blobs", hash));
-                files.Add(new JsonObject { ["path"] = Path.GetRelativePath(Path.Combine(folder, version), file).Replace('\\', '/'), ["size"] = bytes.Length, ["sha256"] = hash });
+                files.Add(new JsonObject { ["path"] = path, ["size"] = bytes.Length, ["sha256"] = hash });
             }
             Write(Path.Combine(into, "stable", "manifest"), new JsonObject
             {
                 ["game"] = id, ["channel"] = "stable", ["version"] = version, ["build"] = versions.IndexOf(version) + 1,
-                ["executable"] = executable, ["files"] = files,
+                ["executable"] = executable, ["files"] = files, ["background"] = background,
             }, releaseKey);
             Console.WriteLine($"published {id} {version} (build {versions.IndexOf(version) + 1})");
         }
@@ -105,6 +112,20 @@ public static class Releases
         Write(Path.Combine(releases, "catalog"), catalog, catalogKey);
         Write(Path.Combine(releases, "announcements"), JsonNode.Parse(Fill("announcements.json"))!, catalogKey);
         Console.WriteLine($"published the catalogue into {releases}, signed by {Kid(catalogKey)}");
+    }
+
+    /// <summary>The sample games' executable (game.c), built with the machine's C compiler.</summary>
+    static byte[] Compile(string file)
+    {
+        var output = Path.Combine(Path.GetTempPath(), "sample-game-" + Guid.NewGuid().ToString("N"));
+        using (var cc = Process.Start("cc", ["-O2", "-o", output, file]))
+        {
+            cc.WaitForExit();
+            if (cc.ExitCode != 0) throw new InvalidOperationException("cc failed on " + file);
+        }
+        var bytes = File.ReadAllBytes(output);
+        File.Delete(output);
+        return bytes;
     }
 
     internal static ECDsa Key(string data, string name)
