@@ -247,6 +247,7 @@ public partial class MainWindow : Window
         var panel = this.FindControl<Border>("SettingsPanel")!;
         // Settings and account panels never stay open together; opening one hides the other.
         panel.IsVisible = !panel.IsVisible;
+        _settings?.Refresh();
         if (panel.IsVisible)
             this.FindControl<Border>("AccountPanel")!.IsVisible = false;
     }

@@ -155,6 +155,9 @@ public sealed class SettingsViewModel : ViewModelBase
 
     public bool HasTrustProblem => composition.Catalog.TrustProblem != null;
 
+    /// <summary>Re-reads every value; the trust problem changes with each catalogue refresh.</summary>
+    public void Refresh() => Raise(null);
+
     public async Task SignInAsync()
     {
         // No cancellation; a null token set means the sign-in did not succeed.
