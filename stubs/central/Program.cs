@@ -27,6 +27,6 @@ Social.Map(app, data, accounts);
 Releases.Map(app, config["data"] ?? "central-data", accounts);
 Night.Map(app);
 LaunchCodes.Map(accounts);
-// Later issues map their own files here, resolving bearer tokens through accounts.Bearer:
-// Social (issue D), Releases (issues E/F, which also set accounts.DownloadRoot), LaunchCodes (issue G), Night (issue H).
+// Each part maps its own file above, resolving bearer tokens through accounts.Bearer: Social, Releases (which also
+// sets accounts.DownloadRoot), LaunchCodes and Night.
 app.Run();
