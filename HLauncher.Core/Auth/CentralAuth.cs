@@ -44,8 +44,7 @@ public sealed class CentralAuth
 
     public CentralAuth(HttpClient http, Uri central, IPlatform platform, ISecretStore secrets, Func<DateTimeOffset> clock, LauncherPaths paths, ILauncherLog log)
     {
-        // A base without a closing slash would lose its last segment when paths are added.
-        Central = central.AbsoluteUri.EndsWith('/') ? central : new Uri(central.AbsoluteUri + "/");
+        Central = LauncherJson.Folder(central);
         this.http = http;
         this.platform = platform;
         this.secrets = secrets;

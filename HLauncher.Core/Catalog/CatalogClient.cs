@@ -15,9 +15,9 @@ public sealed class CatalogClient
 
     public CatalogClient(HttpClient http, LauncherPaths paths, Uri root, Func<DateTimeOffset> clock, TrustStore? initialTrust, ILauncherLog log)
     {
-        (this.http, this.paths, this.root, this.log) = (http, paths, root, log);
+        (this.http, this.paths, this.root, this.log) = (http, paths, LauncherJson.Folder(root), log);
         Trust = TrustStore.Open(paths.Trust, initialTrust);
-        Policy = new CatalogPolicy(root);
+        Policy = new CatalogPolicy(this.root);
     }
 
     /// <summary>Which hosts links and pictures may come from.</summary>
@@ -39,7 +39,7 @@ public sealed class CatalogClient
         var fresh = false;
         if (await FetchAsync("catalog", ct) is { } c)
         {
-            var doc = Parse<Catalog>(c.Json);
+            var doc = LauncherJson.Parse<Catalog>(c.Json);
             if (doc is not null && Trust.TrustCatalog(c.Json, c.Sig, doc.CatalogKey))
             {
                 Trust.Vouch(doc.ReleaseKeys);
@@ -50,7 +50,7 @@ public sealed class CatalogClient
         }
         if (TrustProblem is null && await FetchAsync("announcements", ct) is { } a)
         {
-            if (Trust.VerifyCatalog(a.Json, a.Sig) && Parse<AnnouncementsDocument>(a.Json) is not null) Store("announcements", a);
+            if (Trust.VerifyCatalog(a.Json, a.Sig) && LauncherJson.Parse<AnnouncementsDocument>(a.Json) is not null) Store("announcements", a);
             else TrustProblem = "The announcements' signature does not verify against the trusted catalogue key.";
         }
         if (Cached<Catalog>("catalog") is not { } catalog) return null;
@@ -79,13 +79,7 @@ public sealed class CatalogClient
     T? Cached<T>(string name) where T : class
     {
         var file = Path.Combine(paths.Cache, name + ".json");
-        return File.Exists(file) ? Parse<T>(File.ReadAllBytes(file)) : null;
-    }
-
-    static T? Parse<T>(byte[] json) where T : class
-    {
-        try { return JsonSerializer.Deserialize<T>(json, LauncherJson.Options); }
-        catch (JsonException) { return null; }
+        return File.Exists(file) ? LauncherJson.Parse<T>(File.ReadAllBytes(file)) : null;
     }
 }
 

@@ -37,7 +37,6 @@ public sealed class InstallStore
 
     internal static T? Read<T>(string file) where T : class
     {
-        try { return File.Exists(file) ? JsonSerializer.Deserialize<T>(File.ReadAllBytes(file), LauncherJson.Options) : null; }
-        catch (JsonException) { return null; }
+        return File.Exists(file) ? LauncherJson.Parse<T>(File.ReadAllBytes(file)) : null;
     }
 }

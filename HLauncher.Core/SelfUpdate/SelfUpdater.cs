@@ -27,7 +27,7 @@ public sealed class SelfUpdater
 
     /// <summary>&lt;releaseRoot&gt;/launcher/&lt;channel&gt;/</summary>
     public static Uri ChannelRoot(Uri releaseRoot, string channel)
-        => new(new Uri(releaseRoot.AbsoluteUri.TrimEnd('/') + "/"), "launcher/" + channel + "/");
+        => new(LauncherJson.Folder(releaseRoot), "launcher/" + channel + "/");
 
     /// <summary>
     /// The version of a prepared newer launcher, or null: no root launcher installed to start it, up to date, refused

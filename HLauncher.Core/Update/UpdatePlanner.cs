@@ -32,17 +32,11 @@ public sealed class UpdatePlanner
         }
         catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException && !ct.IsCancellationRequested)
         { return new(UpdateAction.Unreachable); }
-        var manifest = trust.VerifyRelease(json, sig) ? Read(json) : null;
+        var manifest = trust.VerifyRelease(json, sig) ? LauncherJson.Parse<ReleaseManifest>(json) : null;
         if (manifest is null || manifest.Game != game.Id || manifest.Channel != channel || !manifest.Files.All(f => Safe(f.Path)) || !Safe(manifest.Executable))
             return new(UpdateAction.Refused);
         var release = new ReleaseInfo { Manifest = manifest, Root = t => source.RootAsync(game, channel, t) };
         return new(installed is null ? UpdateAction.Install : manifest.Build > installed.Build ? UpdateAction.Update : UpdateAction.UpToDate, release);
-    }
-
-    static ReleaseManifest? Read(byte[] json)
-    {
-        try { return JsonSerializer.Deserialize<ReleaseManifest>(json, LauncherJson.Options); }
-        catch (JsonException) { return null; }
     }
 
     /// <summary>Relative, '/'-separated, never climbing out of the install folder.</summary>
