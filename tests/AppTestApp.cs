@@ -23,7 +23,7 @@ public static class AppTestApp
     }
 
     /// <summary>A composition over a temp root that reaches no network. Composition.Create is not used
-    /// because its catalogue, HTTP client and Steam lookup belong to issues E and G.</summary>
+    /// because it roots its paths at the app's folder and reaches the network and the registry.</summary>
     public static Composition Compose(string root)
     {
         var paths = new LauncherPaths(root);

@@ -81,7 +81,7 @@ public sealed class AppTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void Closing_hides_to_the_tray_while_keep_in_tray_is_on_and_tells_once()
+    public void Closing_hides_to_the_tray_while_keep_in_tray_is_on_and_marks_its_notice_shown()
     {
         var window = Window(out _);
         var vm = (MainViewModel)window.DataContext!;

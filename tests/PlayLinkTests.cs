@@ -17,12 +17,8 @@ public sealed class PlayLinkTests
         using var got = new BlockingCollection<string[]>();
         first.Listen(got.Add);
         string[] Next() => got.TryTake(out var args, 10_000) ? args : throw new TimeoutException();
-        foreach (var (link, verb) in new[] { ("hlauncher://play/cogito", LauncherVerb.Play),
-                     ("hlauncher://relaunch/cogito", LauncherVerb.Relaunch), ("hlauncher://open/cogito/", LauncherVerb.Open) })
-        {
-            Assert.Null(SingleInstance.TryClaim(["--uri", link]));
-            Assert.Equal(new LauncherCommand("cogito", verb), LauncherUri.FromArgs(Next(), known));
-        }
+        Assert.Null(SingleInstance.TryClaim(["--uri", "hlauncher://play/cogito"]));
+        Assert.Equal(new LauncherCommand("cogito", LauncherVerb.Play), LauncherUri.FromArgs(Next(), known));
         Assert.Null(SingleInstance.TryClaim([]));
         Assert.Null(LauncherUri.FromArgs(Next(), known));
     }

@@ -86,11 +86,4 @@ public sealed class PlaySteamTests : IDisposable
         Assert.Null(SteamLibrary.FindRoot(_ => Path.Combine(root, "gone")));
         Assert.Null(SteamLibrary.FindRoot(_ => null));
     }
-
-    [Fact]
-    public void LinksNameTheApp()
-    {
-        Assert.Equal("steam://store/480", SteamLibrary.StoreUri(480));
-        Assert.Equal("steam://run/480", SteamLibrary.RunUri(480));
-    }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the launcher's central account service (later also its release host), for loopback use only.
+// Stand-in for the launcher's central account service and its release host, for loopback use only.
 // Start: dotnet run --project stubs/central -- --urls http://127.0.0.1:5080 --data <folder> [--test-hooks]
 // Settings: --access-seconds (access token life, 900), --lock-seconds (lock-out, 900),
 // --register-limit (registrations per address and hour, 5). --test-hooks maps /test/* (memberships for tests).
@@ -27,6 +27,5 @@ Social.Map(app, data, accounts);
 Releases.Map(app, config["data"] ?? "central-data", accounts);
 Night.Map(app);
 LaunchCodes.Map(accounts);
-// Each part maps its own file above, resolving bearer tokens through accounts.Bearer: Social, Releases (which also
-// sets accounts.DownloadRoot), LaunchCodes and Night.
+// Each part maps its own file above; Releases and LaunchCodes also answer accounts.DownloadRoot and .LaunchCode.
 app.Run();

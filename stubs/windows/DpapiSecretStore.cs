@@ -1,5 +1,5 @@
 // Stand-in for the Windows DPAPI secret store (HLauncher.Core/Windows/Only/DpapiSecretStore.cs), compiled in its
-// place off Windows: each secret is a plain file in the folder that only the current user may read or write.
+// place off Windows: each secret is a plain file that only the current user may read or write.
 using System.Text;
 using HLauncher.Core.Auth;
 
@@ -22,7 +22,7 @@ public sealed class DpapiSecretStore(string folder) : ISecretStore
             return;
         }
         Directory.CreateDirectory(folder);
-        // The file is created owner-only, so the secret is never readable by others, not even for a moment.
+        // A new file is created owner-only, so the secret is not readable by others.
         var options = new FileStreamOptions { Mode = FileMode.Create, Access = FileAccess.Write };
         if (!OperatingSystem.IsWindows()) options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
         using var stream = new FileStream(file, options);
