@@ -320,5 +320,5 @@ public sealed class CentralAuth
 
     static HashSet<string> Names(JsonArray array) => [.. array.Select(n => n is JsonValue v && v.TryGetValue(out string? s) ? s : null).OfType<string>()];
 
-    static string? Text(JsonObject? json, string key) => json?[key] is JsonValue v && v.TryGetValue(out string? s) ? s : null;
+    static string? Text(JsonObject? json, string key) => json is null ? null : FriendsList.Str(json, key);
 }
