@@ -1,4 +1,4 @@
-// Part of the central service's stand-in, standing in for the release host's launcher channel (release-format.md):
+// Part of the central service's stand-in, standing in for the release host's launcher channel:
 // publishes a built launcher folder as the launcher's own channel, signed by the release key:
 //   dotnet run --project stubs/central -- publish --data <folder> --launcher <built launcher folder, absolute>
 //       [--launcher-version <version>] [--launcher-channel stable]

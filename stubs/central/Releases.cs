@@ -1,4 +1,4 @@
-// Part of the central service's stand-in, standing in for the release host (release-format.md): serves
+// Part of the central service's stand-in, standing in for the release host: serves
 // <data>/releases/ under /releases/, answers per-account download roots (/releases/dl/<token>/) for games the
 // account has a right to, and publishes the sample release source (stubs/releases) signed with its own keys:
 //   dotnet run --project stubs/central -- publish --data <folder> [--source stubs/releases] [--key <name>]

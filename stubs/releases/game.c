@@ -1,5 +1,5 @@
 /* Sample game of the release host's stand-in, built with cc by publish into each sample game's payload. It keeps a
-   save in its folder and runs for about 30 seconds; with --background (the release's background plan) it runs until
+   save in its folder and runs for about 40 seconds, past the launcher's 30-second health check; with --background (the release's background plan) it runs until
    its standard input closes and then prints "advanced <minutes>" (a game minute per second). */
 #include <stdio.h>
 #include <string.h>
@@ -25,6 +25,6 @@ int main(int argc, char **argv)
     }
     printf("%s running\n", argv[0]);
     fflush(stdout);
-    sleep(30);
+    sleep(40);
     return 0;
 }

@@ -2,7 +2,6 @@ using HLauncher.Core;
 
 namespace HLauncher.App.ViewModels;
 
-// The missing part of MainViewModel: Repair's work.
 public sealed partial class MainViewModel
 {
     /// <summary>

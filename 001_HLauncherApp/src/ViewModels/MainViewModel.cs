@@ -201,6 +201,7 @@ public sealed partial class MainViewModel(
         Raise(nameof(SubscriptionText));
         Raise(nameof(RestartText));
         Raise(nameof(RestartButtonText));
+        Raise(nameof(NewsTabName));
         Raise(nameof(T));
     }
 
