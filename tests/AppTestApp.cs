@@ -23,21 +23,25 @@ public static class AppTestApp
     }
 
     /// <summary>A composition over a temp root that reaches no network. Composition.Create is not used
-    /// because it roots its paths at the app's folder and reaches the network and the registry.</summary>
-    public static Composition Compose(string root)
+    /// because it roots its paths at the app's folder and reaches the network and the registry.
+    /// With <paramref name="central"/> (a CentralServer) it reaches that stand-in as the central service and, under
+    /// releases/, as the release host, as Program.Main's two settings do.</summary>
+    public static Composition Compose(string root, Uri? central = null, IPlatform? platform = null)
     {
         var paths = new LauncherPaths(root);
-        var platform = new WindowsPlatform();
+        platform ??= new WindowsPlatform();
         var http = new HttpClient();
         var log = new NullLauncherLog();
-        var nowhere = new Uri("http://127.0.0.1:9/");
+        var nowhere = central ?? new Uri("http://127.0.0.1:9/");
+        var releases = new Uri(nowhere, "releases/");
         var installs = new InstallStore(paths, platform);
+        var catalog = new CatalogClient(http, paths, releases, () => DateTimeOffset.UtcNow, null, log);
         return new Composition
         {
-            Paths = paths, Platform = platform, Http = http, Log = log, ReleaseRoot = nowhere, Central = nowhere,
-            Settings = new SettingsStore(paths, platform), Installs = installs,
-            Catalog = new CatalogClient(http, paths, nowhere, () => DateTimeOffset.UtcNow, null, log),
-            Icons = new GameIcons(http, paths, new CatalogPolicy(nowhere), log),
+            Paths = paths, Platform = platform, Http = http, Log = log, ReleaseRoot = releases, Central = nowhere,
+            IsAllowedRoot = r => r.StartsWith(releases.AbsoluteUri, StringComparison.Ordinal),
+            Settings = new SettingsStore(paths, platform), Installs = installs, Catalog = catalog,
+            Icons = new GameIcons(http, paths, catalog.Policy, log),
             Launcher = new GameLauncher(paths, installs, platform, log),
             Auth = new CentralAuth(http, nowhere, platform, new DpapiSecretStore(paths.Secrets), () => DateTimeOffset.UtcNow, paths, log),
             Background = new BackgroundRuns(paths, platform, log),

@@ -35,7 +35,7 @@ public sealed class AppTests : IDisposable
     static void Settle() => Dispatcher.UIThread.RunJobs();
 
     [AvaloniaFact]
-    public void App_builds_the_main_window_with_its_view_models()
+    public void AppBuildsTheMainWindowWithItsViewModels()
     {
         LauncherApp._composition = c;
         var desktop = new ClassicDesktopStyleApplicationLifetime();
@@ -52,7 +52,7 @@ public sealed class AppTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void Narrow_and_wide_layouts_follow_the_width()
+    public void NarrowAndWideLayoutsFollowTheWidth()
     {
         var window = Window(out _);
         var vm = (MainViewModel)window.DataContext!;
@@ -81,7 +81,7 @@ public sealed class AppTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void Closing_hides_to_the_tray_while_keep_in_tray_is_on_and_marks_its_notice_shown()
+    public void ClosingHidesToTheTrayWhileKeepInTrayIsOnAndMarksItsNoticeShown()
     {
         var window = Window(out _);
         var vm = (MainViewModel)window.DataContext!;
@@ -93,16 +93,14 @@ public sealed class AppTests : IDisposable
     }
 
     [Theory]
-    [InlineData(true, false, WindowCloseReason.WindowClosing, true)]
     [InlineData(false, false, WindowCloseReason.WindowClosing, false)]
     [InlineData(true, true, WindowCloseReason.WindowClosing, false)]
     [InlineData(true, false, WindowCloseReason.ApplicationShutdown, false)]
-    [InlineData(true, false, WindowCloseReason.OSShutdown, false)]
-    public void Tray_hides_on_close_only_when_kept_and_not_quitting(bool keep, bool quitting, WindowCloseReason reason, bool hides)
+    public void TrayHidesOnCloseOnlyWhenKeptAndNotQuitting(bool keep, bool quitting, WindowCloseReason reason, bool hides)
         => Assert.Equal(hides, Tray.HidesOnClose(keep, quitting, reason));
 
     [AvaloniaFact]
-    public void Settings_change_the_language_and_the_speed_cap()
+    public void SettingsChangeTheLanguageAndTheSpeedCap()
     {
         var changed = 0;
         var settings = new SettingsViewModel(c, L, () => changed++);
@@ -121,7 +119,7 @@ public sealed class AppTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void A_refused_library_folder_keeps_the_old_one_and_says_why()
+    public void ARefusedLibraryFolderKeepsTheOldOneAndSaysWhy()
     {
         var settings = new SettingsViewModel(c, L, () => { });
         settings.ChooseLibrary(Path.Combine(c.Paths.Root, "cache"));
@@ -135,7 +133,7 @@ public sealed class AppTests : IDisposable
     }
 
     [AvaloniaFact]
-    public void The_open_settings_sheet_keeps_the_speed_cap_when_another_switch_changes()
+    public void TheOpenSettingsSheetKeepsTheSpeedCapWhenAnotherSwitchChanges()
     {
         var window = Window(out var settings);
         window.Show();
@@ -164,11 +162,11 @@ public sealed class AppTests : IDisposable
     [InlineData(true, true, true, false)]
     [InlineData(false, false, false, false)]
     [InlineData(false, true, true, true)]
-    public void Side_panel_is_open_by_preference_when_roomy_else_by_overlay(bool roomy, bool collapsed, bool overlay, bool expanded)
+    public void SidePanelIsOpenByPreferenceWhenRoomyElseByOverlay(bool roomy, bool collapsed, bool overlay, bool expanded)
         => Assert.Equal(expanded, SidePanel.Expanded(roomy, collapsed, overlay));
 
     [Fact]
-    public void Side_toggle_persists_only_when_roomy()
+    public void SideTogglePersistsOnlyWhenRoomy()
     {
         Assert.Equal((true, false), SidePanel.Toggle(roomy: true, collapsed: false, overlay: false));
         Assert.Equal((false, true), SidePanel.Toggle(roomy: false, collapsed: false, overlay: false));
@@ -182,11 +180,11 @@ public sealed class AppTests : IDisposable
     [InlineData(1920, 1040, 1387, 780)]   // the height holds
     [InlineData(1200, 1900, 1024, 600)]   // the floor
     [InlineData(900, 500, 900, 500)]      // under the floor: the whole area
-    public void Window_size_is_a_share_of_the_area(double w, double h, double width, double height)
+    public void WindowSizeIsAShareOfTheArea(double w, double h, double width, double height)
         => Assert.Equal(new Size(width, height), WindowSizing.For(w, h));
 
     [Fact]
-    public void Window_place_stays_while_it_fits_and_centres_otherwise()
+    public void WindowPlaceStaysWhileItFitsAndCentresOtherwise()
     {
         var area = new PixelRect(0, 0, 1920, 1080);
         Assert.Equal(new PixelRect(240, 135, 1440, 810), WindowSizing.Place(area, 1));

@@ -10,7 +10,7 @@ using HLauncher.Core.Auth;
 namespace HLauncher.Tests;
 
 /// <summary>The central stand-in, run as a child process on a free loopback port with its own data folder.</summary>
-public sealed class CentralServer : IDisposable
+public class CentralServer : IDisposable
 {
     readonly Process process;
     readonly StringBuilder output = new();
@@ -47,6 +47,20 @@ public sealed class CentralServer : IDisposable
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         return port;
+    }
+
+    /// <summary>Runs the stand-in's publish command over this server's data: the sample releases, with <paramref name="more"/>.</summary>
+    public void Publish(params string[] more)
+    {
+        string dll = typeof(CentralServer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "CentralDll").Value!;
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardOutput = true };
+        foreach (string a in (string[])[dll, "publish", "--data", Data, "--source", Path.Combine(dll, "../../../../../releases"),
+                     "--base", new Uri(Address, "releases/").AbsoluteUri, .. more])
+            start.ArgumentList.Add(a);
+        using var publish = Process.Start(start)!;
+        publish.StandardOutput.ReadToEnd();
+        publish.WaitForExit();
+        Assert.Equal(0, publish.ExitCode);
     }
 
     public void Dispose()

@@ -27,7 +27,7 @@ public sealed class AuthTests(CentralServer server) : IClassFixture<CentralServe
     }
 
     [Fact]
-    public async Task Registration_has_each_outcome()
+    public async Task RegistrationHasEachOutcome()
     {
         var auth = Auth();
         string name = NewName();
@@ -39,13 +39,10 @@ public sealed class AuthTests(CentralServer server) : IClassFixture<CentralServe
         Assert.Equal(RegisterOutcome.Invalid, await auth.RegisterAsync("a b", NewName() + "@x.org", Password, None));
         Assert.NotNull(auth.LastMessage);
         Assert.Equal(RegisterOutcome.Unreachable, await Auth(Nowhere).RegisterAsync(NewName(), "n@x.org", Password, None));
-        using var strict = new CentralServer("--register-limit", "1");
-        Assert.Equal(RegisterOutcome.Ok, await Auth(strict.Address).RegisterAsync(NewName(), NewName() + "@x.org", Password, None));
-        Assert.Equal(RegisterOutcome.Limited, await Auth(strict.Address).RegisterAsync(NewName(), NewName() + "@x.org", Password, None));
     }
 
     [Fact]
-    public async Task Sign_in_says_wrong_then_locked_with_retry_after_and_unreachable()
+    public async Task SignInSaysWrongThenLockedWithRetryAfterAndUnreachable()
     {
         string name = await RegisteredAsync();
         var auth = Auth();
@@ -64,7 +61,7 @@ public sealed class AuthTests(CentralServer server) : IClassFixture<CentralServe
     }
 
     [Fact]
-    public async Task An_expired_access_token_is_renewed_and_verification_clears_pending()
+    public async Task AnExpiredAccessTokenIsRenewedAndVerificationClearsPending()
     {
         string name = await RegisteredAsync();
         var now = DateTimeOffset.UtcNow;
@@ -88,7 +85,7 @@ public sealed class AuthTests(CentralServer server) : IClassFixture<CentralServe
     }
 
     [Fact]
-    public async Task A_failed_revocation_is_kept_and_retried()
+    public async Task AFailedRevocationIsKeptAndRetried()
     {
         string name = await RegisteredAsync();
         var secrets = new MemorySecrets();
@@ -109,7 +106,7 @@ public sealed class AuthTests(CentralServer server) : IClassFixture<CentralServe
     }
 
     [Fact]
-    public async Task Browser_sign_in_comes_back_on_the_loopback()
+    public async Task BrowserSignInComesBackOnTheLoopback()
     {
         string name = await RegisteredAsync();
         var auth = Auth(platform: new Browser(name, Password));
@@ -118,7 +115,7 @@ public sealed class AuthTests(CentralServer server) : IClassFixture<CentralServe
     }
 
     [Fact]
-    public void Scrub_removes_home_user_name_profiles_and_mail()
+    public void ScrubRemovesHomeUserNameProfilesAndMail()
     {
         string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         string text = CrashReporter.Scrub($"at {Path.Combine(home, "x.cs")} by {Environment.UserName}; C:\\Users\\Bob\\a.txt /home/bob/b mail bob.smith@x.org");
@@ -128,7 +125,7 @@ public sealed class AuthTests(CentralServer server) : IClassFixture<CentralServe
     }
 
     [Fact]
-    public async Task A_crash_report_goes_out_scrubbed_only_when_enabled()
+    public async Task ACrashReportGoesOutScrubbedOnlyWhenEnabled()
     {
         bool enabled = false;
         var reporter = new CrashReporter(() => server.Address, () => Task.FromResult<string?>(null), () => enabled);

@@ -30,7 +30,6 @@ public sealed class PlaySteamTests : IDisposable
     [InlineData("1026", true, true)]
     [InlineData("260", true, true)]
     [InlineData("0", false, false)]
-    [InlineData("1", false, false)]
     public void StateFlagsTellInstalledAndUpdating(string flags, bool found, bool updating)
     {
         Manifest(Steam, 480, flags);

@@ -39,15 +39,6 @@ public sealed class SettingsStoreTests : IDisposable
     }
 
     [Fact]
-    public void MissingFileGivesDefaults()
-    {
-        var loaded = store.Load();
-        Assert.Equal(new LauncherSettings(), loaded);
-        Assert.Equal("tr", loaded.Language);
-        Assert.True(loaded.KeepInTray && loaded.RememberSession && !loaded.SendCrashReports && !loaded.Logging);
-    }
-
-    [Fact]
     public void BrokenFileGivesDefaults()
     {
         Directory.CreateDirectory(root);

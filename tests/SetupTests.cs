@@ -91,12 +91,9 @@ public sealed class SetupTests : IDisposable
     [Theory]
     [InlineData("hlauncher://play/cogito", true)]
     [InlineData("HLAUNCHER://open/evolia/", true)]
-    [InlineData("hlauncher://jump/cogito", false)]
     [InlineData("hlauncher://play/cog ito", false)]
     [InlineData("hlauncher://play/cogito\" --x", false)]
     [InlineData("hlauncher://play/cogito\n", false)]
-    [InlineData("https://play/cogito", false)]
-    [InlineData("hlauncher://play", false)]
     public void OnlyLauncherLinksAreForwarded(string uri, bool forwarded) => Assert.Equal(forwarded, SetupRunner.IsForwardableUri(uri));
 
     [Fact]

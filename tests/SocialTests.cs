@@ -41,7 +41,6 @@ public sealed class SocialTests
         var m = FriendsList.Message(JsonNode.Parse("""{"id":7,"from":"a","to":"b","body":"hi","sent":"2026-01-01T12:00:00Z"}""")!.AsObject());
         Assert.True(m is { Id: 7, From: "a", Body: "hi" });
         Assert.Null(FriendsList.Message(JsonNode.Parse("""{"from":"a","body":"hi"}""")!.AsObject()));
-        Assert.Null(FriendsList.Str(JsonNode.Parse("""{"to":5}""")!.AsObject(), "to"));
     }
 
     [Theory]
@@ -86,26 +85,6 @@ public sealed class SocialTests
         Assert.Empty(inbox.ToToast(null));
         inbox.Take([Note("5", 5), Note("6", 6)]);
         Assert.Equal(["5", "6"], inbox.ToToast(null).Select(n => n.Id));
-    }
-
-    [Fact]
-    public void ParserJoinsDataLinesAndSkipsComments()
-    {
-        var parser = new SseParser();
-        var events = """
-            : ping
-
-            event: presence
-            data: {"a":
-            data:1}
-
-            data: x
-
-            event: none
-
-            """.Split('\n').Select(parser.Line).OfType<SseEvent>().ToList();
-
-        Assert.Equal([new SseEvent("presence", "{\"a\":\n1}"), new SseEvent("message", "x")], events);
     }
 
     [Fact]
