@@ -5,7 +5,8 @@
 //   POST friends/requests {username}   200 {state: "sent" | "accepted" (their request was waiting)}
 //                                      | 404 notFound | 400 self | 403 blocked | 409 already
 //   POST friends/{id}/{action}         accept, decline, cancel (a request, or a friendship), remove, block, unblock:
-//                                      200 {} | 404 notFound; a request or a message writes a notice for the other
+//                                      200 {} | 404 notFound; a request or a message writes a notice for the other;
+//                                      accept, decline and cancel read the request's notice
 //   GET  friends/stream                text/event-stream, a ": ping" comment every 20 s; events (data JSON):
 //                                      friends {} (lists changed), presence {accountId, online, game, title},
 //                                      message {id, from, to, body, sent}, read {accountId (the reader), upTo},
@@ -15,7 +16,7 @@
 //   GET  chats                         200 [{accountId, unread, lastId}]
 //   GET  chats/{id}/messages?after=N   200 [message + read (one's own, read by the other)], oldest first
 //   POST chats/{id}/messages {body}    201 message | 403 blocked (not friends) | 400 failed (empty or too long)
-//   POST chats/{id}/read {upTo}        200
+//   POST chats/{id}/read {upTo}        200; the reader's chat.message notices of the messages read become read
 //   GET  notices?after=ID              200 [{id, type, from, fromUsername, read, seen, at, data}]; types friend.request,
 //                                      friend.accepted, chat.message (data {body})
 //   POST notices/mark {ids, read}      200 (read false: seen)
@@ -138,6 +139,8 @@ public sealed class Social
                 s.state.ReadUpTo[key] = Math.Max(upTo, s.state.ReadUpTo.GetValueOrDefault(key));
                 s.Save();
                 s.Push(id, "read", new JsonObject { ["accountId"] = me.Id, ["upTo"] = s.state.ReadUpTo[key] });
+                // A message's notice is written just after it, so its id is the message's plus one.
+                s.ReadNotices(me.Id, n => n.Type == "chat.message" && n.From == id && n.Id - 1 <= s.state.ReadUpTo[key]);
                 return Ok;
             });
         });
@@ -153,10 +156,7 @@ public sealed class Social
             var ids = (b["ids"] as JsonArray ?? []).Select(i => i is JsonValue iv && iv.TryGetValue(out string? t) ? t : null).OfType<string>().ToList();
             return s.As(r, me =>
             {
-                foreach (var n in s.state.Notices.Where(n => n.To == me.Id && ids.Contains(n.Id.ToString())))
-                    (n.Seen, n.Read) = (true, n.Read || read);
-                s.Save();
-                s.Push(me.Id, "notices", new JsonObject { [read ? "read" : "seen"] = new JsonArray([.. ids.Select(i => (JsonNode?)i)]) });
+                s.Mark(me.Id, ids, read);
                 return Ok;
             });
         });
@@ -243,6 +243,8 @@ public sealed class Social
         };
         if (!done) return new Refusal(404, "notFound", "Nothing to do.");
         if (action == "accept") Notify(other, "friend.accepted", me);
+        if (action is "accept" or "decline") ReadNotices(me.Id, n => n.Type == "friend.request" && n.From == other);
+        if (action == "cancel") ReadNotices(other, n => n.Type == "friend.request" && n.From == me.Id);
         Changed(me.Id, other);
         return Ok;
     }
@@ -353,6 +355,22 @@ public sealed class Social
         state.Notices.Add(n);
         Save();
         Push(to, "notice", Json(n));
+    }
+
+    /// <summary>Marks the owner's notices as seen (<paramref name="read"/> false) or read, and tells the owner.</summary>
+    void Mark(string to, List<string> ids, bool read)
+    {
+        foreach (var n in state.Notices.Where(n => n.To == to && ids.Contains(n.Id.ToString())))
+            (n.Seen, n.Read) = (true, n.Read || read);
+        Save();
+        Push(to, "notices", new JsonObject { [read ? "read" : "seen"] = new JsonArray([.. ids.Select(i => (JsonNode?)i)]) });
+    }
+
+    /// <summary>Marks as read the owner's unread notices that <paramref name="which"/> picks, if any.</summary>
+    void ReadNotices(string to, Func<Note, bool> which)
+    {
+        var ids = state.Notices.Where(n => n.To == to && !n.Read && which(n)).Select(n => n.Id.ToString()).ToList();
+        if (ids.Count > 0) Mark(to, ids, true);
     }
 
     /// <summary>Saves and tells both sides their lists changed.</summary>
