@@ -15,7 +15,7 @@ public sealed class SetupTests : IDisposable
         if (Directory.Exists(root)) Directory.Delete(root, true);
     }
 
-    sealed class MemoryRegistry : IRegistry
+    internal sealed class MemoryRegistry : IRegistry
     {
         public readonly Dictionary<string, Dictionary<string, object>> Keys = [];
 
@@ -25,7 +25,7 @@ public sealed class SetupTests : IDisposable
             foreach (var (name, value) in values) k[name] = value;
         }
 
-        public void DeleteTree(string key) => Keys.Remove(key);
+        public void DeleteTree(string key) => Keys.Keys.Where(k => k == key || k.StartsWith(key + @"\")).ToList().ForEach(k => Keys.Remove(k));
     }
 
     const string Uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\";

@@ -97,6 +97,12 @@ public static class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        // The uninstall entry's command is carried out by whichever launcher receives it, before any hand-off.
+        if (args is ["--uninstall"])
+        {
+            SetupRunner.Uninstall(LauncherPaths.ForCurrentUser(), new WindowsPlatform(), new RegistryWriter(), LauncherShortcuts.ForCurrentUser());
+            return;
+        }
         // Run as the root launcher, the version that is due (a self-update's trial, or the last healthy one) starts instead.
         if (Health.HandOff(args)) return;
         // A second launch hands its arguments to the first and leaves.

@@ -5,16 +5,20 @@ public sealed partial class LauncherShortcuts
 {
     readonly string[] folders;
 
-    LauncherShortcuts(params string[] folders) => this.folders = folders;
+    internal LauncherShortcuts(params string[] folders) => this.folders = folders;
 
     public void ForLauncher(string launcherExe) => Put("LormeRex", launcherExe, "", launcherExe);
 
     public void ForGame(CatalogGame game, string launcherExe, string? iconPath)
         => Put(Name(game), launcherExe, $"--uri {LauncherUri.Scheme}play/{game.Id}", iconPath ?? launcherExe);
 
-    public void RemoveGame(CatalogGame game, string launcherExe)
+    public void RemoveGame(CatalogGame game, string launcherExe) => Remove(Name(game));
+
+    public void RemoveLauncher() => Remove("LormeRex");
+
+    void Remove(string name)
     {
-        foreach (var folder in folders) File.Delete(Path.Combine(folder, Name(game) + Extension));
+        foreach (var folder in folders) File.Delete(Path.Combine(folder, name + Extension));
     }
 
     void Put(string name, string target, string arguments, string icon)

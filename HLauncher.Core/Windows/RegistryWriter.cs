@@ -45,6 +45,13 @@ public sealed class RegistryWriter
 
     public void UnregisterGame(string gameId) => registry.DeleteTree(Uninstall + "HLauncher." + gameId);
 
+    /// <summary>Removes the launcher's own entry and the link scheme.</summary>
+    public void UnregisterLauncher()
+    {
+        registry.DeleteTree(Uninstall + "HLauncher");
+        registry.DeleteTree(@"Software\Classes\" + Scheme);
+    }
+
     void Entry(string id, string name, string version, string location, string uninstall, long sizeBytes, string icon)
         => registry.Write(Uninstall + id, new Dictionary<string, object>
         {

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -53,6 +54,36 @@ public static partial class SetupRunner
         // The installed version is the one that starts, whatever self-updates came before.
         new VersionRecord(version).Save(paths);
         return paths.RootExe;
+    }
+
+    /// <summary>
+    /// The uninstall entry's command: removes the launcher's entry, the link scheme, its shortcuts and each installed
+    /// game's entry and shortcut, then its own files under the root (the app-* folders, the root launcher and the version
+    /// record). Games' folders and the user's data stay.
+    /// </summary>
+    public static void Uninstall(LauncherPaths paths, IPlatform platform, RegistryWriter registry, LauncherShortcuts shortcuts)
+    {
+        registry.UnregisterLauncher();
+        shortcuts.RemoveLauncher();
+        // A game's shortcut is named after the cached catalogue's entry, else after its id.
+        var games = InstallStore.Read<Catalog>(Path.Combine(paths.Cache, "catalog.json"))?.Games ?? [];
+        foreach (var id in new InstallStore(paths, platform).All().Select(g => g.Game))
+        {
+            registry.UnregisterGame(id);
+            shortcuts.RemoveGame(games.FirstOrDefault(g => g.Id == id) ?? new CatalogGame { Id = id }, paths.RootExe);
+        }
+        var own = Directory.GetDirectories(paths.Root, Path.GetFileName(paths.AppDir("*"))).Append(paths.RootExe).Append(VersionRecord.FileOf(paths));
+        if (OperatingSystem.IsWindows())
+        {
+            // Windows keeps a running program's files: they are removed once this process has exited.
+            var list = string.Join(",", own.Select(f => "'" + f.Replace("'", "''") + "'"));
+            Process.Start(new ProcessStartInfo("powershell.exe", ["-NoProfile", "-Command",
+                $"Wait-Process -Id {Environment.ProcessId}; Remove-Item -LiteralPath {list} -Recurse -Force"]) { CreateNoWindow = true, WorkingDirectory = paths.Root })?.Dispose();
+            return;
+        }
+        foreach (var f in own)
+            if (Directory.Exists(f)) Directory.Delete(f, true);
+            else File.Delete(f);
     }
 
     // The root launcher is a copy of the version's apphost bound to "app-<version>/LormeRex.App.dll" instead of
