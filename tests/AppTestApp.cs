@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
 using HLauncher.App;
+using HLauncher.App.ViewModels;
 using HLauncher.Core;
 using HLauncher.Core.Auth;
 using HLauncher.Core.Steam;
@@ -21,6 +22,14 @@ public static class AppTestApp
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
         return AppBuilder.Configure<LauncherApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
     }
+
+    /// <summary>MainViewModel as App.Start builds it, its texts in the stored language.</summary>
+    public static MainViewModel Main(Composition c, Func<string, Task<bool>>? confirm = null, Func<Task<string?>>? pickFolder = null)
+        => new(c, () => Loc.Load(c.Settings.Load().Language), confirm, pickFolder);
+
+    /// <summary>Presses the action labelled by <paramref name="key"/> on a game's card.</summary>
+    public static Task Press(MainViewModel vm, string game, string key)
+        => vm.Cards.Single(x => x.GameId == game).Actions.Single(a => a.Label == vm.T[key]).Run();
 
     /// <summary>A composition over a temp root that reaches no network. Composition.Create is not used
     /// because it roots its paths at the app's folder and reaches the network and the registry.

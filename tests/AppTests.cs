@@ -26,7 +26,7 @@ public sealed class AppTests : IDisposable
 
     MainWindow Window(out SettingsViewModel settings)
     {
-        var vm = new MainViewModel(c, L);
+        var vm = AppTestApp.Main(c);
         settings = new SettingsViewModel(c, L, () => { });
         return new MainWindow(vm, settings, new SignInViewModel(c, L, () => Task.CompletedTask), null,
             new AccountViewModel(c, L), new FriendsViewModel(c, L, vm.GameName));

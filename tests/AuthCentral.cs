@@ -20,11 +20,8 @@ public class CentralServer : IDisposable
     internal CentralServer(params string[] settings)
     {
         Address = new Uri($"http://127.0.0.1:{FreePort()}/");
-        string dll = typeof(CentralServer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "CentralDll").Value!;
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (string a in (string[])[dll, "--urls", Address.AbsoluteUri.TrimEnd('/'), "--data", Data, "--test-hooks", .. settings])
-            start.ArgumentList.Add(a);
+        var start = StandIn(["--urls", Address.AbsoluteUri.TrimEnd('/'), "--data", Data, "--test-hooks", .. settings]);
+        start.RedirectStandardError = true;
         process = Process.Start(start)!;
         process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         process.ErrorDataReceived += (_, e) => { };
@@ -34,6 +31,17 @@ public class CentralServer : IDisposable
         for (int i = 0; ; i++)
             try { http.GetAsync(new Uri(Address, "me")).Result.Dispose(); break; }
             catch (AggregateException) when (i < 200 && !process.HasExited) { Thread.Sleep(100); }
+    }
+
+    static readonly string Dll = typeof(CentralServer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "CentralDll").Value!;
+
+    /// <summary>The stand-in's command line with <paramref name="args"/>, its output read by the caller.</summary>
+    static ProcessStartInfo StandIn(string[] args)
+    {
+        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardOutput = true };
+        foreach (string a in (string[])[Dll, .. args])
+            start.ArgumentList.Add(a);
+        return start;
     }
 
     public Uri Address { get; }
@@ -52,12 +60,8 @@ public class CentralServer : IDisposable
     /// <summary>Runs the stand-in's publish command over this server's data: the sample releases, with <paramref name="more"/>.</summary>
     public void Publish(params string[] more)
     {
-        string dll = typeof(CentralServer).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "CentralDll").Value!;
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { RedirectStandardOutput = true };
-        foreach (string a in (string[])[dll, "publish", "--data", Data, "--source", Path.Combine(dll, "../../../../../releases"),
-                     "--base", new Uri(Address, "releases/").AbsoluteUri, .. more])
-            start.ArgumentList.Add(a);
-        using var publish = Process.Start(start)!;
+        using var publish = Process.Start(StandIn(["publish", "--data", Data, "--source", Path.Combine(Dll, "../../../../../releases"),
+            "--base", new Uri(Address, "releases/").AbsoluteUri, .. more]))!;
         publish.StandardOutput.ReadToEnd();
         publish.WaitForExit();
         Assert.Equal(0, publish.ExitCode);

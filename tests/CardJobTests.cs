@@ -19,22 +19,17 @@ public sealed class CardJobTests(SampleReleases server) : IClassFixture<SampleRe
     MainViewModel Main(out Composition c, string at = "a", Uri? central = null, string? pick = null)
     {
         c = AppTestApp.Compose(Path.Combine(root, at), central ?? server.Address);
-        var composition = c;
-        return new MainViewModel(c, () => Loc.Load(composition.Settings.Load().Language),
-            confirm: _ => Task.FromResult(true), pickFolder: () => Task.FromResult(pick));
+        return AppTestApp.Main(c, confirm: _ => Task.FromResult(true), pickFolder: () => Task.FromResult(pick));
     }
 
     static IEnumerable<string> Labels(MainViewModel vm, string game)
         => vm.Cards.Single(x => x.GameId == game).Actions.Select(a => a.Label);
 
-    static Task Run(MainViewModel vm, string game, string key)
-        => vm.Cards.Single(x => x.GameId == game).Actions.Single(a => a.Label == vm.T[key]).Run();
-
     async Task<(MainViewModel, Composition)> Installed(Uri? central = null)
     {
         var vm = Main(out var c, central: central);
         await vm.LoadAsync();
-        await Run(vm, "cogito", "btn.install");
+        await AppTestApp.Press(vm, "cogito", "btn.install");
         return (vm, c);
     }
 
@@ -52,7 +47,7 @@ public sealed class CardJobTests(SampleReleases server) : IClassFixture<SampleRe
         using var http = new HttpClient();
         (await http.PostAsJsonAsync(new Uri(server.Address, "test/grant"), new { login = name, tier = "member" })).EnsureSuccessStatusCode();
         await vm.LoadAsync();
-        await Run(vm, "evolia", "btn.install");
+        await AppTestApp.Press(vm, "evolia", "btn.install");
         Assert.Equal("", vm.StatusLine);
         Assert.True(File.Exists(GameLauncher.Executable(c.Installs.Get("evolia")!)));
     }
@@ -64,7 +59,7 @@ public sealed class CardJobTests(SampleReleases server) : IClassFixture<SampleRe
         var (vm, c) = await Installed(own.Address);
         own.Publish();
         await vm.LoadAsync();
-        await Run(vm, "cogito", "btn.update");
+        await AppTestApp.Press(vm, "cogito", "btn.update");
         var site = c.Installs.Get("cogito")!;
         Assert.Equal("1.0.1", site.Version);
         Assert.True(IntegrityChecker.Fast(site).Clean);
@@ -78,9 +73,9 @@ public sealed class CardJobTests(SampleReleases server) : IClassFixture<SampleRe
         string file = Path.Combine(site.InstallDir, site.Files.First(f => f.Path != site.Executable).Path);
         byte[] good = File.ReadAllBytes(file);
         File.WriteAllText(file, "damaged");
-        await Run(vm, "cogito", "btn.play");
+        await AppTestApp.Press(vm, "cogito", "btn.play");
         Assert.Equal(vm.T["status.repairNeeded"], vm.StatusLine);
-        await Run(vm, "cogito", "btn.repair");
+        await AppTestApp.Press(vm, "cogito", "btn.repair");
         Assert.Equal(good, File.ReadAllBytes(file));
         Assert.Equal("", vm.StatusLine);
     }
@@ -92,7 +87,7 @@ public sealed class CardJobTests(SampleReleases server) : IClassFixture<SampleRe
         string dir = c.Installs.Get("cogito")!.InstallDir;
         Directory.CreateDirectory(Path.Combine(dir, "saves"));
         File.WriteAllText(Path.Combine(dir, "saves", "slot1"), "save");
-        await Run(vm, "cogito", "btn.uninstall");
+        await AppTestApp.Press(vm, "cogito", "btn.uninstall");
         Assert.Null(c.Installs.Get("cogito"));
         Assert.False(Directory.Exists(dir));
         Assert.Contains(vm.T["btn.install"], Labels(vm, "cogito"));
@@ -105,7 +100,7 @@ public sealed class CardJobTests(SampleReleases server) : IClassFixture<SampleRe
         string copy = first.Installs.Get("cogito")!.InstallDir;
         var vm = Main(out var c, "b", pick: copy);
         await vm.LoadAsync();
-        await Run(vm, "cogito", "btn.adopt");
+        await AppTestApp.Press(vm, "cogito", "btn.adopt");
         Assert.Equal(vm.T["adopt.done"], vm.StatusLine);
         var site = c.Installs.Get("cogito")!;
         Assert.Equal(copy, site.InstallDir);

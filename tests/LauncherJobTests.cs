@@ -18,17 +18,10 @@ public sealed class LauncherJobTests(SampleReleases server) : IClassFixture<Samp
 
     public void Dispose() => Directory.Delete(root, true);
 
-    MainViewModel Main(out Composition c)
-    {
-        c = AppTestApp.Compose(root, server.Address);
-        var composition = c;
-        return new MainViewModel(c, () => Loc.Load(composition.Settings.Load().Language));
-    }
-
     [Fact]
     public async Task LibraryShowsTheCataloguesCardsWithTheNewsUntilSeen()
     {
-        var vm = Main(out _);
+        var vm = AppTestApp.Main(AppTestApp.Compose(root, server.Address));
         await vm.LoadAsync();
         Assert.Equal(["cogito", "evolia", "steamy"], vm.Cards.Select(card => card.GameId));
         Assert.Equal("", vm.StatusLine);

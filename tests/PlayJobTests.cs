@@ -30,18 +30,15 @@ public sealed class PlayJobTests(SampleReleases server) : IClassFixture<SampleRe
     async Task<MainViewModel> Loaded()
     {
         c = AppTestApp.Compose(root, server.Address, platform);
-        var vm = new MainViewModel(c, () => L);
+        var vm = AppTestApp.Main(c);
         await vm.LoadAsync();
         return vm;
     }
 
-    Task Run(MainViewModel vm, string label)
-        => vm.Cards.Single(x => x.GameId == "cogito").Actions.Single(a => a.Label == L[label]).Run();
-
     /// <summary>cogito installed through its card, as a user would; answers where it went.</summary>
     async Task<string> Install(MainViewModel vm)
     {
-        await Run(vm, "btn.install");
+        await AppTestApp.Press(vm, "cogito", "btn.install");
         return c.Installs.Get("cogito")!.InstallDir;
     }
 
@@ -50,7 +47,7 @@ public sealed class PlayJobTests(SampleReleases server) : IClassFixture<SampleRe
     {
         var vm = await Loaded();
         var dir = await Install(vm);
-        await Run(vm, "btn.play");
+        await AppTestApp.Press(vm, "cogito", "btn.play");
         Assert.Equal((Path.Combine(dir, "cogito"), "", dir), Assert.Single(platform.Started));
         Assert.Equal("", vm.StatusLine);
     }
