@@ -125,6 +125,12 @@ public sealed class AccountJobTests(CentralServer server) : IClassFixture<Centra
             b.Friends.Draft = "hello";
             await b.Friends.SendChatAsync();
             await Until(() => a.Friends.Lines.Any(line => line is { Text: "hello", Mine: false }));
+
+            // A chat closed before its history comes shows none of it.
+            var opening = a.Friends.OpenChatAsync(a.Friends.Shown.Single());
+            a.Friends.CloseChat();
+            await opening;
+            Assert.Empty(a.Friends.Lines);
         }
         finally
         {

@@ -686,6 +686,8 @@ public sealed class FriendsViewModel : ViewModelBase
         ChatNotice = "";
         Draft = "";
         var messages = await Task.Run(() => _social.MessagesAsync(row.AccountId));
+        // A chat switched or closed meanwhile keeps what it shows.
+        if (ChatWith?.AccountId != row.AccountId) return;
         if (messages is null)
         {
             ChatNotice = L["chat.failed"];
@@ -711,6 +713,7 @@ public sealed class FriendsViewModel : ViewModelBase
         if (ChatWith is not { } chat || !CanSendChat) return;
 
         var (status, body) = await Task.Run(() => _social.SendAsync(chat.AccountId, Draft.Trim()));
+        if (ChatWith?.AccountId != chat.AccountId) return;
         if (status == 201 && body is { } obj && FriendsList.Message(obj) is { } m)
         {
             Draft = "";
@@ -731,7 +734,7 @@ public sealed class FriendsViewModel : ViewModelBase
         // shown id are fetched.
         var after = Lines.Count > 0 ? Lines[^1].Id : 0;
         var older = await Task.Run(() => _social.MessagesAsync(chat.AccountId, after));
-        if (older is { Count: > 0 })
+        if (older is { Count: > 0 } && ChatWith?.AccountId == chat.AccountId)
         {
             Add(older);
             await MarkReadAsync();
@@ -741,8 +744,9 @@ public sealed class FriendsViewModel : ViewModelBase
     private Task MarkReadAsync()
     {
         if (ChatWith is not { } chat || Lines.Count == 0) return Task.CompletedTask;
-        // Read up to the last line's id, which assumes Lines is kept in id order.
-        return Task.Run(() => _social.ReadAsync(chat.AccountId, Lines[^1].Id));
+        // Read up to the last line's id, which assumes Lines is kept in id order; it is taken here, on the UI thread.
+        var upTo = Lines[^1].Id;
+        return Task.Run(() => _social.ReadAsync(chat.AccountId, upTo));
     }
 
     private void Add(IEnumerable<ChatMessage> messages)

@@ -607,6 +607,13 @@ public sealed partial class MainViewModel(
             StatusLine = L["status.noRight"];
             return;
         }
+        catch (InvalidOperationException ex)
+        {
+            // As on the card: logged, so the update watch and the click that asked go on.
+            zm.Log.Warn("plan.failed " + game.Id, ex);
+            StatusLine = L["status.refused"];
+            return;
+        }
         if (plan.Action == UpdateAction.Unreachable)
         {
             StatusLine = L["status.unreachable"];
@@ -653,6 +660,7 @@ public sealed partial class MainViewModel(
         }
         catch (ArgumentException ex)
         {
+            if (vm is not null) vm.Progress = 0;
             StatusLine = L.Format("settings.libraryRefused", ex.Message);
             return;
         }
@@ -728,6 +736,12 @@ public sealed partial class MainViewModel(
         catch (NoRightException)
         {
             StatusLine = L["status.noRight"];
+            return;
+        }
+        catch (InvalidOperationException ex)
+        {
+            zm.Log.Warn("plan.failed " + game.Id, ex);
+            StatusLine = L["status.refused"];
             return;
         }
         if (plan.Action == UpdateAction.Unreachable)
