@@ -8,13 +8,12 @@ using HLauncher.Core;
 
 namespace HLauncher.App.ViewModels;
 
-// Список друзей на экране лаунчера. Всё, что знает UI, собирается этим классом
-// отдельно от разбора сетевого ответа.
+// The friends list on the launcher's screen. Everything the UI knows is gathered by this class,
+// apart from the parsing of the network answer.
 //
-// Панель открыта — лента подключена, и сервер сам рассылает, что произошло.
-// Опрос остаётся страховкой, когда лента не встала: тогда без него панель снова
-// замирала бы между нажатиями. В чате в этом случае сообщения подтягивает
-// проверка связи.
+// While the panel is open the stream is connected, and the server itself sends what happened.
+// Polling stays as a safety net for when the stream is down: without it the panel would freeze
+// again between clicks. In a chat, the connection check then pulls the messages.
 public sealed class FriendsViewModel : ViewModelBase
 {
     private Composition _composition;
@@ -23,16 +22,16 @@ public sealed class FriendsViewModel : ViewModelBase
 
     private Func<string, string?>? _gameName;
 
-    // Работают не в потоке интерфейса: каждый из них это запрос к серверу.
+    // These run off the UI thread: each of them is a request to the server.
     private readonly FriendsClient _client;
 
     private readonly SocialClient _social;
 
-    // Лента реального времени. Статусы друзей, входящие и переписка не ждут
-    // опроса: сервер присылает это сразу.
+    // The real-time stream. Friends' statuses, incoming requests and messages do not wait for
+    // polling: the server sends them at once.
     private readonly FriendsStream _stream;
 
-    // Оповещения о друзьях.
+    // Notices about friends.
     private readonly ProfileClient _profile;
 
     private readonly LookPictures _pictures;
@@ -44,7 +43,7 @@ public sealed class FriendsViewModel : ViewModelBase
     private Notice? _toast;
     private DispatcherTimer? _toastTimer;
 
-    // Пока работает лента, дополнительный цикл списков не гоняется.
+    // While the stream works, no extra loop over the lists is run.
     private CancellationTokenSource? _streamStop;
     private bool _live;
     private FriendsList _list;
@@ -111,13 +110,13 @@ public sealed class FriendsViewModel : ViewModelBase
 
     public bool HasNoticeRows => NoticeRows.Count > 0;
 
-    // В лепестке сбоку — то, что ещё не прочитано.
+    // On the side tab: what is not read yet.
     public int UnreadNotices => _inbox.Unread;
 
-    // На лепестке сбоку.
+    // On the side tab.
     public bool HasUnreadNotices => _inbox.Unread > 0;
 
-    // Больше девяти слипалось бы в двузначное и сдвигало лепесток — обрезаем.
+    // More than nine would run into two digits and shift the tab, so it is cut.
     public string UnreadNoticesText => _inbox.Unread <= 9 ? _inbox.Unread.ToString(CultureInfo.InvariantCulture) : "9+";
 
     public bool ShowNotices
@@ -216,7 +215,7 @@ public sealed class FriendsViewModel : ViewModelBase
         }
     }
 
-    // Только до первой загрузки: при каждом следующем опросе не мигать.
+    // Only until the first load, so later polls do not flicker.
     public bool ShowLoading => Loading && !_loaded;
 
     public string LoadingText => L["friends.loading"];
@@ -243,7 +242,7 @@ public sealed class FriendsViewModel : ViewModelBase
 
     public int IncomingCount => Incoming.Count;
 
-    // В значке больше одной цифры — не место: знак, как у колокольчика выше.
+    // The badge has no room for more than one digit: the same sign as the bell's above.
     public string IncomingBadge =>
         Incoming.Count <= 9 ? Incoming.Count.ToString(CultureInfo.InvariantCulture) : "9+";
 
@@ -253,7 +252,7 @@ public sealed class FriendsViewModel : ViewModelBase
 
     public bool ShowEmpty => _loaded && !Failed && Shown.Count == 0;
 
-    // Переключатель «Появиться оффлайн».
+    // The "Appear offline" switch.
     public bool AppearOffline
     {
         get => _appearOffline;
@@ -279,11 +278,11 @@ public sealed class FriendsViewModel : ViewModelBase
         }
     }
 
-    // Чат вместо списков, не в отдельном окне: закрыл — и список на месте, как
-    // и был.
+    // The chat takes the lists' place, not a separate window: closing it brings the list back as
+    // it was.
     public bool InChat => ChatWith is not null;
 
-    // Список — только когда не открыт ни чат, ни оповещения.
+    // The list shows only when neither a chat nor the notices are open.
     public bool InLists => ChatWith is null && !ShowNotices;
 
     public string ChatTitle => ChatWith?.Name ?? "";
@@ -348,9 +347,9 @@ public sealed class FriendsViewModel : ViewModelBase
         _chats = chats ?? _chats;
         _loaded = true;
 
-        var (_, old) = await Task.Run(() => _profile.ProfileAndNotifyAsync());
+        var (_, toasts) = await Task.Run(() => _profile.ProfileAndNotifyAsync());
         // A null from the profile call leaves the current toast setting unchanged.
-        if (old is { } o) _inbox.Toasts = o;
+        if (toasts is { } on) _inbox.Toasts = on;
         // Only notices newer than the last id the inbox already holds are asked for, so each poll
         // fetches just the tail.
         var notices = await Task.Run(() => _profile.NoticesAsync(_inbox.LastId));
@@ -375,8 +374,8 @@ public sealed class FriendsViewModel : ViewModelBase
         _ticks++;
         if (_ticks % 2 == 1) await Task.Run(() => _social.BeatAsync());
 
-        // С работающей лентой опрос списков — повтор того же самого. Нужен он, только
-        // когда лента встала — и тогда в чате сообщения подтягивает сам цикл связи.
+        // With the stream working, polling the lists repeats the same thing. It is needed only
+        // when the stream is down, and then the connection loop itself pulls the chat's messages.
         if (_live) return;
         // Reached only while the stream is down, so the open chat gets new messages from polling
         // instead of from "message" events.
@@ -416,7 +415,7 @@ public sealed class FriendsViewModel : ViewModelBase
         stop?.Cancel();
     }
 
-    // Связь встала или пришла заново. Только на перемене.
+    // The connection went down or came back. Only on a change.
     private void OnLive(bool connected)
     {
         // The stream can report the same state repeatedly; only a change reloads the lists and the
@@ -467,9 +466,9 @@ public sealed class FriendsViewModel : ViewModelBase
                 case "notices":
                     // The same loop handles both lists: ids under "seen" are marked with false and
                     // ids under "read" with true.
-                    foreach (var (key, seen) in new[] { ("seen", false), ("read", true) })
+                    foreach (var (key, read) in new[] { ("seen", false), ("read", true) })
                         if (data[key] is JsonArray ids)
-                            _inbox.Mark(ids.Select(i => i?.GetValue<string>()).OfType<string>().ToList(), seen);
+                            _inbox.Mark(ids.Select(i => i?.GetValue<string>()).OfType<string>().ToList(), read);
                     FillNotices();
                     break;
 
@@ -503,8 +502,8 @@ public sealed class FriendsViewModel : ViewModelBase
         // Our own messages sent from elsewhere to a closed chat do not count as unread.
         if (message.From == _me || other.Length == 0) return;
 
-        // Счётчик ставится вручную — сервер и так его знает, а заново добывать
-        // весь список диалогов, чтобы взять одно число, незачем.
+        // The count is set by hand: the server knows it anyway, and fetching the whole list of
+        // chats again to take one number is not worth it.
         var list = _chats.ToList();
         var at = list.FindIndex(s => s.AccountId == other);
         if (at < 0)
@@ -537,8 +536,8 @@ public sealed class FriendsViewModel : ViewModelBase
 
     private void Toasts()
     {
-        // The id of the open chat is passed in, presumably so a message from the person already
-        // being talked to does not pop up as a toast.
+        // The id of the open chat is passed in, so a message from the person already being talked
+        // to does not pop up as a toast.
         var ready = _inbox.ToToast(ChatWith?.AccountId);
         if (ready.Count == 0) return;
         var ids = ready.Select(n => n.Id).ToList();
@@ -583,7 +582,7 @@ public sealed class FriendsViewModel : ViewModelBase
             Shown.Concat(_list.Friends.Select(f => new FriendRow(f.AccountId, f.Username ?? L["friends.noName"], "", false, 0, null)))
                  .FirstOrDefault(r => r.AccountId == from) is { } row)
         {
-            // Иначе чат открылся бы сзади, за панелью уведомлений.
+            // Otherwise the chat would open behind the notices panel.
             ShowNotices = false;
             await OpenChatAsync(row);
             return;
@@ -592,7 +591,7 @@ public sealed class FriendsViewModel : ViewModelBase
         ShowNotices = true;
     }
 
-    // Принять и отклонить с той же строки, без захода в список заявок.
+    // Accept and decline from the same row, without going to the list of requests.
     public async Task AnswerNoticeAsync(string id, bool accept)
     {
         if (_inbox.Newest.FirstOrDefault(x => x.Id == id) is not { From: { } from } n) return;
@@ -623,16 +622,16 @@ public sealed class FriendsViewModel : ViewModelBase
     {
         var who = n.FromUsername ?? L["friends.noName"];
 
-        if (n.Type == "chat.message") return $"{who}: {Words(n.Data["body"])}";
+        if (n.Type == "chat.message") return $"{who}: {StringOf(n.Data["body"])}";
 
-        if (n.Type == "system" && n.Data["text"] is JsonObject text && Words(text[L.Language]) is { Length: > 0 } s) return s;
-        var text2 = L.Format(n.TextKey, who);
+        if (n.Type == "system" && n.Data["text"] is JsonObject text && StringOf(text[L.Language]) is { Length: > 0 } s) return s;
+        var formatted = L.Format(n.TextKey, who);
         // When the key has no translation, Format returns the key itself; a generic text is shown
         // instead of the raw key.
-        return text2 == n.TextKey ? L["notice.other"] : text2;
+        return formatted == n.TextKey ? L["notice.other"] : formatted;
     }
 
-    private static string? Words(JsonNode? node) => node is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
+    private static string? StringOf(JsonNode? node) => node is JsonValue v && v.TryGetValue<string>(out var s) ? s : null;
 
     private void FillNotices()
     {
@@ -652,8 +651,8 @@ public sealed class FriendsViewModel : ViewModelBase
 
     public Task SignOffAsync() => _composition.Auth.HasStoredSession ? _social.OffAsync() : Task.CompletedTask;
 
-    // Решает число, а не слова сервера: ответ бывает и «добавлен», и «запрос
-    // отправлен», и в каждом нужна свое.
+    // The status code decides, not the server's words: the answer can be "added" or "request
+    // sent", and each needs its own text.
     public async Task SendAsync()
     {
         if (!CanSend) return;
@@ -666,7 +665,7 @@ public sealed class FriendsViewModel : ViewModelBase
         await LoadAsync();
     }
 
-    // Не оставлять на экране диалог с тем, кого больше нет.
+    // A chat with someone who is no longer there does not stay on screen.
     public async Task ActAsync(FriendAction action, FriendRow row)
     {
         var (status, body) = await Task.Run(() => _client.ActAsync(action, row.AccountId));
@@ -704,7 +703,7 @@ public sealed class FriendsViewModel : ViewModelBase
         Lines.Clear();
         Raise(nameof(ChatIsEmpty));
 
-        // Со списка ушел счетчик непрочитанных — не ждать следующего круга.
+        // The unread count left the list, so the next round is not waited for.
         _ = LoadAsync();
     }
 
@@ -733,10 +732,10 @@ public sealed class FriendsViewModel : ViewModelBase
         // With no lines yet, 0 asks for the whole history; otherwise only messages after the last
         // shown id are fetched.
         var after = Lines.Count > 0 ? Lines[^1].Id : 0;
-        var older = await Task.Run(() => _social.MessagesAsync(chat.AccountId, after));
-        if (older is { Count: > 0 } && ChatWith?.AccountId == chat.AccountId)
+        var newer = await Task.Run(() => _social.MessagesAsync(chat.AccountId, after));
+        if (newer is { Count: > 0 } && ChatWith?.AccountId == chat.AccountId)
         {
-            Add(older);
+            Add(newer);
             await MarkReadAsync();
         }
     }
@@ -766,7 +765,7 @@ public sealed class FriendsViewModel : ViewModelBase
         Fill();
     }
 
-    // Название игры берётся из каталога лаунчера; нет там — то, что прислал сервер.
+    // The game's name comes from the launcher's catalog; failing that, what the server sent.
     public string StatusOf(FriendEntry f)
     {
         if (!f.Online) return L["presence.offline"];

@@ -109,7 +109,7 @@ public sealed class GameCardViewModel : ViewModelBase
     public CardAction? Primary => _actions.Count > 0 ? _actions[0] : null;
 
     private string _dot = "none";
-    /// <summary>green | gold | blue | none — the mascot's LED, one light a card can show.</summary>
+    /// <summary>update | installed | none: the one status light a card can show.</summary>
     public string Dot { get => _dot; set => Set(ref _dot, value); }
 
     /// <summary>

@@ -23,10 +23,10 @@ public sealed partial class MainViewModel(
     public static readonly TimeSpan IntegrityPassEvery = TimeSpan.FromHours(24);
 
     public ObservableCollection<GameCardViewModel> Cards { get; } = [];
-    Composition zm = c;
-    Func<Loc> zn = loc;
-    Func<string, Task<bool>>? zo = confirm;
-    Func<Task<string?>>? zp = pickFolder;
+    Composition composition = c;
+    Func<Loc> loc = loc;
+    Func<string, Task<bool>>? confirm = confirm;
+    Func<Task<string?>>? pickFolder = pickFolder;
     public static readonly TimeSpan UpdateCheckEvery = TimeSpan.FromMinutes(10);
     static readonly TimeSpan AccountReadGap = TimeSpan.FromSeconds(20);
     static readonly TimeSpan GameCloseStep = TimeSpan.FromMilliseconds(500);
@@ -47,7 +47,7 @@ public sealed partial class MainViewModel(
                     // Each check runs off the UI thread. A failure is logged and the loop keeps
                     // going; only cancellation of the token ends the watch.
                     try { await Task.Run(() => CheckBackgroundAsync(ct), ct); }
-                    catch (Exception ex) when (ex is not OperationCanceledException) { zm.Log.Warn("background.watch.failed", ex); }
+                    catch (Exception ex) when (ex is not OperationCanceledException) { composition.Log.Warn("background.watch.failed", ex); }
                 }
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
@@ -56,63 +56,63 @@ public sealed partial class MainViewModel(
 
     async Task CheckBackgroundAsync(CancellationToken ct)
     {
-        var settings = zm.Settings.Load();
-        var busy = zm.Platform.UserBusy();
+        var settings = composition.Settings.Load();
+        var busy = composition.Platform.UserBusy();
         var checkedClock = false;
         DateTimeOffset? clock = null;
-        foreach (var game in zm.Installs.All())
+        foreach (var game in composition.Installs.All())
         {
             var enabled = settings.BackgroundOn(game.Game);
-            if (zm.Background.Owns(game.Game))
+            if (composition.Background.Owns(game.Game))
             {
                 // The launcher's own background process would count as "running", so ownership is
                 // checked first and running is passed as false.
                 if (!BackgroundRuns.ShouldRun(enabled, firstStarted: true, running: false, busy))
-                     zm.Background.Stop(game.Game);
+                     composition.Background.Stop(game.Game);
                 continue;
             }
             // A game the player has open gets no background session.
-            if (!BackgroundRuns.ShouldRun(enabled, firstStarted: true, zm.Platform.IsProcessRunningFrom(game.InstallDir), busy))
+            if (!BackgroundRuns.ShouldRun(enabled, firstStarted: true, composition.Platform.IsProcessRunningFrom(game.InstallDir), busy))
                 continue;
-            var plan = BackgroundRuns.Read(BackgroundRuns.PlanPath(zm.Paths, game.Game), game);
+            var plan = BackgroundRuns.Read(BackgroundRuns.PlanPath(composition.Paths, game.Game), game);
             if (plan is null) continue;
             // The night window is asked for at most once per pass, and only when some game
             // actually has a plan. Passes where nothing is due cost no request.
             if (!checkedClock)
             {
-                clock = await BackgroundRuns.NightOpenAsync(zm.Http, zm.Auth.Central, ct);
+                clock = await BackgroundRuns.NightOpenAsync(composition.Http, composition.Auth.Central, ct);
                 checkedClock = true;
             }
             // An unknown or closed window skips every remaining game in this pass, because the
             // clock is not asked again.
-            if (clock is not { } beforeGame) continue;
+            if (clock is not { } window) continue;
             // Stop after the session has been spent for the current window.
-            if (zm.Background.Spent(game.Game, beforeGame)) continue;
-            zm.Background.Start(game.Game, plan, beforeGame);
+            if (composition.Background.Spent(game.Game, window)) continue;
+            composition.Background.Start(game.Game, plan, window);
         }
     }
 
     public async Task FinishAllBackgroundAsync()
     {
-        foreach (var game in zm.Installs.All())
+        foreach (var game in composition.Installs.All())
             await FinishBackgroundAsync(game.Game);
     }
 
     CardAction? BackgroundSwitch(string gameId)
     {
-        if (!zm.Background.Supported(gameId)) return null;
+        if (!composition.Background.Supported(gameId)) return null;
         return new CardAction(L["game.background"], () =>
         {
-            var settings = zm.Settings.Load();
-            var supported = zm.Installs.All().Select(g => g.Game).Where(zm.Background.Supported);
-            zm.Settings.Save(settings.WithBackground(gameId, !settings.BackgroundOn(gameId), supported));
+            var settings = composition.Settings.Load();
+            var supported = composition.Installs.All().Select(g => g.Game).Where(composition.Background.Supported);
+            composition.Settings.Save(settings.WithBackground(gameId, !settings.BackgroundOn(gameId), supported));
             return Task.CompletedTask;
-        }, true, false, false, () => zm.Settings.Load().BackgroundOn(gameId), () => BackgroundSummary(gameId));
+        }, IsOn: () => composition.Settings.Load().BackgroundOn(gameId), Detail: () => BackgroundSummary(gameId));
     }
 
     public string BackgroundSummary(string gameId)
     {
-        var last = zm.Background.Last(gameId);
+        var last = composition.Background.Last(gameId);
         if (last is null) return L["game.backgroundNone"];
         // Invariant culture keeps this pattern fixed, e.g. "07.03 21:40", whatever the UI language
         // is.
@@ -126,12 +126,12 @@ public sealed partial class MainViewModel(
 
     async Task FinishBackgroundAsync(string gameId)
     {
-        if (!zm.Background.Owns(gameId)) return;
+        if (!composition.Background.Owns(gameId)) return;
         StatusLine = L["status.backgroundFinishing"];
         // The wait is limited to BackgroundFinishLimit. On timeout this logs and returns, so play
         // still goes ahead.
-        if (!await zm.Background.StopAndWaitAsync(gameId, BackgroundFinishLimit, CancellationToken.None))
-            zm.Log.Warn("background.finish.timeout " + gameId, null);
+        if (!await composition.Background.StopAndWaitAsync(gameId, BackgroundFinishLimit, CancellationToken.None))
+            composition.Log.Warn("background.finish.timeout " + gameId, null);
     }
 
     public static readonly TimeSpan CheckResultShownFor = TimeSpan.FromSeconds(3);
@@ -179,7 +179,7 @@ public sealed partial class MainViewModel(
     public IReadOnlySet<string> CatalogIds
         => (snapshot?.Catalog.Games.Select(g => g.Id) ?? []).ToHashSet(StringComparer.Ordinal);
 
-    Loc L => zn();
+    Loc L => loc();
 
     public string SettingsText => L["btn.settings"];
     public string SignOutText => L["account.signOut"];
@@ -187,9 +187,9 @@ public sealed partial class MainViewModel(
     public string VerifyText => L["account.verifyBanner"];
     public string VerifyResendText => L["account.verifyResend"];
 
-    public bool SignedIn => zm.Auth.HasStoredSession;
+    public bool SignedIn => composition.Auth.HasStoredSession;
     public bool SignedOut => !SignedIn;
-    public bool NeedsVerify => SignedIn && zm.Auth.Pending.Contains("verifyEmail");
+    public bool NeedsVerify => SignedIn && composition.Auth.Pending.Contains("verifyEmail");
 
     public void LanguageChanged()
     {
@@ -211,26 +211,26 @@ public sealed partial class MainViewModel(
     {
         // Reads are throttled to one per 20 seconds and only after the first load, so focus events
         // cannot flood the account service.
-        if (!SignedIn || !loaded.Task.IsCompleted || zm.Clock() - accountReadAt < AccountReadGap) return;
-        accountReadAt = zm.Clock();
+        if (!SignedIn || !loaded.Task.IsCompleted || composition.Clock() - accountReadAt < AccountReadGap) return;
+        accountReadAt = composition.Clock();
         // Drop the cached access so CurrentAsync really asks again, e.g. after the email is
         // verified.
-        zm.Auth.ForgetAccess();
-        await Task.Run(() => zm.Auth.CurrentAsync(CancellationToken.None));
+        composition.Auth.ForgetAccess();
+        await Task.Run(() => composition.Auth.CurrentAsync(CancellationToken.None));
         Raise(nameof(NeedsVerify));
         await LoadAsync();
     }
 
     public async Task SignOutAsync()
     {
-        await zm.Auth.SignOutAsync(CancellationToken.None);
+        await composition.Auth.SignOutAsync(CancellationToken.None);
         RaiseAccount();
         await LoadAsync();
     }
 
     public async Task ResendVerificationAsync()
     {
-        var sent = await zm.Auth.SendVerificationAsync(CancellationToken.None);
+        var sent = await composition.Auth.SendVerificationAsync(CancellationToken.None);
         StatusLine = sent ? L["account.verifySent"] : L["signin.limited"];
     }
 
@@ -239,14 +239,14 @@ public sealed partial class MainViewModel(
         try
         {
             // Pending file swaps are finished before anything reads install state.
-            zm.Installer().ResumePendingSwaps();
-            if (zm.Auth.HasStoredSession)
-                await Task.Run(() => zm.Auth.CurrentAsync(CancellationToken.None));
+            composition.Installer().ResumePendingSwaps();
+            if (composition.Auth.HasStoredSession)
+                await Task.Run(() => composition.Auth.CurrentAsync(CancellationToken.None));
             RaiseAccount();
-            snapshot = await Task.Run(() => zm.Catalog.RefreshAsync(CancellationToken.None));
+            snapshot = await Task.Run(() => composition.Catalog.RefreshAsync(CancellationToken.None));
             // Problems are checked in this order: trust first, then missing release keys, then no
             // catalogue, then cached catalogue. Only the first one is shown.
-            var problem = zm.Catalog.TrustProblem is not null ? L["status.trustProblem"]
+            var problem = composition.Catalog.TrustProblem is not null ? L["status.trustProblem"]
                 : NeedsConnection() ? L["status.needsConnection"]
                 : snapshot is null ? L["status.noCatalog"]
                 : snapshot.FromCache ? L["status.offline"]
@@ -263,7 +263,7 @@ public sealed partial class MainViewModel(
                 if (StatusLine == loadProblem) StatusLine = "";
                 loadProblem = null;
             }
-            Banner = ActiveBanner(snapshot?.Announcements, zm.Clock());
+            Banner = ActiveBanner(snapshot?.Announcements, composition.Clock());
             var cards = new List<GameCardViewModel>();
             foreach (var game in snapshot?.Catalog.Games ?? [])
             {
@@ -275,7 +275,7 @@ public sealed partial class MainViewModel(
             // Registry entries are refreshed for every installed game on each load.
             if (OperatingSystem.IsWindows())
             {
-                foreach (var game in (snapshot?.Catalog.Games ?? []).Where(g => zm.Installs.Get(g.Id) is not null))
+                foreach (var game in (snapshot?.Catalog.Games ?? []).Where(g => composition.Installs.Get(g.Id) is not null))
                     GameEntry(game);
             }
             Cards.Clear();
@@ -285,7 +285,7 @@ public sealed partial class MainViewModel(
             // catalogue order, one per game.
             IconsLoaded = Task.WhenAll(cards.Zip(games, (card, game) => Task.WhenAll(LoadIcon(card, game.Icon), LoadHero(card, game.Hero))));
             // The last played game is selected only when nothing is selected yet.
-            selected ??= zm.Settings.Load().LastPlayed;
+            selected ??= composition.Settings.Load().LastPlayed;
             SelectedCard = cards.FirstOrDefault(x => x.GameId == selected) ?? cards.FirstOrDefault();
             RefreshNews();
         }
@@ -315,12 +315,12 @@ public sealed partial class MainViewModel(
         if (url is null) return;
         try
         {
-            var bytes = await zm.Icons.GetAsync(url, CancellationToken.None);
+            var bytes = await composition.Icons.GetAsync(url, CancellationToken.None);
             if (bytes is null) return;
             using var stream = new MemoryStream(bytes, false);
             card.Hero = new Bitmap(stream);
         }
-        catch (Exception ex) { zm.Log.Warn("card.hero.failed " + card.GameId, ex); }
+        catch (Exception ex) { composition.Log.Warn("card.hero.failed " + card.GameId, ex); }
     }
 
     async Task LoadIcon(GameCardViewModel card, string? url)
@@ -328,12 +328,12 @@ public sealed partial class MainViewModel(
         if (url is null) return;
         try
         {
-            var bytes = await zm.Icons.GetAsync(url, CancellationToken.None);
+            var bytes = await composition.Icons.GetAsync(url, CancellationToken.None);
             if (bytes is null) return;
             using var stream = new MemoryStream(bytes, false);
             card.Icon = new Bitmap(stream);
         }
-        catch (Exception ex) { zm.Log.Warn("card.icon.failed " + card.GameId, ex); }
+        catch (Exception ex) { composition.Log.Warn("card.icon.failed " + card.GameId, ex); }
     }
 
     public async Task RunCommandAsync(LauncherCommand cmd)
@@ -341,14 +341,14 @@ public sealed partial class MainViewModel(
         await Loaded;
         var game = snapshot?.Catalog.Games.FirstOrDefault(g => g.Id == cmd.Game);
         if (game is null) return;
-        if (cmd.Verb == LauncherVerb.Relaunch && zm.Installs.Get(game.Id) is { } site)
+        if (cmd.Verb == LauncherVerb.Relaunch && composition.Installs.Get(game.Id) is { } site)
         {
             // Wait up to 60 × 500 ms = 30 s for the previous process to exit before relaunching.
-            for (var step = 0; step < GameCloseSteps && zm.Platform.IsProcessRunningFrom(site.InstallDir); step++)
+            for (var step = 0; step < GameCloseSteps && composition.Platform.IsProcessRunningFrom(site.InstallDir); step++)
                 await Task.Delay(GameCloseStep);
             // If the game is still running after the wait, only select it and do not start a
             // second copy.
-            if (zm.Platform.IsProcessRunningFrom(site.InstallDir))
+            if (composition.Platform.IsProcessRunningFrom(site.InstallDir))
             {
                 Select(game);
                 return;
@@ -360,7 +360,7 @@ public sealed partial class MainViewModel(
             await PlayAsync(game);
             return;
         }
-        if (cmd.Verb == LauncherVerb.Play && zm.Installs.Get(game.Id) is not null)
+        if (cmd.Verb == LauncherVerb.Play && composition.Installs.Get(game.Id) is not null)
         {
             await PlayAsync(game);
             return;
@@ -368,7 +368,7 @@ public sealed partial class MainViewModel(
         Select(game);
     }
 
-    bool NeedsConnection() => zm.Catalog.Trust.ReleaseKids.Count == 0;
+    bool NeedsConnection() => composition.Catalog.Trust.ReleaseKids.Count == 0;
 
     void Select(CatalogGame game)
     {
@@ -380,35 +380,35 @@ public sealed partial class MainViewModel(
 
     async Task<GameCardViewModel> BuildCard(CatalogGame game)
     {
-        var site = zm.Installs.Get(game.Id);
-        var steam = game.Steam is { } steamChannel ? zm.Steam.Find(steamChannel.AppId) : null;
+        var site = composition.Installs.Get(game.Id);
+        var steam = game.Steam is { } steamChannel ? composition.Steam.Find(steamChannel.AppId) : null;
         var hasUpdate = false;
         // Games that need entitlement are planned only when a session is stored. Otherwise the
         // card gets no update check.
-        var mayPlan = game.Site is not { RequiresEntitlement: true } || zm.Auth.HasStoredSession;
-        if (site is not null && !Offline && zm.Catalog.TrustProblem is null && mayPlan)
+        var mayPlan = game.Site is not { RequiresEntitlement: true } || composition.Auth.HasStoredSession;
+        if (site is not null && !Offline && composition.Catalog.TrustProblem is null && mayPlan)
         {
             try
             {
                 var source = await SourceFor(game);
                 if (source is not null)
                 {
-                    var plan = await Task.Run(() => zm.Planner().PlanAsync(game, site.Channel, site, source, CancellationToken.None));
+                    var plan = await Task.Run(() => composition.Planner().PlanAsync(game, site.Channel, site, source, CancellationToken.None));
                     hasUpdate = plan.Action == UpdateAction.Update;
                 }
             }
             catch (Exception ex) when (ex is InvalidOperationException or NoRightException)
-            { zm.Log.Warn("card.plan.failed " + game.Id, ex); }
+            { composition.Log.Warn("card.plan.failed " + game.Id, ex); }
         }
         // Open games are always entitled. Others need a download root for the stable channel from
         // the account.
         var entitled = game.Install == "open"
-            || (zm.Auth.HasStoredSession
-                && await Task.Run(() => zm.Auth.DownloadRootAsync(game.Id, "stable", CancellationToken.None)) is not null);
+            || (composition.Auth.HasStoredSession
+                && await Task.Run(() => composition.Auth.DownloadRootAsync(game.Id, "stable", CancellationToken.None)) is not null);
         updates[game.Id] = hasUpdate;
         var card = CardBuilder.Build(game, site, steam, hasUpdate, entitled);
         // A process from the launcher's own background session does not mark the game as running.
-        var running = site is not null && !zm.Background.Owns(game.Id) && zm.Platform.IsProcessRunningFrom(site.InstallDir);
+        var running = site is not null && !composition.Background.Owns(game.Id) && composition.Platform.IsProcessRunningFrom(site.InstallDir);
         var vm = new GameCardViewModel
         {
             GameId = game.Id,
@@ -426,18 +426,18 @@ public sealed partial class MainViewModel(
         // "update" covers both a needed repair and a pending update.
         vm.Dot = needsRepair.Contains(game.Id) || hasUpdate ? "update" : card.Copies.Count > 0 ? "installed" : "none";
         var actions = card.Buttons
-            .Select(b => new CardAction(L[ButtonKey(b)], () => Act(game, b, steam, vm), b != CardButton.SteamSoon, false, false, null, null))
+            .Select(b => new CardAction(L[ButtonKey(b)], () => Act(game, b, steam, vm), Enabled: b != CardButton.SteamSoon))
             .ToList();
         if (game.NotesUrl is { } notes)
             actions.Add(new CardAction(L["btn.notes"], () =>
             {
-                CatalogLinks.OpenPage(zm.Platform, zm.Catalog.Policy, notes);
+                CatalogLinks.OpenPage(composition.Platform, composition.Catalog.Policy, notes);
                 return Task.CompletedTask;
-            }, true, false, false, null, null));
+            }));
         if (site is not null)
-            actions.Add(new CardAction(L["btn.uninstall"], () => Uninstall(game), true, true, false, null, null));
-        if (site is null && zp is not null && card.Buttons.Contains(CardButton.Install))
-            actions.Add(new CardAction(L["btn.adopt"], () => AdoptExisting(game), true, false, false, null, null));
+            actions.Add(new CardAction(L["btn.uninstall"], () => Uninstall(game), Danger: true));
+        if (site is null && pickFolder is not null && card.Buttons.Contains(CardButton.Install))
+            actions.Add(new CardAction(L["btn.adopt"], () => AdoptExisting(game)));
         // The sort is stable, so "soon" entries move to the end and the rest keep their order.
         actions = actions.OrderBy(a => a.Soon).ToList();
         if (site is not null && BackgroundSwitch(game.Id) is { } toggle)
@@ -448,7 +448,7 @@ public sealed partial class MainViewModel(
             actions.Insert(at >= 1 ? at : actions.Count, toggle);
         }
         if (running && card.Buttons is { Count: > 0 } buttons && buttons[0] == CardButton.Play)
-            actions[0] = new CardAction(L["play.running"], () => Task.CompletedTask, false, false, true, null, null);
+            actions[0] = new CardAction(L["play.running"], () => Task.CompletedTask, Enabled: false, Working: true);
         vm.Actions = actions;
         return vm;
     }
@@ -496,18 +496,18 @@ public sealed partial class MainViewModel(
                 OpenSubscription();
                 break;
             case CardButton.Shop:
-                CatalogLinks.OpenPage(zm.Platform, zm.Catalog.Policy, game.Links.Shop);
+                CatalogLinks.OpenPage(composition.Platform, composition.Catalog.Policy, game.Links.Shop);
                 break;
             case CardButton.SteamSubscribe:
                 if (game.Steam is { } store)
-                    CatalogLinks.OpenSteam(zm.Platform, zm.Catalog.Policy, SteamLibrary.StoreUri(store.AppId));
+                    CatalogLinks.OpenSteam(composition.Platform, composition.Catalog.Policy, SteamLibrary.StoreUri(store.AppId));
                 break;
             case CardButton.SteamOpen:
             case CardButton.SteamPlaying:
                 if (steam is not null)
-                    StatusLine = Text(zm.Launcher.PlaySteam(steam));
+                    StatusLine = Text(composition.Launcher.PlaySteam(steam));
                 else if (game.Steam is { } run)
-                    CatalogLinks.OpenSteam(zm.Platform, zm.Catalog.Policy, SteamLibrary.RunUri(run.AppId));
+                    CatalogLinks.OpenSteam(composition.Platform, composition.Catalog.Policy, SteamLibrary.RunUri(run.AppId));
                 break;
             case CardButton.SteamSoon:
                 break;
@@ -525,22 +525,22 @@ public sealed partial class MainViewModel(
             if (updates.GetValueOrDefault(game.Id)) return;
         }
         IReadOnlyList<string>? args = null;
-        if (game.Handoff == "launch-code" && zm.Auth.HasStoredSession && OperatingSystem.IsWindows())
+        if (game.Handoff == "launch-code" && composition.Auth.HasStoredSession && OperatingSystem.IsWindows())
         {
-            var code = await zm.Auth.LaunchCodeAsync(game.Id, CancellationToken.None);
+            var code = await composition.Auth.LaunchCodeAsync(game.Id, CancellationToken.None);
             if (code is not null)
             {
                 try
                 {
-                    var pipe = LaunchPipe.Serve(code, zm.Log, null).Item1;
+                    var pipe = LaunchPipe.Serve(code, composition.Log, null).Item1;
                     args = ["--hl-pipe", pipe];
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-                { zm.Log.Warn("launchPipe.open.failed " + game.Id, ex); }
+                { composition.Log.Warn("launchPipe.open.failed " + game.Id, ex); }
             }
             else
             {
-                zm.Log.Warn($"launchCode.none {game.Id} {zm.Auth.LastProblem}", null);
+                composition.Log.Warn($"launchCode.none {game.Id} {composition.Auth.LastProblem}", null);
             }
         }
         await Play(game, args);
@@ -551,8 +551,8 @@ public sealed partial class MainViewModel(
         // The background session must be finished before the player's own start, so the two never
         // run at once.
         await FinishBackgroundAsync(game.Id);
-        zm.Background.Played(game.Id);
-        var result = zm.Launcher.PlaySite(game, args);
+        composition.Background.Played(game.Id);
+        var result = composition.Launcher.PlaySite(game, args);
         if (result == LaunchResult.NeedsRepair) needsRepair.Add(game.Id);
         StatusLine = Text(result);
         if (result == LaunchResult.Started)
@@ -569,9 +569,9 @@ public sealed partial class MainViewModel(
     async Task ConfirmLater(string gameId)
     {
         await Task.Delay(TimeSpan.FromSeconds(30));
-        var site = zm.Installs.Get(gameId);
-        if (site is not null && zm.Platform.IsProcessRunningFrom(site.InstallDir))
-            zm.Launcher.ConfirmHealthy(gameId);
+        var site = composition.Installs.Get(gameId);
+        if (site is not null && composition.Platform.IsProcessRunningFrom(site.InstallDir))
+            composition.Launcher.ConfirmHealthy(gameId);
     }
 
     async Task InstallOrUpdate(CatalogGame game, GameCardViewModel? vm)
@@ -583,7 +583,7 @@ public sealed partial class MainViewModel(
 
     async Task InstallOrUpdateCore(CatalogGame game, GameCardViewModel? vm)
     {
-        if (zm.Catalog.TrustProblem is not null)
+        if (composition.Catalog.TrustProblem is not null)
         {
             StatusLine = L["status.trustProblem"];
             return;
@@ -593,14 +593,14 @@ public sealed partial class MainViewModel(
             StatusLine = L["status.needsConnection"];
             return;
         }
-        var installed = zm.Installs.Get(game.Id);
+        var installed = composition.Installs.Get(game.Id);
         var source = await SourceFor(game);
         if (source is null) return;
         StatusLine = L["progress.connecting"];
         UpdatePlan plan;
         try
         {
-            plan = await zm.Planner().PlanAsync(game, installed?.Channel ?? "stable", installed, source, CancellationToken.None);
+            plan = await composition.Planner().PlanAsync(game, installed?.Channel ?? "stable", installed, source, CancellationToken.None);
         }
         catch (NoRightException)
         {
@@ -610,7 +610,7 @@ public sealed partial class MainViewModel(
         catch (InvalidOperationException ex)
         {
             // As on the card: logged, so the update watch and the click that asked go on.
-            zm.Log.Warn("plan.failed " + game.Id, ex);
+            composition.Log.Warn("plan.failed " + game.Id, ex);
             StatusLine = L["status.refused"];
             return;
         }
@@ -634,7 +634,7 @@ public sealed partial class MainViewModel(
             StatusLine = "";
             return;
         }
-        var library = zm.Settings.Load().LibraryRoot ?? zm.Paths.Games;
+        var library = composition.Settings.Load().LibraryRoot ?? composition.Paths.Games;
         // A non-zero progress marks the card as busy. CanRestartQuietly treats any progress other
         // than 0 as work in flight, so the range stays 0.001 to 0.999 until the result is known.
         if (vm is not null) vm.Progress = 0.001;
@@ -649,13 +649,13 @@ public sealed partial class MainViewModel(
         InstallOutcome outcome;
         try
         {
-            outcome = await Task.Run(() => zm.Installer().ApplyAsync(game, release, library, progress, CancellationToken.None));
+            outcome = await Task.Run(() => composition.Installer().ApplyAsync(game, release, library, progress, CancellationToken.None));
             // One retry only. A second ApplyAsync picks up from what the first one left, and any
             // further failure is reported as it stands.
             if (outcome == InstallOutcome.DownloadFailed)
             {
-                zm.Log.Warn("install.resume " + game.Id, null);
-                outcome = await Task.Run(() => zm.Installer().ApplyAsync(game, release, library, progress, CancellationToken.None));
+                composition.Log.Warn("install.resume " + game.Id, null);
+                outcome = await Task.Run(() => composition.Installer().ApplyAsync(game, release, library, progress, CancellationToken.None));
             }
         }
         catch (ArgumentException ex)
@@ -686,26 +686,26 @@ public sealed partial class MainViewModel(
 
     void GameShortcut(CatalogGame game)
     {
-        try { zm.Shortcuts.ForGame(game, zm.Paths.RootExe, GameIcon(game)); }
+        try { composition.Shortcuts.ForGame(game, composition.Paths.RootExe, GameIcon(game)); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or COMException or ArgumentException)
-        { zm.Log.Warn("shortcut.failed " + game.Id, ex); }
+        { composition.Log.Warn("shortcut.failed " + game.Id, ex); }
     }
 
     void GameEntry(CatalogGame game)
     {
-        var site = zm.Installs.Get(game.Id);
+        var site = composition.Installs.Get(game.Id);
         if (site is null) return;
         try
         {
-            zm.Registry.RegisterGame(game.Id, L.Pick(game.Name), site.InstallDir, site.Version,
-                site.Files.Sum(f => f.Size), GameIcon(game), zm.Paths.RootExe);
+            composition.Registry.RegisterGame(game.Id, L.Pick(game.Name), site.InstallDir, site.Version,
+                site.Files.Sum(f => f.Size), GameIcon(game), composition.Paths.RootExe);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or SecurityException)
-        { zm.Log.Warn("registry.game.failed " + game.Id, ex); }
+        { composition.Log.Warn("registry.game.failed " + game.Id, ex); }
     }
 
     string? GameIcon(CatalogGame game)
-        => zm.Installs.Get(game.Id) is { } site ? GameLauncher.Executable(site) : null;
+        => composition.Installs.Get(game.Id) is { } site ? GameLauncher.Executable(site) : null;
 
     async Task Repair(CatalogGame game, GameCardViewModel vm)
     {
@@ -716,7 +716,7 @@ public sealed partial class MainViewModel(
 
     async Task AdoptExisting(CatalogGame game)
     {
-        if (zm.Catalog.TrustProblem is not null)
+        if (composition.Catalog.TrustProblem is not null)
         {
             StatusLine = L["status.trustProblem"];
             return;
@@ -731,7 +731,7 @@ public sealed partial class MainViewModel(
         UpdatePlan plan;
         try
         {
-            plan = await zm.Planner().PlanAsync(game, "stable", null, source, CancellationToken.None);
+            plan = await composition.Planner().PlanAsync(game, "stable", null, source, CancellationToken.None);
         }
         catch (NoRightException)
         {
@@ -740,7 +740,7 @@ public sealed partial class MainViewModel(
         }
         catch (InvalidOperationException ex)
         {
-            zm.Log.Warn("plan.failed " + game.Id, ex);
+            composition.Log.Warn("plan.failed " + game.Id, ex);
             StatusLine = L["status.refused"];
             return;
         }
@@ -760,20 +760,20 @@ public sealed partial class MainViewModel(
             return;
         }
         // Without a folder picker, or when the player cancels, nothing is adopted.
-        if (zp is null || await zp() is not { } folder) return;
+        if (pickFolder is null || await pickFolder() is not { } folder) return;
         IntegrityReport report;
         try
         {
-            report = await Task.Run(() => zm.Installer().Adopt(game, release, folder, CancellationToken.None));
+            report = await Task.Run(() => composition.Installer().Adopt(game, release, folder, CancellationToken.None));
         }
         catch (AdoptionRefusedException ex)
         {
-            zm.Log.Warn($"adopt.refused {game.Id} {ex.Reason}", ex);
+            composition.Log.Warn($"adopt.refused {game.Id} {ex.Reason}", ex);
             StatusLine = L["adopt.refused." + ex.Reason];
             return;
         }
         // Clean only if the adopt report and a fast check of the recorded install both pass.
-        var clean = report.Clean && zm.Installs.Get(game.Id) is { } adopted && IntegrityChecker.Fast(adopted).Clean;
+        var clean = report.Clean && composition.Installs.Get(game.Id) is { } adopted && IntegrityChecker.Fast(adopted).Clean;
         if (clean) needsRepair.Remove(game.Id);
         else needsRepair.Add(game.Id);
         StatusLine = clean ? L["adopt.done"] : L["adopt.needsRepair"];
@@ -790,12 +790,12 @@ public sealed partial class MainViewModel(
 
     public async Task RunIntegrityPassAsync(CancellationToken ct)
     {
-        foreach (var game in zm.Installs.All())
+        foreach (var game in composition.Installs.All())
         {
             ct.ThrowIfCancellationRequested();
             // Games that are not due, or that are running, are skipped. Their files are in use or
             // were checked recently.
-            if (!IntegrityChecker.FullCheckDue(game, zm.Clock()) || zm.Platform.IsProcessRunningFrom(game.InstallDir))
+            if (!IntegrityChecker.FullCheckDue(game, composition.Clock()) || composition.Platform.IsProcessRunningFrom(game.InstallDir))
                 continue;
             IntegrityReport report;
             try
@@ -806,19 +806,19 @@ public sealed partial class MainViewModel(
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                zm.Log.Warn("integrity.pass.failed " + game.Game, ex);
+                composition.Log.Warn("integrity.pass.failed " + game.Game, ex);
                 continue;
             }
             if (report.Clean)
             {
                 // The check is recorded only if the install was not changed during the check.
                 // Otherwise the result would be stamped on files it never read.
-                if (zm.Installs.Get(game.Game) is { } current && current.Version == game.Version && current.Build == game.Build)
-                    zm.Installer().RecordFullCheck(current, zm.Clock());
+                if (composition.Installs.Get(game.Game) is { } current && current.Version == game.Version && current.Build == game.Build)
+                    composition.Installer().RecordFullCheck(current, composition.Clock());
             }
             else
             {
-                zm.Log.Warn($"integrity.pass.damaged {game.Game} {report.Damaged.Count + report.Missing.Count}", null);
+                composition.Log.Warn($"integrity.pass.damaged {game.Game} {report.Damaged.Count + report.Missing.Count}", null);
                 needsRepair.Add(game.Game);
                 var card = Cards.FirstOrDefault(x => x.GameId == game.Game);
                 if (card is not null) card.Status = L["card.repairNeeded"];
@@ -842,7 +842,7 @@ public sealed partial class MainViewModel(
         => HasRestart
         && Cards.All(card => card.Progress == 0)
         && !(snapshot?.Catalog.Games ?? [])
-            .Any(g => zm.Installs.Get(g.Id) is { } site && zm.Platform.IsProcessRunningFrom(site.InstallDir));
+            .Any(g => composition.Installs.Get(g.Id) is { } site && composition.Platform.IsProcessRunningFrom(site.InstallDir));
 
     public bool Checking
     {
@@ -882,15 +882,15 @@ public sealed partial class MainViewModel(
 
     void RememberLastPlayed(string gameId)
     {
-        var settings = zm.Settings.Load();
+        var settings = composition.Settings.Load();
         if (settings.LastPlayed == gameId) return;
-        try { zm.Settings.Save(settings with { LastPlayed = gameId }); }
+        try { composition.Settings.Save(settings with { LastPlayed = gameId }); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
-        { zm.Log.Warn("settings.lastPlayed.failed", ex); }
+        { composition.Log.Warn("settings.lastPlayed.failed", ex); }
     }
 
     /// <summary>Every card's subscribe action opens one place: the account site decides what that member may have.</summary>
-    public void OpenSubscription() => CatalogLinks.OpenPage(zm.Platform, zm.Catalog.Policy, SubscriptionUrl);
+    public void OpenSubscription() => CatalogLinks.OpenPage(composition.Platform, composition.Catalog.Policy, SubscriptionUrl);
 
     public async Task WatchIntegrityAsync(CancellationToken ct)
     {
@@ -924,22 +924,22 @@ public sealed partial class MainViewModel(
     async Task Uninstall(CatalogGame game)
     {
         // Without a confirm callback, nothing is uninstalled.
-        if (zo is null || !await zo(L.Format("uninstall.confirm", L.Pick(game.Name)))) return;
-        var installed = zm.Installs.Get(game.Id);
-        if (installed is not null && zm.Platform.IsProcessRunningFrom(installed.InstallDir))
+        if (confirm is null || !await confirm(L.Format("uninstall.confirm", L.Pick(game.Name)))) return;
+        var installed = composition.Installs.Get(game.Id);
+        if (installed is not null && composition.Platform.IsProcessRunningFrom(installed.InstallDir))
         {
             StatusLine = L.Format("uninstall.running", L.Pick(game.Name));
             return;
         }
         // Player data is removed only when the game has a data folder and the player confirms a
         // second time.
-        var data = game.PlayerDataDir is not null && zo is not null
-            && await zo(L.Format("uninstall.data", L.Pick(game.Name)));
+        var removePlayerData = game.PlayerDataDir is not null && confirm is not null
+            && await confirm(L.Format("uninstall.data", L.Pick(game.Name)));
         var card = Cards.FirstOrDefault(x => x.GameId == game.Id);
         if (card is not null) card.Progress = 0.001;
         // Capped below 1 so the card reads busy until the result is in.
         var progress = new Progress<double>(p => { if (card is not null) card.Progress = Math.Min(p, 0.999); });
-        var result = await Task.Run(() => zm.Installer().Uninstall(game, data, progress));
+        var result = await Task.Run(() => composition.Installer().Uninstall(game, removePlayerData, progress));
         if (card is not null) card.Progress = 0;
         StatusLine = result.Outcome switch
         {
@@ -951,8 +951,8 @@ public sealed partial class MainViewModel(
         // Shortcut and registry entry go away only after a full uninstall.
         if (result.Outcome == UninstallOutcome.Done && OperatingSystem.IsWindows())
         {
-            zm.Shortcuts.RemoveGame(game, zm.Paths.RootExe);
-            zm.Registry.UnregisterGame(game.Id);
+            composition.Shortcuts.RemoveGame(game, composition.Paths.RootExe);
+            composition.Registry.UnregisterGame(game.Id);
         }
         await LoadAsync();
     }
@@ -961,18 +961,18 @@ public sealed partial class MainViewModel(
     async Task<IReleaseSource?> SourceFor(CatalogGame game)
     {
         if (game.Site is not { RequiresEntitlement: true })
-            return new PublicReleaseSource(zm.IsAllowedRoot);
+            return new PublicReleaseSource(composition.IsAllowedRoot);
         // Checked once up front so a signed-out player sees the sign-in message, not a failed
         // download.
-        if (await zm.Auth.CurrentAsync() is null)
+        if (await composition.Auth.CurrentAsync() is null)
         {
             StatusLine = L["status.signInNeeded"];
             return null;
         }
         // The root is asked for on every request, and missing rights throw NoRightException.
         return new EntitledReleaseSource(async (g, channel, ct) =>
-            await zm.Auth.DownloadRootAsync(g.Id, channel, ct) ?? throw new NoRightException(),
-            zm.IsAllowedRoot);
+            await composition.Auth.DownloadRootAsync(g.Id, channel, ct) ?? throw new NoRightException(),
+            composition.IsAllowedRoot);
     }
 
     string StatusOf(GameCard card)
@@ -1046,9 +1046,9 @@ public sealed partial class MainViewModel(
     /// is one decimal of gigabytes, e.g. 1610612736 bytes gives "1.5 GB".
     /// </summary>
     static string Bytes(long b)
-        => b < (long)1024 * 1024 * 1024
-            ? (b / (1024.0 * 1024)).ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " MB"
-            : (b / (1024.0 * 1024 * 1024)).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " GB";
+        => b < 1024 * 1024 * 1024
+            ? (b / (1024.0 * 1024)).ToString("0", CultureInfo.InvariantCulture) + " MB"
+            : (b / (1024.0 * 1024 * 1024)).ToString("0.0", CultureInfo.InvariantCulture) + " GB";
 
     public Loc T => L;
 
@@ -1099,14 +1099,12 @@ public sealed partial class MainViewModel(
 
     internal IReadOnlyList<Announcement> ActiveNews(string? gameId)
     {
-        var now = zm.Clock.Invoke();
-        var list = new List<Announcement>();
-        list.AddRange((snapshot?.Announcements?.Items ?? [])
+        var now = composition.Clock();
+        return (snapshot?.Announcements?.Items ?? [])
             .Where(i => i.Kind != "maintenance" && i.From <= now
                 && (i.Until is null || now < i.Until)
                 && (i.Game is null || i.Game == gameId))
-            .OrderByDescending(i => i.Kind == PinnedKind).ThenByDescending(i => i.From));
-        return list;
+            .OrderByDescending(i => i.Kind == PinnedKind).ThenByDescending(i => i.From).ToList();
     }
 
     public string TagOf(string kind)
@@ -1117,7 +1115,7 @@ public sealed partial class MainViewModel(
     HashSet<string> Seen()
     {
         var set = new HashSet<string>();
-        foreach (var id in zm.Settings.Load().SeenNews ?? []) set.Add(id);
+        foreach (var id in composition.Settings.Load().SeenNews ?? []) set.Add(id);
         return set;
     }
 
@@ -1167,8 +1165,8 @@ public sealed partial class MainViewModel(
         // Nothing is marked until announcements have loaded.
         if (snapshot?.Announcements?.Items is not { } items) return;
         var current = ActiveNews(SelectedCard?.GameId).Select(i => i.Id).ToList();
-        var settings = zm.Settings.Load();
-        var known = (snapshot?.Announcements?.Items ?? []).Select(i => i.Id).ToHashSet(StringComparer.Ordinal);
+        var settings = composition.Settings.Load();
+        var known = items.Select(i => i.Id).ToHashSet(StringComparer.Ordinal);
         // Ids no longer in the announcements are dropped. Those shown now are added without
         // duplicates.
         var seen = (settings.SeenNews ?? []).Where(known.Contains).Concat(current).Distinct(StringComparer.Ordinal).ToList();
@@ -1177,25 +1175,25 @@ public sealed partial class MainViewModel(
         // Settings are written only when the list changed.
         if (!(settings.SeenNews ?? []).SequenceEqual(seen))
         {
-            try { zm.Settings.Save(settings with { SeenNews = seen }); }
+            try { composition.Settings.Save(settings with { SeenNews = seen }); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
-            { zm.Log.Warn("news.seen.save.failed", ex); }
+            { composition.Log.Warn("news.seen.save.failed", ex); }
         }
         RefreshUnseen();
     }
 
-    public void OpenNotes(string url) => CatalogLinks.OpenPage(zm.Platform, zm.Catalog.Policy, url);
+    public void OpenNotes(string url) => CatalogLinks.OpenPage(composition.Platform, composition.Catalog.Policy, url);
 
     public bool SidesCollapsed
     {
-        get => zm.Settings.Load().SidesCollapsed;
+        get => composition.Settings.Load().SidesCollapsed;
         set
         {
-            var settings = zm.Settings.Load();
+            var settings = composition.Settings.Load();
             if (settings.SidesCollapsed == value) return;
-            try { zm.Settings.Save(settings with { SidesCollapsed = value }); }
+            try { composition.Settings.Save(settings with { SidesCollapsed = value }); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
-            { zm.Log.Warn("sides.save.failed", ex); }
+            { composition.Log.Warn("sides.save.failed", ex); }
             Raise(nameof(SidesCollapsed));
         }
     }
@@ -1219,8 +1217,8 @@ public sealed partial class MainViewModel(
                         foreach (var game in (snapshot?.Catalog.Games ?? [])
                                 .Where(g => updates.GetValueOrDefault(g.Id)))
                         {
-                            if (zm.Installs.Get(game.Id) is { } site
-                                && !zm.Platform.IsProcessRunningFrom(site.InstallDir))
+                            if (composition.Installs.Get(game.Id) is { } site
+                                && !composition.Platform.IsProcessRunningFrom(site.InstallDir))
                             {
                                 var card = Cards.FirstOrDefault(x => x.GameId == game.Id);
                                 if (card is not null)
@@ -1248,8 +1246,8 @@ public sealed partial class MainViewModel(
         if (running.Count == 0) return false;
         var ended = await Task.Run(() => running.Any(id =>
         {
-            var site = zm.Installs.Get(id);
-            return site is null || !zm.Platform.IsProcessRunningFrom(site.InstallDir);
+            var site = composition.Installs.Get(id);
+            return site is null || !composition.Platform.IsProcessRunningFrom(site.InstallDir);
         }));
         // Reload only when some game has ended, to refresh its card and buttons.
         if (ended) await LoadAsync();
@@ -1266,7 +1264,7 @@ public sealed partial class MainViewModel(
                 await Task.Delay(RunningCheckEvery, ct);
                 try { await RefreshEndedGamesAsync(); }
                 catch (Exception ex) when (ex is not OperationCanceledException)
-                { zm.Log.Warn("running.watch.failed", ex); }
+                { composition.Log.Warn("running.watch.failed", ex); }
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }

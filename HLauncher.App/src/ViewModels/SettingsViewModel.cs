@@ -84,7 +84,7 @@ public sealed class SettingsViewModel : ViewModelBase
     public string SupportMail => CentralUrls.SupportMail(S.Language);
 
     public void OpenSite() => composition.Platform.OpenUri("https://launcher.example/");
-    public void OpenTerms() => composition.Platform.OpenUri("https://launcher.example/legal/terms.tr.html");
+    public void OpenTerms() => composition.Platform.OpenUri(SignInViewModel.TermsUrl);
     public void OpenSupport() => composition.Platform.OpenUri(CentralUrls.SupportPage(S.Language));
     public string ReportText => L["settings.report"];
     public string VersionText => L.Format("card.version", Composition.Version);
