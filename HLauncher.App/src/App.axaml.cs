@@ -201,8 +201,7 @@ public partial class App : Application
       {log.Warn("finish."+what+".failed", e);}}
     Finish("registry",()=>registry.RegisterUninstall(paths.Root,Composition.Version,Size()));
     // The scheme and Start-menu entries point at the launcher's executable.
-    var rootExe=paths.RootExe;
-    Finish("protocol",()=>registry.RegisterProtocol(rootExe));
-    Finish("shortcuts",()=>LauncherShortcuts.ForCurrentUser().ForLauncher(rootExe));
+    Finish("protocol",()=>registry.RegisterProtocol(paths.RootExe));
+    Finish("shortcuts",()=>LauncherShortcuts.ForCurrentUser().ForLauncher(paths.RootExe));
   }
 }

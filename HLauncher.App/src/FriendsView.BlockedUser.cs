@@ -1,13 +1,8 @@
 using Avalonia.Controls;
-using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Interactivity;
-using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia;
-using HLauncher.App.ViewModels;
-using System.ComponentModel;
 
 namespace HLauncher.App;
 

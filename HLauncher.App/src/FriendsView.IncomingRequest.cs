@@ -1,13 +1,10 @@
 namespace HLauncher.App;
 
 using Avalonia;
-using Avalonia.Markup.Xaml;
 using Avalonia.Controls;
 using Avalonia.Data;
-using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
-using HLauncher.App.ViewModels;
 
 public partial class FriendsView : UserControl
 {
@@ -15,7 +12,7 @@ public partial class FriendsView : UserControl
     /// Builds one request card; its bindings without a Source resolve against the card's inherited
     /// DataContext, the request item.
     /// </summary>
-    private Control BuildRequestItem()
+    private Control BuildIncomingRequest()
     {
         var initials = new TextBlock { FontSize = 14 };
         initials.Bind(TextBlock.TextProperty, new Binding("Initial"));

@@ -8,7 +8,7 @@ namespace HLauncher.App;
 
 public partial class FriendsView : UserControl
 {
-    private Control BuildRequestRow()
+    private Control BuildOutgoingRequest()
     {
         // The star column takes whatever width the Auto avatar and button columns leave, so a long
         // name is trimmed rather than pushing the button out.

@@ -17,8 +17,8 @@ public partial class FriendsView : UserControl
     public FriendsView()
     {
         InitializeComponent();
-        IncomingList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildRequestItem());
-        OutgoingList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildRequestRow());
+        IncomingList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildIncomingRequest());
+        OutgoingList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildOutgoingRequest());
         BlockedList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, _) => BuildBlockedUserItem());
         NoticeList.ItemTemplate = NoticeTemplate;
         ChatLines.ItemTemplate = MessageTemplate;

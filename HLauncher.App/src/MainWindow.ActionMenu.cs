@@ -29,8 +29,7 @@ public partial class MainWindow : Window
             Tag = action,
         };
 
-        var isOn = action.IsOn;
-        if (isOn != null)
+        if (action.IsOn is { } isOn)
         {
             item.ToggleType = MenuItemToggleType.CheckBox;
             // isOn is read once here, so the check shows the state at build time and is not
@@ -38,8 +37,7 @@ public partial class MainWindow : Window
             item.IsChecked = isOn();
         }
 
-        var detail = action.Detail;
-        if (detail != null)
+        if (action.Detail is { } detail)
         {
             var header = new StackPanel { Margin = new Thickness(0, 6) };
             header.Children.Add(new TextBlock { Text = action.Label, TextWrapping = TextWrapping.Wrap });
@@ -57,7 +55,7 @@ public partial class MainWindow : Window
         }
 
         item.Classes.Set("danger", action.Danger);
-        item.Click += async (object? _, RoutedEventArgs _) =>
+        item.Click += async (_, _) =>
         {
             // Enabled is checked again at click time, not only through IsEnabled, so an action
             // disabled after the menu was built does not run.

@@ -30,7 +30,7 @@ public partial class MainWindow : Window
             var bar = new Border
             {
                 Width = 3,
-                Margin = new Thickness(0, MenuChrome, 0, MenuChrome),
+                Margin = new Thickness(0, 10, 0, 10),
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Background = Resource("accent-fill"),
                 CornerRadius = new CornerRadius(2),
@@ -54,7 +54,7 @@ public partial class MainWindow : Window
                 Background = Resource("surface-2"),
                 BorderBrush = Resource("line-2"),
                 BorderThickness = new Thickness(1),
-                CornerRadius = new CornerRadius(MenuChrome),
+                CornerRadius = new CornerRadius(10),
             };
             // Registered in the template's name scope so the parts can be found by name later;
             // registering a name twice in one scope fails, so each Build call needs its own scope.
@@ -100,8 +100,8 @@ public partial class MainWindow : Window
 
             var narrowDot = new Ellipse
             {
-                Width = MenuChrome,
-                Height = MenuChrome,
+                Width = 10,
+                Height = 10,
                 HorizontalAlignment = HorizontalAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Bottom,
                 Margin = new Thickness(0, 0, 6, 6),
@@ -141,14 +141,14 @@ public partial class MainWindow : Window
             wideBadge.Bind(Visual.IsVisibleProperty, new Binding("HasUnseenNews"));
             wide.Children.Add(wideBadge);
 
-            var wideBadgeText = new TextBlock { FontSize = MenuChrome };
+            var wideBadgeText = new TextBlock { FontSize = 10 };
             wideBadgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
             wideBadge.Child = wideBadgeText;
 
             var wideDot = new Ellipse
             {
-                Width = MenuChrome,
-                Height = MenuChrome,
+                Width = 10,
+                Height = 10,
                 VerticalAlignment = VerticalAlignment.Center,
             };
             wideDot.Classes.Add("dot");

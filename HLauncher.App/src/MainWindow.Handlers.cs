@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using System.Linq;
-using Control = Avalonia.Controls.Control;
 using Avalonia.Threading;
 using HLauncher.App.ViewModels;
 using Avalonia.Input;

@@ -4,22 +4,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
-using HLauncher.Core;
-using System.ComponentModel;
-using System.IO.Pipes;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using HLauncher.Manifest;
 using Avalonia.Media;
-using Avalonia.Media.Imaging;
-using Avalonia.Threading;
-using System.Security.Principal;
-using Avalonia.Input;
 using Avalonia.Layout;
-using System.Runtime.CompilerServices;
 
 namespace HLauncher.App;
 
@@ -89,7 +75,7 @@ public partial class MainWindow : Window
             return card;
         });
 
-    IDataTemplate CreateSetCardTemplate() =>
+    IDataTemplate CreateNewsItemTemplate() =>
         new FuncDataTemplate<object>((item, _) =>
         {
             var card = new Border { Margin = new Thickness(0, 0, 0, 12) };

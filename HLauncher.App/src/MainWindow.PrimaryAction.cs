@@ -1,8 +1,6 @@
 using HLauncher.App.ViewModels;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Markup.Xaml;
-using Avalonia.Threading;
 
 namespace HLauncher.App;
 
@@ -11,14 +9,14 @@ public partial class MainWindow : Window
     /// <summary>
     /// async void because it is an event handler.
     /// </summary>
-    private async void OnPackCardClick(object? sender, RoutedEventArgs e)
+    private async void OnPrimaryAction(object? sender, RoutedEventArgs e)
     {
-        if (sender is not Button b || b.Tag is not CardAction card) return;
-        if (!card.Enabled) return;
+        if (sender is not Button b || b.Tag is not CardAction action) return;
+        if (!action.Enabled) return;
         // Disabling the button blocks repeat clicks while the action runs; finally re-enables it
         // even if Run throws.
         b.IsEnabled = false;
-        try { await card.Run(); }
+        try { await action.Run(); }
         finally { b.IsEnabled = true; }
     }
 }

@@ -14,7 +14,7 @@ namespace HLauncher.App;
 /// widen and the friends list sits in the right rail; below it the list opens from a button.</summary>
 public partial class MainWindow : Window
 {
-    private HLauncher.App.ViewModels.SettingsViewModel? _settings;
+    private SettingsViewModel? _settings;
     private SignInViewModel? _signIn;
     private Action? _restart;
     private AccountViewModel? _account;
@@ -25,7 +25,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         NewsCardList.ItemsPanel = CreateSingleRowPanelTemplate();
         NewsCardList.ItemTemplate = CreateNewsCardTemplate();
-        NewsList.ItemTemplate = CreateSetCardTemplate();
+        NewsList.ItemTemplate = CreateNewsItemTemplate();
         CardList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<object>((_, scope) => GameRowTemplate.Build(scope));
         foreach (var cells in new[] { AvatarCellList, FrameCellList })
         {
@@ -115,8 +115,8 @@ public partial class MainWindow : Window
         {
             // With a 1800 px wide placement at scale 1.5, the width is 1200 and MinWidth stays
             // 1024. With 1200 px, the width is 800 and MinWidth drops to 800.
-            MinWidth = Math.Min(1024, place.Width / s);
-            MinHeight = Math.Min(600, place.Height / s);
+            MinWidth = Math.Min(WindowSizing.MinWidth, place.Width / s);
+            MinHeight = Math.Min(WindowSizing.MinHeight, place.Height / s);
             Width = place.Width / s;
             Height = place.Height / s;
             Position = place.Position;

@@ -1,26 +1,12 @@
 using Avalonia;
 using System;
 using System.IO;
-using System.IO.Pipes;
-using Avalonia.Controls;
-using Avalonia.Controls.Primitives;
-using Avalonia.Interactivity;
-using Avalonia.Layout;
-using Avalonia.Media;
-using Avalonia.Themes.Fluent;
-using Avalonia.Threading;
-using HLauncher.App.ViewModels;
 using HLauncher.Core;
 using HLauncher.Core.Auth;
-using HLauncher.Core.Crash;
 using HLauncher.Core.Steam;
-using Steam = HLauncher.Core.Steam;
 using HLauncher.Core.Windows;
-using HLauncher.Manifest;
 using HLauncher.Patch;
 using static HLauncher.Core.ReleaseRoots;
-using static HLauncher.Core.Crash.CrashReporter;
-using Win32 = Microsoft.Win32;
 
 namespace HLauncher.App;
 
