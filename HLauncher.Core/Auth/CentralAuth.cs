@@ -278,12 +278,12 @@ public sealed class CentralAuth
     async Task<string?> RefusedAsync(HttpResponseMessage answer, CancellationToken ct)
     {
         var json = await ReadAsync(answer, ct);
-        LastProblem = (int)answer.StatusCode switch
+        LastProblem = answer.StatusCode switch
         {
-            401 => AuthProblem.InvalidCredentials,
-            423 => AuthProblem.Locked,
-            429 => AuthProblem.Limited,
-            >= 500 => AuthProblem.Unreachable,
+            HttpStatusCode.Unauthorized => AuthProblem.InvalidCredentials,
+            HttpStatusCode.Locked => AuthProblem.Locked,
+            HttpStatusCode.TooManyRequests => AuthProblem.Limited,
+            >= HttpStatusCode.InternalServerError => AuthProblem.Unreachable,
             _ => AuthProblem.Refused,
         };
         RetryAfterSeconds = (int)(answer.Headers.RetryAfter?.Delta?.TotalSeconds ?? 0);
@@ -295,7 +295,7 @@ public sealed class CentralAuth
     async Task<bool> RevokeAsync(string old, CancellationToken ct)
     {
         using var answer = await SendAsync(HttpMethod.Post, "auth/revoke", new JsonObject { ["refreshToken"] = old }, null, ct);
-        return answer != null && (int)answer.StatusCode < 500;
+        return answer != null && answer.StatusCode < HttpStatusCode.InternalServerError;
     }
 
     /// <summary>The stored refresh token; null signs out here.</summary>
