@@ -94,7 +94,7 @@ public partial class App : Application
             _ = Task.Run(() => crash.SendAsync(e.Exception, Composition.Version));
 
         var platform = new WindowsPlatform();
-        var integrity = new CancellationTokenSource();
+        var watching = new CancellationTokenSource();
         shown = new MainWindow(vm, settings, signIn, restart: () =>
         {
             // Relaunch from the installed root, then leave.
@@ -110,7 +110,7 @@ public partial class App : Application
         {
             // The watchers share this token, so cancelling it stops integrity, running-game,
             // background and update watching together.
-            integrity.Cancel();
+            watching.Cancel();
             friends.StopStream();
             // Brief hold at exit so the user's status does not keep reading online.
             try { Task.Run(friends.SignOffAsync).Wait(TimeSpan.FromSeconds(2)); }
@@ -154,16 +154,16 @@ public partial class App : Application
                 var command = LauncherUri.FromArgs(_args, vm.CatalogIds);
                 if (command is not null) await vm.RunCommandAsync(command);
 
-                vm.WatchIntegrityAsync(integrity.Token);
-                vm.WatchRunningAsync(integrity.Token);
-                vm.WatchBackgroundAsync(integrity.Token);
+                vm.WatchIntegrityAsync(watching.Token);
+                vm.WatchRunningAsync(watching.Token);
+                vm.WatchBackgroundAsync(watching.Token);
                 // Null means no prepared update, including when the catalog has a trust problem;
                 // any other value is offered as the restart target.
                 var ready = await CheckLauncherUpdateAsync();
                 if (ready is not null) vm.RestartReady = ready;
             }
             finally { vm.EndUpdateCheckAsync(); }
-            vm.WatchUpdatesAsync(CheckLauncherUpdateAsync, integrity.Token);
+            vm.WatchUpdatesAsync(CheckLauncherUpdateAsync, watching.Token);
         };
 
         // The app ends only through an explicit Shutdown, as in the tray restart, not when the
