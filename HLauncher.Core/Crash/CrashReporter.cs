@@ -8,7 +8,7 @@ namespace HLauncher.Core.Crash;
 public sealed partial class CrashReporter(Func<Uri> central, Func<Task<string?>> accessToken, Func<bool> enabled)
 {
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(8) };
-    static readonly string Home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+    static string Home => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
     /// <summary>Best effort: only while enabled, with the access token when signed in; it never throws.</summary>
     public async Task SendAsync(Exception error, string version)
